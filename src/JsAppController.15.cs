@@ -1,0 +1,68 @@
+using System;
+using System.Web.Mvc;
+using System.Linq;
+using System.Collections.Generic;
+using ElviVia.Utility;
+using Newtonsoft.Json.Linq;
+using System.Data;
+
+namespace DrateRo.Controllers
+{
+    [DeflateCompression]
+    public partial class JsAppController : BaseController
+    {
+        int ID_Model;
+
+        /// <summary>
+        /// Adds one "D" audit row per non-bookkeeping field a deleted object still carries, with
+        /// NewValue null. Rows are only added to dt, nothing is saved here.
+        /// </summary>
+        void InitAuditDeletedObjects(DataTable dt, IList<dynamic> DeletedObjects, dynamic PropertyObject)
+        {
+            try
+            {
+                string[] ProceedIn = new string[] { "DateCreated", "DateModified", "ID_Company", "ID", "ID_LastModifiedBy", "ID_CreatedBy" };
+
+                dynamic InsertStmt = GetFields(PropertyObject.InsertStmt.ToString());
+
+                foreach (var ent1 in DeletedObjects)
+                {
+
+                    foreach (string ent2 in InsertStmt)
+                    {
+
+                        // An entry like "@Amount^x" gives Amount: the part before '^', with '@'
+                        // removed.
+                        var Name = ent2.Split('^')[0].Replace("@", "");
+                        if (!ProceedIn.Contains(Name))
+                        {
+                            // The cast to JObject means each deleted object must be a JObject; the
+                            // field must also be present on it.
+                            if (((JObject)ent1).Properties().Select(x => x.Name).ToList().Contains(Name))
+                            {
+                                if (ent1[Name] != null)
+                                {
+                                    var Row = dt.NewRow();
+                                    Row["PropertyName"] = Name;
+                                    Row["NewValue"] = null;
+                                    Row["OldValue"] = ent1[Name].ToString();
+                                    // ent1["ID"] is read even though ID is skipped as a field.
+                                    Row["ID_CurrentObject"] = ent1["ID"];
+                                    Row["AuditType"] = "D";
+                                    Row["ID_Model"] = PropertyObject.ID_PropertyModel;
+                                    dt.Rows.Add(Row);
+                                }
+                            }
+                        }
+
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                // Any exception ends the loop; rows already added stay in dt.
+                System.Console.WriteLine(ex.Message);
+            }
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace DrateRo.Controllers
+{
+    public partial class JsAppController : BaseController
+    {
+    }
+}

@@ -1,0 +1,6 @@
+using System.Web.Mvc;
+
+namespace DrateRo.Controllers {
+    public partial class ReportDesignerController : Controller {
+    }
+}

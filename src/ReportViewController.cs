@@ -1,0 +1,229 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Data;
+using System.Data.SqlClient;
+using System.Threading;
+using System.Web;
+using System.Web.Mvc;
+using System.IO;
+using DevExpress.XtraReports.Web;
+using DevExpress.XtraReports.UI;
+using JSLibrary;
+using JSLibrary.JSCommonModel;
+using JSLibrary.APIModel;
+using DrateRo.Models;
+using DevExpress.DataAccess.Sql;
+using DevExpress.XtraReports.Parameters;
+using Newtonsoft.Json.Linq;
+
+using DevExpress.XtraReports.Web.WebDocumentViewer;
+using System.Text;
+
+namespace DrateRo.Controllers
+{
+    public partial class ReportViewController : Controller
+    {
+        [Route("~/Viewer")]
+        public ActionResult Viewer()
+        {
+            int ID = int.Parse(Request["ID"].ToString());
+            Report report = new DBCollection().GetCollection<Report>("SELECT ID, Layout, ReportFile, Title FROM _tReport WHERE ID = " + ID)[0];
+            XtraReport r = null;
+            XRLabel lblMonth = null;//date time
+            if (report.ReportFile != null)
+            {
+                r = XtraReport.FromFile(Server.MapPath("~/App_Content/Reports/" + report.ReportFile + ".repx"), true);
+                ((SqlDataSource)r.DataSource).Connection.ConnectionString = JSCommon.GetSQLConnectionString();
+                lblMonth = r.FindControl("lblReportDateRange", true) as XRLabel;
+
+            }
+            else if (report.Layout == null)
+            {
+                r = new XtraReport();
+            }
+            else
+            {
+                r = XtraReport.FromStream(new MemoryStream(Convert.FromBase64String(report.Layout)), true);
+                ((SqlDataSource)r.DataSource).Connection.ConnectionString = JSCommon.GetSQLConnectionString();
+            }
+            List<SqlQuery> queries = ((SqlDataSource)r.DataSource).Queries.Where(q => q.Name.ToUpper() != "DSCOMPANY").ToList();
+            r.Parameters.Add(new Parameter { Name = "RemoteUrl", Value = Request["BaseUri"], Visible = false });
+            r.RequestParameters = false;
+            if (queries[0].GetType() == typeof(StoredProcQuery))
+            {
+                string ReportParams = Request["ReportParams"] == null ? "" : Request["ReportParams"].ToString();
+                if (ReportParams.Length > 0)
+                {
+                    JObject o = JObject.Parse(ReportParams);
+                    foreach (QueryParameter p in ((StoredProcQuery)(queries[0] as StoredProcQuery)).Parameters)
+                    {
+                        foreach (JProperty prop in o.Properties())
+                        {
+                            if (prop.Name == p.Name.Replace("@", ""))
+                            {
+                                if (p.Value.GetType() == typeof(DateTime))
+                                {
+                                    if (prop.Value != null)
+                                    {
+                                        DateTime dateValue = DateTime.Parse(prop.Value.ToString());
+                                        p.Value = dateValue;
+                                    }
+                                    else
+                                    {
+                                        p.Value = null;
+                                    }
+                                }
+                                else
+                                {
+                                    p.Value = prop.Value;
+                                }
+
+                            }
+                        }
+                    }
+                }
+            }
+            else
+            {
+                CustomSqlQuery cq = queries[0] as CustomSqlQuery;
+                string query = cq.Sql;
+                if (!query.ToUpper().Contains("WHERE"))
+                {
+                    query += " WHERE (1 = 1)";
+                }
+                string FilterString = Request["FilterString"] != null && Request["FilterString"] != "null" ? Request["FilterString"].ToString() : null;
+                if (FilterString != null && FilterString.Trim().Length > 0)
+                {
+                    query += " AND " + Encoding.UTF8.GetString(Convert.FromBase64String(FilterString));
+                }
+
+                List<string> LikeClauses = new List<string>();
+                string FullTextSearch = Request["FullTextSearch"] != null ? Request["FullTextSearch"].ToString() : null;
+                if (FullTextSearch != null && FullTextSearch.Trim().Length > 0)
+                {
+                    foreach (DataRow row in JSCommon.SQL.GetSQLSchema(query, true).Rows)
+                    {
+                        Type columnType = (Type)row["DataType"];
+                        string columnName = row["ColumnName"].ToString();
+                        if (columnType == typeof(System.String) || columnType == typeof(string))
+                        {
+                            LikeClauses.Add(columnName + " LIKE '%" + FullTextSearch.Replace("'", "''") + "%'");
+                        }
+                        else
+                        {
+                            columnName = "CAST(" + columnName + " AS VARCHAR(100))";
+                            LikeClauses.Add(columnName + " LIKE '%" + FullTextSearch.Replace("'", "''") + "%'");
+                        }
+                    }
+                    query += " AND (" + string.Join(" OR ", LikeClauses) + ")";
+                }
+
+                string ReportParams = Request["ReportParams"] != null ? Request["ReportParams"].ToString() : null;
+                if (ReportParams != null && ReportParams != "")
+                {
+                    JObject o = JObject.Parse(ReportParams);
+                    foreach (JProperty prop in o.Properties())
+                    {
+                        JToken t = o[prop.Name];
+                        if (t.GetType() == typeof(JArray))
+                        {
+                            string arr = string.Join(",", ((JArray)t).Select(v => v.ToString()).ToList());
+                            query += " AND (" + prop.Name + " IN (" + arr + "))";
+                        }
+                        else
+                        {
+                            query += " AND (" + prop.Name + " = " + t + ")";
+                        }
+                    }
+                }
+                {
+                    string columnName = Request["DateRangeParameter"];
+                    if (lblMonth != null)
+                    {
+                        lblMonth.DataBindings.Clear();
+                        lblMonth.Text = "";
+                    }
+                    if (columnName != null && Request["DateRangeParameterValue"] != "null")
+                    {
+                        dynamic o = JObject.Parse(Request["DateRangeParameterValue"].ToString());
+                        string startDate = DateTime.Parse(o.startDate.ToString()).ToString("yyyy/MM/dd");
+                        string endDate = DateTime.Parse(o.endDate.ToString()).ToString("yyyy/MM/dd");
+
+                        if (!query.ToUpper().Contains("WHERE"))
+                        {
+                            query += " WHERE (-1 = -1)";
+                        }
+
+                        query += " AND CAST(" + columnName + " AS DATE) BETWEEN '" + startDate + "' AND '" + endDate + "'";
+                        if (lblMonth != null)
+                        {
+                            lblMonth.Text = "From " + startDate + " To " + endDate;
+                            lblMonth.Visible = true;
+                        }
+                    }
+                    cq.Sql = query;
+                }
+            }
+            ViewBag.Title = report.Title;
+            dynamic CurrentUser = Session["CurrentUser"];
+
+            if (r.Parameters != null)
+            {
+                foreach (Parameter r_Param in r.Parameters)
+                {
+                    switch (r_Param.Name)
+                    {
+                        case "ID_UserGroup":
+                            r_Param.Value = int.Parse(CurrentUser.ID_UserGroup.ToString());
+                            break;
+                        case "ID_CurrentUser":
+                            r_Param.Value = int.Parse(CurrentUser.ID.ToString());
+                            break;
+                        case "CurrentUser":
+                            r_Param.Value = CurrentUser.Name;
+                            break;
+                        case "ID_Session":
+                            r_Param.Value = int.Parse(CurrentUser.ID_Session.ToString());
+                            break;
+
+                        default:
+                            break;
+                    }
+                }
+            }
+
+            string Summary = CurrentUser.Name + " has viewed report (" + report.Title + ")";
+
+            new Thread(new ThreadStart(delegate
+            {
+                Thread.CurrentThread.IsBackground = true;
+
+                using (SqlConnection conn = JSCommon.GetSQLConnection())
+                {
+                    conn.Open();
+
+                    SqlCommand cmd = new SqlCommand();
+                    cmd.Connection = conn;
+                    cmd.CommandType = CommandType.StoredProcedure;
+                    cmd.CommandText = "pGenerateAuditTrail";
+                    cmd.Parameters.Add(new SqlParameter { ParameterName = "@ID_Session", Value = CurrentUser.ID_Session });
+                    cmd.Parameters.Add(new SqlParameter { ParameterName = "@ID_Model", Value = 3195 });
+                    cmd.Parameters.Add(new SqlParameter { ParameterName = "@ID_AuditType", Value = 4 });
+                    cmd.Parameters.Add(new SqlParameter { ParameterName = "@IsSendNotification", Value = false });
+                    cmd.Parameters.Add(new SqlParameter { ParameterName = "@ID_CurrentObject", Value = ID });
+                    cmd.Parameters.Add(new SqlParameter { ParameterName = "@Description", Value = Summary });
+
+                    cmd.ExecuteNonQuery();
+                    conn.Close();
+                }
+            })).Start();
+
+
+
+            return View("Index", r);
+        }
+
+
+    }
+}
