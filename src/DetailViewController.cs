@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using System.Web.Mvc;
-using DrateRo.Helpers;
-using DrateRo.Models;
 
 namespace DrateRo.Controllers {
     public class DetailViewController : BaseController {

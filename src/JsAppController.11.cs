@@ -49,13 +49,13 @@ namespace DrateRo.Controllers
                         SQL = SQL.Replace(match.Groups[1].Value, user.ID_Employee.ToString());
                         break;
                     case "ID_Warehouse":
-                        SQL = SQL.Replace(match.Groups[1].Value, user.ID_Warehouse.ID_Employee.ToString());
+                        SQL = SQL.Replace(match.Groups[1].Value, user.ID_Warehouse.ToString());
                         break;
                     case "ID_Session":
-                        SQL = SQL.Replace(match.Groups[1].Value, user.ID_Session.ID_Employee.ToString());
+                        SQL = SQL.Replace(match.Groups[1].Value, user.ID_Session.ToString());
                         break;
                     case "ID_Company":
-                        SQL = SQL.Replace(match.Groups[1].Value, user.ID_Company.ID_Employee.ToString());
+                        SQL = SQL.Replace(match.Groups[1].Value, user.ID_Company.ToString());
                         break;
                     default:
                         break;

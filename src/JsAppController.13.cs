@@ -16,7 +16,6 @@ namespace DrateRo.Controllers
 {
     public partial class JsAppController : BaseController
     {
-        private int ID_Model;
 
         [HttpPost]
         public FileResult GetAttachments()

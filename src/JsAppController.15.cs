@@ -8,10 +8,8 @@ using System.Data;
 
 namespace DrateRo.Controllers
 {
-    [DeflateCompression]
     public partial class JsAppController : BaseController
     {
-        int ID_Model;
 
         /// <summary>
         /// Adds one "D" audit row per non-bookkeeping field a deleted object still carries, with

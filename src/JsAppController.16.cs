@@ -16,7 +16,6 @@ namespace DrateRo.Controllers
     /// </summary>
     public partial class JsAppController : BaseController
     {
-        private int ID_Model;
 
         /// <summary>
         /// Initializes an audit detail row

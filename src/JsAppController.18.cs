@@ -14,7 +14,6 @@ namespace DrateRo.Controllers
 {
     public partial class JsAppController : BaseController
     {
-        int ID_Model;
 
         private List<string> GetFields(string Statement)
         {

@@ -3,17 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using System.Web.Mvc;
-using ElviVia.Models;
 using DevExpress.XtraPrinting;
 using DevExpress.XtraReports.UI;
-using DevExpress.XtraPrinting.Export.Imaging;
 using System.Security.Cryptography;
-using JSLibrary.Database;
-using JSLibrary.HTML.layout;
 using Newtonsoft.Json;
 using System.Dynamic;
-using JSLibrary.HTML;
-using JSLibrary.HTML.jsApp;
 
 namespace DrateRo.Controllers
 {

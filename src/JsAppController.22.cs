@@ -8,30 +8,16 @@ using Newtonsoft.Json;
 using ElviVia.Utility;
 using DevExpress.XtraReports.UI;
 using DevExpress.Web.Mvc;
-using DevExpress.XtraReports.Web;
-using DevExpress.XtraReports.Web.Extensions;
 using System.Data.SqlClient;
 using System.Data.OleDb;
-using DevExpress.Data;
 using DevExpress.Utils;
-using DrateRo.Utilities;
-using DevExpress.XtraReports.Native.Printing;
 using DevExpress.XtraPrinting;
-using DevExpress.XtraPrinting.Native;
-using DevExpress.Printing.Core.PdfExport;
-using DevExpress.Printing.Core.PdfExport.Metafile;
 using System.Web.UI;
-using DevExpress.Printing.Core.Native.ExportWebSettings;
-using DevExpress.Printing.Core;
 using System.Text;
-using DevExpress.Web.Internal;
-using DevExpress.LookAndFeel;
 using System.Web.UI.WebControls;
 using DevExpress.Web;
 using System.Web.Hosting;
-using DevExpress.XtraReports.Design;
 using System.Data;
-using DevExpress.Export;
 
 namespace DrateRo.Controllers
 {

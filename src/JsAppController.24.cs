@@ -7,8 +7,7 @@ using System.Data.SqlClient;
 
 namespace DrateRo.Controllers
 {
-    [DeflateCompression]
-    public class JsAppController : BaseController
+    public partial class JsAppController : BaseController
     {
         [HttpPost]
         public ActionResult SaveListViewFormat()

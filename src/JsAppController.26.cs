@@ -7,8 +7,6 @@ using System.Net.Http.Headers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Web.Script.Serialization;
-using SignalRChat;
-using TableDependency.SqlClient;
 using ElviVia.Utility;
 
 namespace DrateRo.Controllers

@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
 using System.Text.RegularExpressions;
 using System.Linq;
-using DrateRo.Models;
 
 namespace DrateRo.Controllers
 {

@@ -9,13 +9,10 @@ using JSLibrary;
 using System.Data.SqlClient;
 using System.Data;
 using System.Timers;
-using ElviVia.Models;
 using ElviVia.Utility;
 using System.Net.Http;
 using System.Web;
 
-using DevExpress.XtraReports.Web;
-using DevExpress.Dashboard.Web;
 using DevExpress.XtraReports.UI;
 using DevExpress.DataAccess.Sql;
 using DevExpress.DataAccess.ConnectionParameters;

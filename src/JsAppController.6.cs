@@ -12,8 +12,7 @@ using JSLibrary.JSCommonModel;
 
 namespace DrateRo.Controllers
 {
-    [DeflateCompression]
-    public class JsAppController : BaseController
+    public partial class JsAppController : BaseController
     {
         public ActionResult TreeView()
         {

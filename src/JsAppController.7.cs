@@ -118,7 +118,7 @@ namespace DrateRo.Controllers
                 param.SqlDbType = SqlDbType.Structured;
 
                 //select session
-                param = myCommand.Parameters.AddWithValue("@ID_Session", (int)CurrentUser.GetType().GetProperty("ID_Session").GetValue(CurrentUser, null));
+                param = myCommand.Parameters.AddWithValue("@ID_Session", (int)((dynamic)CurrentUser).ID_Session);
 
                 param.SqlDbType = SqlDbType.Int;
 

@@ -5,8 +5,7 @@ using ElviVia.Utility;
 
 namespace DrateRo.Controllers
 {
-    [DeflateCompression]
-    public class JsAppController : BaseController
+    public partial class JsAppController : BaseController
     {
         // GET: JsApp
         public ActionResult GetView()

@@ -6,8 +6,6 @@ using System.Linq;
 using System.Web;
 using System.Web.Mvc;
 using System.Data.SqlClient;
-using DrateRo.Models;
-using ElviVia.Models;
 using DevExpress.XtraReports.UI;
 using DevExpress.DataAccess.Sql;
 using System.Drawing;

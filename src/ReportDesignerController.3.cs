@@ -7,12 +7,7 @@ using System.Data.Odbc;
 using System.Data.OleDb;
 using System.IO;
 using System.Security.Cryptography;
-using DevExpress.XtraReports.Web.WebDocumentViewer;
-using DevExpress.XtraReports.Web.Extensions;
-using DevExpress.XtraReports.Security;
 using DevExpress.XtraReports.Parameters;
-using DevExpress.Data.Filtering.Exceptions;
-using DevExpress.XtraReports.Configuration;
 using System.Configuration;
 
 namespace DrateRo.Controllers

@@ -4,13 +4,10 @@ using System.Linq;
 using System.Web;
 using System.Web.Mvc;
 
-using DevExpress.Dashboard.Web;
 using DevExpress.XtraReports.UI;
 using DevExpress.DataAccess.ConnectionParameters;
 using DevExpress.DataAccess.Sql;
-using DevExpress.DataAccess.Excel;
 using System.Data;
-using DrateRo.Models;
 using System.Drawing;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;

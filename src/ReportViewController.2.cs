@@ -16,7 +16,7 @@ using JSLibrary;
 
 namespace DrateRo.Controllers
 {
-    public class ReportViewController : Controller
+    public partial class ReportViewController : Controller
     {
         public ActionResult GetReportController()
         {

@@ -6,17 +6,14 @@ using System.Linq;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.UI;
-using System.Web.UI.WebControls;
 using Newtonsoft;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Excel;
 using DevExpress.XtraReports.UI;
 using DevExpress.XtraReports;
-using DevExpress.XtraReports.Web;
 using DevExpress.XtraPrinting;
 using DrateRo.Controllers;
-using JSLibrary.JSDevExpress;
 using DevExpress.DataAccess.Sql;
 
 namespace DrateRo.Controllers

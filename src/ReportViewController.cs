@@ -7,17 +7,13 @@ using System.Threading;
 using System.Web;
 using System.Web.Mvc;
 using System.IO;
-using DevExpress.XtraReports.Web;
 using DevExpress.XtraReports.UI;
 using JSLibrary;
 using JSLibrary.JSCommonModel;
-using JSLibrary.APIModel;
-using DrateRo.Models;
 using DevExpress.DataAccess.Sql;
 using DevExpress.XtraReports.Parameters;
 using Newtonsoft.Json.Linq;
 
-using DevExpress.XtraReports.Web.WebDocumentViewer;
 using System.Text;
 
 namespace DrateRo.Controllers

@@ -7,21 +7,17 @@ namespace DrateRo
     using JSLibrary;
     using JSLibrary.JSCommonModel;
     using Newtonsoft.Json;
-    using JSLibrary.Security;
-    using JSLibrary.JSDashboard;
     using System.Web.Security;
     using System.IO;
     using System.Dynamic;
-    using SharedResource;
 
-    using JSLibrary.JSCommonModel.Rule;
     using System.Data.SqlClient;
     using System.Linq.Expressions;
     using DevExpress.XtraReports.UI;
     namespace Controllers
     {
 
-        public class ReportViewController : Controller
+        public partial class ReportViewController : Controller
         {
             // GET: ReportView
             public ActionResult Template()
@@ -68,7 +64,7 @@ namespace DrateRo
                 // ReportFile is null.
                 if (Report_Object.ReportFile != null)
                 {
-                    Report = DevExpress.XtraReports.UI.XtraReport.FromFile(Server.MapPath("~/App_Content/Report/" + Report_Object.ReportFile + ".repx"), true);
+                    Report = DevExpress.XtraReports.UI.XtraReport.FromFile(Server.MapPath("~/App_Content/Reports/" + Report_Object.ReportFile + ".repx"), true);
 
                     ((DevExpress.DataAccess.Sql.SqlDataSource)Report.DataSource).Connection.ConnectionString = JSLibrary.JSCommon.GetSQLConnectionString();
                 }

@@ -8,7 +8,6 @@ using System.Linq.Expressions;
 using System.Web;
 using DevExpress.XtraReports.UI;
 using System.Dynamic;
-using ElviVia.Models;
 using ElviVia.Utility;
 
 

@@ -1,0 +1,10 @@
+#!/bin/bash
+# Stops what start.sh started.
+RUN=/tmp/drate-run
+[ -f "$RUN/nginx.pid" ] && kill "$(cat "$RUN/nginx.pid")" 2>/dev/null
+for p in fastcgi sqlserver; do
+  [ -f "$RUN/$p.pid" ] && kill "$(cat "$RUN/$p.pid")" 2>/dev/null
+  rm -f "$RUN/$p.pid"
+done
+pkill -f "fastcgi-mono-server4.exe /applications" 2>/dev/null
+exit 0
