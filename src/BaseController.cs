@@ -106,7 +106,7 @@ namespace DrateRo.Controllers
                 // statuses.
                 filterContext.HttpContext.Response.TrySkipIisCustomErrors = true;
                 filterContext.HttpContext.Response.StatusCode = statusCode;
-                filterContext.Result = new JsonResult { Data = new { errormsg = errMsg } };
+                filterContext.Result = new JsonResult { Data = new { errormsg = errMsg }, JsonRequestBehavior = JsonRequestBehavior.AllowGet };
             }
         }
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Web.Mvc;
 
 namespace DrateRo.Controllers
 {
@@ -15,7 +16,8 @@ namespace DrateRo.Controllers
 
         /// <summary>
         /// One dxDataGrid column definition for each ModeListViewDetails entry of the list view, e.g.
-        /// "{dataField:'Salary',caption:'Salary',dataType:'number',format:'#,##0.00',allowEditing:false}".
+        /// "{dataField:'Salary',caption:'Salary',dataType:'number',format:'#,##0.00',allowEditing:false}";
+        /// a lookup column (control type 3) carries its encrypted SQL for GetDataCollection.
         /// </summary>
         private List<string> GetListViewColumns(dynamic ListView, bool IsAllowEditing)
         {
@@ -38,6 +40,7 @@ namespace DrateRo.Controllers
                     detail.IsVisible == false ? "visible:false" : null,
                     dataType != null ? "dataType:'" + dataType + "'" : null,
                     format != null ? "format:'" + format + "'" : null,
+                    detail.ID_ControlType == 3 && detail.DataSource != null ? "SQL:'" + HtmlHelperExtensions._EncryptSQL(detail.DataSource, forceMinify) + "'" : null,
                     "allowEditing:" + (IsAllowEditing ? "true" : "false")
                 }.Where(s => s != null)) + "}");
             }

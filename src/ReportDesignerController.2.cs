@@ -40,7 +40,7 @@ namespace DrateRo.Controllers
                 .OrderBy(p => p.SeqNo)
                 .ToList();
 
-            DataTable d = GetSQLSchema(CurrentObject.SQL);
+            DataTable d = GetSQLSchema((string)CurrentObject.SQL);
             Font HeaderFont = new Font("Tahoma", (float)8.25, FontStyle.Bold);
             Font RowFont = new Font("Tahoma", (float)9.25);
             int i = 0;

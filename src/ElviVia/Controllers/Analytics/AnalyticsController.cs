@@ -80,7 +80,7 @@ namespace ElviVia.Controllers.Analytics
 
             private static string ResolveDashboardPath(string FilePath)
             {
-                var baseFolder = Path.GetFullPath(System.Web.Hosting.HostingEnvironment.MapPath(@"~\App_Content\Dashboards\"));
+                var baseFolder = Path.GetFullPath(System.Web.Hosting.HostingEnvironment.MapPath("~/App_Content/Dashboards/"));
                 if (!baseFolder.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
                     baseFolder += Path.DirectorySeparatorChar;
