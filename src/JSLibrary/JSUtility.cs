@@ -16,41 +16,48 @@ namespace JSLibrary
         /// <summary>
         /// Runs a stored procedure with parameters taken from the JSON Params (keys without "@"), the
         /// way JsAppController.getSQLParams builds them; with IsReturn, answers its result sets as one
-        /// object by the program's naming convention.
+        /// object by the program's naming convention. A database error keeps its number (51000 → 601).
         /// </summary>
         public static dynamic _ExecSQLProc(dynamic CurrentUser, string SQL, string Params, bool IsReturn = true, int ID_CurrentObject = -1)
         {
             JObject json = Params != null && Params != "null" ? JObject.Parse(Params) : new JObject();
             using (SqlConnection conn = JSCommon.GetSQLConnection())
             {
-                conn.Open();
-                var cmd = new SqlCommand(SQL, conn) { CommandType = CommandType.StoredProcedure, CommandTimeout = SQL_COMMAND_TIMEOUT };
-                foreach (dynamic param in GetProcedureParameters(SQL))
+                try
                 {
-                    string name = param.Name;
-                    JToken value = json[name.Replace("@", "")];
-                    var par = new SqlParameter { ParameterName = name, Value = DBNull.Value };
-                    if (param.system_type_id == 243)
+                    conn.Open();
+                    var cmd = new SqlCommand(SQL, conn) { CommandType = CommandType.StoredProcedure, CommandTimeout = SQL_COMMAND_TIMEOUT };
+                    foreach (dynamic param in GetProcedureParameters(SQL))
                     {
-                        par.SqlDbType = SqlDbType.Structured;
-                        par.Value = ToTable((string)param.TypeParameters, value as JArray);
+                        string name = param.Name;
+                        JToken value = json[name.Replace("@", "")];
+                        var par = new SqlParameter { ParameterName = name, Value = DBNull.Value };
+                        if (param.system_type_id == 243)
+                        {
+                            par.SqlDbType = SqlDbType.Structured;
+                            par.Value = ToTable((string)param.TypeParameters, value as JArray);
+                        }
+                        else if (name == "@ID_Session" && CurrentUser != null)
+                            par.Value = CurrentUser.ID_Session;
+                        else if (name == "@ID" && value == null)
+                            par.Value = ID_CurrentObject;
+                        else if (value is JValue && ((JValue)value).Value != null)
+                            par.Value = ((JValue)value).Value;
+                        cmd.Parameters.Add(par);
                     }
-                    else if (name == "@ID_Session" && CurrentUser != null)
-                        par.Value = CurrentUser.ID_Session;
-                    else if (name == "@ID" && value == null)
-                        par.Value = ID_CurrentObject;
-                    else if (value is JValue && ((JValue)value).Value != null)
-                        par.Value = ((JValue)value).Value;
-                    cmd.Parameters.Add(par);
+                    if (!IsReturn)
+                    {
+                        cmd.ExecuteNonQuery();
+                        return null;
+                    }
+                    var set = new DataSet();
+                    new SqlDataAdapter(cmd).Fill(set);
+                    return DBCollection.ToDynamicObject(set, false);
                 }
-                if (!IsReturn)
+                catch (SqlException ex)
                 {
-                    cmd.ExecuteNonQuery();
-                    return null;
+                    throw new JsAppException(ex.Message, ex.Number);
                 }
-                var set = new DataSet();
-                new SqlDataAdapter(cmd).Fill(set);
-                return DBCollection.ToDynamicObject(set, false);
             }
         }
 
