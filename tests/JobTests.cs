@@ -2,6 +2,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Xunit;
+using static Tests.Site;
 
 namespace Tests;
 
@@ -12,8 +13,6 @@ public class JobTests
     readonly Site s;
     public JobTests(Site site) { s = site; }
 
-    static int[] Ids(JsonArray rows) => rows.Select(r => (int)r["ID"]).ToArray();
-    static string B64(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
 
     [Fact]
     public void J01_SignIn()

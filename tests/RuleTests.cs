@@ -2,6 +2,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Xunit;
+using static Tests.Site;
 
 namespace Tests;
 
@@ -12,8 +13,6 @@ public class RuleTests
     readonly Site s;
     public RuleTests(Site site) { s = site; }
 
-    static int[] Ids(JsonArray rows) => rows.Select(r => (int)r["ID"]).ToArray();
-    static string B64(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
     static string Esc(string text) => Uri.EscapeDataString(text);
 
     /// <summary>The fields a grid request sends, with some replaced or added.</summary>

@@ -127,6 +127,9 @@ public sealed class Site
         }
     }
 
+    public static int[] Ids(JsonArray rows) => rows.Select(r => (int)r["ID"]).ToArray();
+    public static string B64(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
+
     /// <summary>A small PNG made in code.</summary>
     public static byte[] Png(int w, int h)
     {
