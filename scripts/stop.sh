@@ -6,5 +6,4 @@ for p in fastcgi sqlserver; do
   [ -f "$RUN/$p.pid" ] && kill "$(cat "$RUN/$p.pid")" 2>/dev/null
   rm -f "$RUN/$p.pid"
 done
-pkill -f "fastcgi-mono-server4.exe /applications" 2>/dev/null
 exit 0

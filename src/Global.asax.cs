@@ -15,7 +15,6 @@ namespace DrateRo
                 config.MapHttpAttributeRoutes();
                 config.Routes.MapHttpRoute("DefaultApi", "api/{controller}/{action}");
             });
-            RouteTable.Routes.IgnoreRoute("{resource}.axd/{*pathInfo}");
             RouteTable.Routes.MapMvcAttributeRoutes();
             RouteTable.Routes.MapRoute("Default", "{controller}/{action}/{id}",
                 new { controller = "Login", action = "Index", id = UrlParameter.Optional });

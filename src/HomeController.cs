@@ -7,7 +7,6 @@ namespace DrateRo.Controllers
     {
         public ActionResult Index()
         {
-            ViewBag.CurrentUser = Session["CurrentUser"];
             return View();
         }
     }

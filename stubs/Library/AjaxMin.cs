@@ -3,7 +3,7 @@ using System;
 
 namespace Microsoft.Ajax.Utilities
 {
-    public enum EvalTreatment { Ignore, MakeImmediateSafe, MakeAllSafe }
+    public enum EvalTreatment { MakeImmediateSafe }
 
     public class CodeSettings
     {

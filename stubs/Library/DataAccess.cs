@@ -10,17 +10,16 @@ using DevExpress.DataAccess.ConnectionParameters;
 
 namespace DevExpress.DataAccess.ConnectionParameters
 {
-    public enum MsSqlAuthorizationType { Windows, SqlServer }
+    public enum MsSqlAuthorizationType { SqlServer }
 
     public class DataConnectionParametersBase { }
 
     public class MsSqlConnectionParameters : DataConnectionParametersBase
     {
         public string ServerName, DatabaseName, UserName, Password;
-        public MsSqlAuthorizationType AuthorizationType;
         public MsSqlConnectionParameters(string serverName, string databaseName, string userName, string password, MsSqlAuthorizationType authorizationType)
         {
-            ServerName = serverName; DatabaseName = databaseName; UserName = userName; Password = password; AuthorizationType = authorizationType;
+            ServerName = serverName; DatabaseName = databaseName; UserName = userName; Password = password;
         }
     }
 
@@ -40,7 +39,6 @@ namespace DevExpress.DataAccess.Sql
     public class CustomSqlQuery : SqlQuery
     {
         public string Sql { get; set; }
-        public CustomSqlQuery() { }
         public CustomSqlQuery(string name, string sql) { Name = name; Sql = sql; }
     }
 
@@ -74,10 +72,7 @@ namespace DevExpress.DataAccess.Sql
         public SqlDataSource() { }
         public SqlDataSource(MsSqlConnectionParameters p)
         {
-            var b = new SqlConnectionStringBuilder { DataSource = p.ServerName, InitialCatalog = p.DatabaseName };
-            if (p.AuthorizationType == MsSqlAuthorizationType.SqlServer) { b.UserID = p.UserName; b.Password = p.Password; }
-            else b.IntegratedSecurity = true;
-            Connection.ConnectionString = b.ConnectionString;
+            Connection.ConnectionString = new SqlConnectionStringBuilder { DataSource = p.ServerName, InitialCatalog = p.DatabaseName, UserID = p.UserName, Password = p.Password }.ConnectionString;
         }
 
         // The stand-in reads result columns when the query runs, so there is no schema to rebuild.

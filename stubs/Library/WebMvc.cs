@@ -88,7 +88,7 @@ namespace DevExpress.Web.Mvc
                 if (string.Equals((string)d.Attribute("Type"), "OLAP", StringComparison.OrdinalIgnoreCase))
                 {
                     var p = new OlapConnectionParameters(cs);
-                    model.ConfigureDataConnection?.Invoke(model, new ConfigureDataConnectionWebEventArgs { DataSourceName = (string)d.Attribute("Name"), ConnectionParameters = p });
+                    model.ConfigureDataConnection?.Invoke(model, new ConfigureDataConnectionWebEventArgs { ConnectionParameters = p });
                     cs = p.ConnectionString + " (OLAP server not available: no cube data)";
                 }
                 sb.Append("<li>").Append(E(d.Attribute("Name")?.Value)).Append(": ").Append(E(cs)).Append("</li>");
@@ -106,13 +106,11 @@ namespace DevExpress.DashboardWeb.Mvc
 {
     public class DashboardLoadingEventArgs : EventArgs
     {
-        public string DashboardId { get; set; }
         public string DashboardXml { get; set; }
     }
 
     public class ConfigureDataConnectionWebEventArgs : EventArgs
     {
-        public string DataSourceName { get; set; }
         public DataConnectionParametersBase ConnectionParameters { get; set; }
     }
 
@@ -124,7 +122,7 @@ namespace DevExpress.DashboardWeb.Mvc
 
         public string LoadDashboardXml()
         {
-            var e = new DashboardLoadingEventArgs { DashboardId = DashboardId };
+            var e = new DashboardLoadingEventArgs();
             DashboardLoading?.Invoke(this, e);
             return e.DashboardXml;
         }

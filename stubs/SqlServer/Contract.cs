@@ -11,7 +11,6 @@ namespace SqlServerStandIn
     {
         public string Name = "";
         public Type ClrType = typeof(string);
-        public bool Nullable = true;
     }
 
     /// <summary>A result set; row values are of the column's ClrType or null.</summary>
@@ -21,7 +20,7 @@ namespace SqlServerStandIn
         public List<object?[]> Rows = new List<object?[]>();
     }
 
-    /// <summary>An error as SQL Server reports it (Number 50000 for RAISERROR, THROW's own number,
+    /// <summary>An error as SQL Server reports it (THROW's own number,
     /// 547 for a foreign-key conflict, 208 for an unknown object, 102 for a syntax error...).</summary>
     public sealed class EngineError
     {
@@ -42,12 +41,11 @@ namespace SqlServerStandIn
     }
 
     /// <summary>An RPC parameter. Value is null for NULL, else int/long/short/byte/bool/decimal/double/
-    /// float/string/DateTime/byte[]/Guid, or for a table-valued parameter a TableValue.</summary>
+    /// float/string/DateTime/byte[], or for a table-valued parameter a TableValue.</summary>
     public sealed class RpcParameter
     {
         public string Name = "";      // with its leading '@'
         public object? Value;
-        public bool IsOutput;
     }
 
     public sealed class TableValue
@@ -57,7 +55,7 @@ namespace SqlServerStandIn
         public List<object?[]> Rows = new List<object?[]>();
     }
 
-    /// <summary>One per TDS connection. Engine.Open(dbFolder) loads db/ once; sessions share the data.</summary>
+    /// <summary>One per TDS connection. Engine.Load(dbFolder) loads db/ once; sessions share the data.</summary>
     public interface IEngineSession : IDisposable
     {
         string Database { get; }
@@ -73,12 +71,4 @@ namespace SqlServerStandIn
         /// <summary>Pooling's reset flag: roll back an open transaction, drop temp state.</summary>
         void Reset();
     }
-}
-
-namespace SqlServerStandIn
-{
-    /// <summary>Engine.cs holds: public static partial class Engine { public static void Load(string dbFolder);
-    /// public static IEngineSession OpenSession(); } — Program.cs calls Load once, then the TDS layer
-    /// opens one session per client connection.</summary>
-    public static partial class Engine { }
 }

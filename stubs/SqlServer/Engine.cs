@@ -28,12 +28,11 @@ namespace SqlServerStandIn
         static PosixSignalRegistration[] signals = [];
         internal static readonly Dictionary<string, Routine> Procs = new(StringComparer.OrdinalIgnoreCase), Funcs = new(StringComparer.OrdinalIgnoreCase);
         internal static readonly Dictionary<string, TType> Types = new(StringComparer.OrdinalIgnoreCase);
-        internal static readonly List<(string Name, string Sql)> TempViews = new();
         internal static readonly Dictionary<string, Dictionary<string, Type>> ViewCols = new(StringComparer.OrdinalIgnoreCase);
         internal static readonly List<(string Table, object?[] Row)> Catalog = new();
         internal const string CatalogDdl = "ATTACH ':memory:' AS sys;" +
             "CREATE TABLE sys.procedures(object_id INT, name NVARCHAR COLLATE NOCASE);" +
-            "CREATE TABLE sys.parameters(object_id INT, name NVARCHAR COLLATE NOCASE, parameter_id INT, system_type_id INT, user_type_id INT, has_default_value BIT, is_output BIT, max_length INT);" +
+            "CREATE TABLE sys.parameters(object_id INT, name NVARCHAR COLLATE NOCASE, parameter_id INT, system_type_id INT, user_type_id INT, has_default_value BIT, max_length INT);" +
             "CREATE TABLE sys.types(name NVARCHAR COLLATE NOCASE, system_type_id INT, user_type_id INT, is_table_type BIT);" +
             "CREATE TABLE sys.table_types(name NVARCHAR COLLATE NOCASE, user_type_id INT, type_table_object_id INT, system_type_id INT);" +
             "CREATE TABLE sys.columns(object_id INT, name NVARCHAR COLLATE NOCASE, column_id INT, system_type_id INT, user_type_id INT, max_length INT);";
@@ -106,7 +105,6 @@ namespace SqlServerStandIn
             int or long or short or byte => Convert.ToInt64(v),
             decimal or double or float => Convert.ToDouble(v),
             DateTime d => DateStr(d),
-            Guid g => g.ToString(),
             _ => v
         };
 
@@ -141,7 +139,7 @@ namespace SqlServerStandIn
     sealed partial class Session : IEngineSession
     {
         readonly SqliteConnection C;
-        bool noCount, fmtOnly; long rowCount; int tvpSeq, nest;
+        bool noCount, fmtOnly; int tvpSeq;
         List<object> items = new();
         public string Database => "DrateRo";
 
@@ -152,14 +150,7 @@ namespace SqlServerStandIn
             Exec("PRAGMA journal_mode=WAL; PRAGMA foreign_keys=ON; PRAGMA busy_timeout=60000;" + Engine.CatalogDdl);
             foreach (var (t, row) in Engine.Catalog) Insert(t, row);
             C.CreateFunction("LEN", (string? s) => s?.TrimEnd().Length);
-            C.CreateFunction("CHARINDEX", (string? a, string? s) => a == null || s == null ? null : (int?)s.IndexOf(a, StringComparison.OrdinalIgnoreCase) + 1);
-            C.CreateFunction("LEFT", (string? s, int n) => s?[..Math.Min(n, s.Length)]);
-            C.CreateFunction("RIGHT", (string? s, int n) => s?[Math.Max(0, s.Length - n)..]);
-            C.CreateFunction("YEAR", (string? d) => d == null ? null : (int?)DateTime.Parse(d, CultureInfo.InvariantCulture).Year);
-            C.CreateFunction("MONTH", (string? d) => d == null ? null : (int?)DateTime.Parse(d, CultureInfo.InvariantCulture).Month);
-            C.CreateFunction("DAY", (string? d) => d == null ? null : (int?)DateTime.Parse(d, CultureInfo.InvariantCulture).Day);
             foreach (var f in Engine.Funcs.Values) Udf(f);
-            foreach (var v in Engine.TempViews) Exec(v.Sql);
         }
 
         public void Dispose() => C.Dispose();
@@ -191,7 +182,7 @@ namespace SqlServerStandIn
         });
 
         public bool InTransaction => SQLitePCL.raw.sqlite3_get_autocommit(C.Handle) == 0;
-        public void BeginTransaction() { Exec("BEGIN IMMEDIATE"); nest = 0; }
+        public void BeginTransaction() => Exec("BEGIN IMMEDIATE");
         public void CommitTransaction() { if (InTransaction) Exec("COMMIT"); }
         public void RollbackTransaction() { if (InTransaction) Exec("ROLLBACK"); }
         public void Reset() { RollbackTransaction(); noCount = fmtOnly = false; }

@@ -21,16 +21,15 @@ namespace SqlServerStandIn
                     {
                         var prm = new Dictionary<string, object?>(); var r = Q(Tr(a.T, c, prm), prm);
                         if (r.Rows.Count > 0) for (int i = 0; i < a.Vars.Count; i++) Set(c, a.Vars[i], r.Rows[^1][i]);
-                        rowCount = r.Rows.Count;
                         break;
                     }
                 case SqlSt q:
                     {
-                        var u = q.T[0].U; bool dml = u is "INSERT" or "UPDATE" or "DELETE" or "TRUNCATE";
-                        if (fmtOnly && u != "SELECT" && u != "WITH") break;
+                        var u = q.T[0].U; bool dml = u is "INSERT" or "UPDATE" or "DELETE";
+                        if (fmtOnly && u != "SELECT") break;
                         var prm = new Dictionary<string, object?>(); var r = Q(Tr(q.T, c, prm), prm);
-                        if (r.Names.Length > 0) { items.Add(Typed(r, Forced(q.T, c)?.Select(x => x.Type).ToList(), ViewTypes(q.T))); rowCount = r.Rows.Count; }
-                        else { rowCount = r.N; if (dml && !noCount) items.Add(r.N); }
+                        if (r.Names.Length > 0) items.Add(Typed(r, Forced(q.T, c)?.Select(x => x.Type).ToList(), ViewTypes(q.T)));
+                        else if (dml && !noCount) items.Add(r.N);
                         break;
                     }
                 case OptSt o:
@@ -45,9 +44,7 @@ namespace SqlServerStandIn
                         var args = e.Args.Select(a => (a.Name, a.Val.Count == 1 && a.Val[0].K == TK.Var && !a.Val[0].T.StartsWith("@@")
                             ? (c.V.TryGetValue(a.Val[0].T, out var v) ? v.Val : throw new SqlError(137, $"Must declare the scalar variable \"{a.Val[0].T}\"."))
                             : Eval(a.Val, c))).ToList();
-                        var callee = CallProc(e.Proc, args, out _);
-                        foreach (var a in e.Args.Where(a => a.Out && a.Name != null && a.Val.Count == 1 && a.Val[0].K == TK.Var))
-                            Set(c, a.Val[0].T, callee.V[a.Name!].Val);
+                        CallProc(e.Proc, args, out _);
                         break;
                     }
                 case ThrowSt th:
@@ -55,15 +52,9 @@ namespace SqlServerStandIn
                         var v = th.Args.Select(x => Eval(x, c)).ToList();
                         if (v.Count == 0) break;
                         byte B(int i, byte d) => v.Count > i && v[i] != null ? (byte)Convert.ToInt32(v[i]) : d;
-                        if (th.Raise) throw new SqlError(50000, Convert.ToString(v[0]) ?? "", Math.Max(B(1, 16), (byte)11), B(2, 1));
                         throw new SqlError(Convert.ToInt32(v[0]), v.Count > 1 ? Convert.ToString(v[1]) ?? "" : "", 16, B(2, 1));
                     }
                 case ReturnSt r: throw new Ret { Val = r.T.Count == 0 ? null : Eval(r.T, c) };
-                case TranSt tr:
-                    if (tr.Op == "BEGIN") { if (InTransaction) nest++; else BeginTransaction(); }
-                    else if (tr.Op == "COMMIT") { if (nest > 0) nest--; else CommitTransaction(); }
-                    else { nest = 0; RollbackTransaction(); }
-                    break;
                 case CreateSt cr: Create(cr.T, c); break;
             }
         }
@@ -83,7 +74,7 @@ namespace SqlServerStandIn
         }
 
         /// <summary>Runs a procedure: arguments positional then named, defaults, table-valued parameters as temp tables.</summary>
-        Ctx CallProc(string name, List<(string? Name, object? Val)> args, out int status)
+        void CallProc(string name, List<(string? Name, object? Val)> args, out int status)
         {
             if (!Engine.Procs.TryGetValue(name, out var p)) throw new SqlError(2812, $"Could not find stored procedure '{name}'.");
             var c = new Ctx(); var given = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase); int pos = 0;
@@ -107,7 +98,6 @@ namespace SqlServerStandIn
             catch (Ret r) { status = r.Val == null ? 0 : Convert.ToInt32(r.Val); }
             catch (SqlError e) { if (e.E.ProcName == "") e.E.ProcName = p.Name; throw; }
             finally { noCount = nc; Drop(c); }
-            return c;
         }
 
         object? CallFunc(Routine f, object?[] a)
@@ -115,10 +105,8 @@ namespace SqlServerStandIn
             var c = new Ctx();
             for (int i = 0; i < f.Ps.Count; i++)
                 c.V[f.Ps[i].Name] = new Var { Type = f.Ps[i].Type, Val = Engine.Coerce(i < a.Length ? a[i] : f.Ps[i].Def != null ? Eval(f.Ps[i].Def!, c) : null, f.Ps[i].Type) };
-            long rc = rowCount;
             try { foreach (var s in f.Body) Run(s, c); }
             catch (Ret r) { return Engine.Coerce(r.Val, f.Ret ?? ""); }
-            finally { rowCount = rc; }
             return null;
         }
 
@@ -141,8 +129,8 @@ namespace SqlServerStandIn
         /// <summary>CREATE TABLE/VIEW (translated into SQLite), TYPE/PROCEDURE/FUNCTION (kept parsed), others as they come.</summary>
         void Create(List<Tok> t, Ctx c)
         {
-            int i = t[1].Is("OR") ? 3 : 1; var kind = t[i].U; var prm = new Dictionary<string, object?>();
-            var ps = new Parser(t) { P = i + 1 };
+            var kind = t[1].U; var prm = new Dictionary<string, object?>();
+            var ps = new Parser(t) { P = 2 };
             switch (kind)
             {
                 case "PROC": case "PROCEDURE":
@@ -153,7 +141,7 @@ namespace SqlServerStandIn
                         for (int k = 0; k < r.Ps.Count; k++)
                         {
                             var (sys, user, max) = Engine.TypeInfo(r.Ps[k].Type);
-                            AddCatalog("parameters", r.Id, r.Ps[k].Name, k + 1, sys, user, r.Ps[k].Def != null, r.Ps[k].Out, max);
+                            AddCatalog("parameters", r.Id, r.Ps[k].Name, k + 1, sys, user, r.Ps[k].Def != null, max);
                         }
                         return;
                     }
@@ -202,11 +190,7 @@ namespace SqlServerStandIn
                     {
                         var name = ps.QName(); int a = t.FindIndex(ps.P, x => x.Is("AS"));
                         var body = t.GetRange(a + 1, t.Count - a - 1);
-                        bool temp = body.Where((x, j) => x.Is("sys") && j + 1 < body.Count && body[j + 1].Sym(".")).Any()
-                                 || body.Any(x => x.Ident && Engine.TempViews.Any(v => v.Name.Equals(x.T, StringComparison.OrdinalIgnoreCase)));
-                        var ddl = $"CREATE {(temp ? "TEMP " : "")}VIEW [{name}] AS {Tr(body, c, prm)}";
-                        Q(ddl, prm);
-                        if (temp) Engine.TempViews.Add((name, ddl));
+                        Q($"CREATE VIEW [{name}] AS {Tr(body, c, prm)}", prm);
                         var types = ViewTypes(body);
                         foreach (var (ft, alias) in Forced(body, c) ?? new()) if (ft != null && alias != null) types[alias] = ft;
                         Engine.ViewCols[name] = types;

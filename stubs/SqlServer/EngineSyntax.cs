@@ -24,19 +24,18 @@ namespace SqlServerStandIn
     sealed class OptSt : St { public List<Tok> T = new(); }                 // SET option ON|OFF, USE, PRINT
     sealed class IfSt : St { public List<Tok> Cond = new(); public St? Then, Else; public bool Loop; }
     sealed class BlockSt : St { public List<St> Body = new(); }
-    sealed class ExecSt : St { public string Proc = ""; public List<(string? Name, List<Tok> Val, bool Out)> Args = new(); }
-    sealed class ThrowSt : St { public List<List<Tok>> Args = new(); public bool Raise; }
+    sealed class ExecSt : St { public string Proc = ""; public List<(string? Name, List<Tok> Val)> Args = new(); }
+    sealed class ThrowSt : St { public List<List<Tok>> Args = new(); }
     sealed class ReturnSt : St { public List<Tok> T = new(); }
-    sealed class TranSt : St { public string Op = ""; }
     sealed class CreateSt : St { public List<Tok> T = new(); }
 
-    sealed class Param { public string Name = "", Type = ""; public List<Tok>? Def; public bool Out; }
+    sealed class Param { public string Name = "", Type = ""; public List<Tok>? Def; }
     /// <summary>A procedure or scalar function kept parsed.</summary>
     sealed class Routine { public string Name = ""; public string? Ret; public List<Param> Ps = new(); public List<St> Body = new(); public int Id; }
 
     sealed class Parser
     {
-        static readonly HashSet<string> Starts = new(StringComparer.OrdinalIgnoreCase) { "SELECT", "INSERT", "UPDATE", "DELETE", "SET", "DECLARE", "IF", "ELSE", "WHILE", "BEGIN", "END", "EXEC", "EXECUTE", "RETURN", "THROW", "RAISERROR", "PRINT", "COMMIT", "ROLLBACK", "CREATE", "ALTER", "DROP", "TRUNCATE", "USE" };
+        static readonly HashSet<string> Starts = new(StringComparer.OrdinalIgnoreCase) { "SELECT", "INSERT", "UPDATE", "DELETE", "SET", "DECLARE", "IF", "ELSE", "WHILE", "BEGIN", "END", "EXEC", "EXECUTE", "RETURN", "THROW", "PRINT", "CREATE", "DROP", "USE" };
         readonly List<Tok> t;
         public int P;
         public Parser(List<Tok> toks) { t = toks; }
@@ -113,7 +112,7 @@ namespace SqlServerStandIn
         public List<St> All()
         {
             var l = new List<St>();
-            if (At() is { Ident: true } k && !IsStart(k) && !k.Is("WITH")) l.Add(Exec());
+            if (At() is { Ident: true } k && !IsStart(k)) l.Add(Exec());
             while (Next() is St s) l.Add(s);
             return l;
         }
@@ -127,7 +126,6 @@ namespace SqlServerStandIn
             {
                 case "BEGIN":
                     P++;
-                    if (AtIs("TRAN") || AtIs("TRANSACTION")) { P++; SkipName(); return new TranSt { Op = "BEGIN" }; }
                     var b = new BlockSt();
                     while (true)
                     {
@@ -178,27 +176,21 @@ namespace SqlServerStandIn
                         return a;
                     }
                     return Sql();
-                case "INSERT": case "UPDATE": case "DELETE": case "WITH": case "TRUNCATE": case "DROP":
+                case "INSERT": case "UPDATE": case "DELETE": case "DROP":
                     return Sql();
                 case "EXEC": case "EXECUTE": P++; return Exec();
                 case "RETURN": P++; return new ReturnSt { T = Read() };
-                case "THROW": case "RAISERROR":
-                    P++; var r = Read();
-                    if (u == "RAISERROR") r = r.GetRange(1, Close(r, 0) - 1);
-                    return new ThrowSt { Raise = u == "RAISERROR", Args = Split(r) };
-                case "COMMIT": case "ROLLBACK": P++; SkipName(); return new TranSt { Op = u };
+                case "THROW": P++; return new ThrowSt { Args = Split(Read()) };
                 case "PRINT": case "USE": P++; return new OptSt { T = Read() };
-                case "CREATE": case "ALTER":
-                    var c = new CreateSt(); var kind = t[P + 1].Is("OR") ? t[P + 3] : t[P + 1];
-                    if (kind.Is("PROC") || kind.Is("PROCEDURE") || kind.Is("FUNCTION") || kind.Is("VIEW") || kind.Is("TRIGGER"))
+                case "CREATE":
+                    var c = new CreateSt(); var kind = t[P + 1];
+                    if (kind.Is("PROC") || kind.Is("PROCEDURE") || kind.Is("FUNCTION") || kind.Is("VIEW"))
                     { c.T = t.GetRange(P, t.Count - P); P = t.Count; }
                     else { P++; c.T = new List<Tok> { k }; c.T.AddRange(Read()); }
                     return c;
                 default: throw Syntax();
             }
         }
-
-        void SkipName() { while (At() is { Ident: true } k && !IsStart(k)) P++; }
 
         St Sql() { var k = t[P++]; var s = new SqlSt(); s.T.Add(k); s.T.AddRange(Read(kind: k.U)); return s; }
 
@@ -208,12 +200,8 @@ namespace SqlServerStandIn
             if (At()?.K == TK.Var && At(1)?.Sym("=") == true) P += 2; // EXEC @rc = p: the return code is dropped
             e.Proc = QName();
             foreach (var a in Split(Read()))
-            {
-                bool o = a.Count > 1 && (a[^1].Is("OUTPUT") || a[^1].Is("OUT"));
-                var v = o ? a.GetRange(0, a.Count - 1) : a;
-                if (v.Count > 2 && v[0].K == TK.Var && v[1].Sym("=")) e.Args.Add((v[0].T, v.GetRange(2, v.Count - 2), o));
-                else e.Args.Add((null, v, o));
-            }
+                if (a.Count > 2 && a[0].K == TK.Var && a[1].Sym("=")) e.Args.Add((a[0].T, a.GetRange(2, a.Count - 2)));
+                else e.Args.Add((null, a));
             return e;
         }
 
@@ -249,13 +237,10 @@ namespace SqlServerStandIn
                     if (k.Sym(";") || comma && k.Sym(",")) break;
                     if (k.Is("CASE")) cs++;
                     else if (k.Is("END") && cs > 0) cs--;
-                    else if (cs == 0 && clause && k.K == TK.Word && k.U is "FROM" or "WHERE" or "GROUP" or "ORDER" or "HAVING" or "UNION") break;
+                    else if (cs == 0 && clause && k.K == TK.Word && k.U is "FROM" or "WHERE" or "GROUP" or "ORDER" or "HAVING") break;
                     else if (cs == 0 && IsStart(k))
                     {
-                        var prev = r.Count > 0 ? r[^1] : null;
-                        bool go = k.Is("SELECT") && (prev != null && (prev.Is("UNION") || prev.Is("ALL") || prev.Is("EXCEPT") || prev.Is("INTERSECT"))
-                                                     || kind is "INSERT" or "WITH" && !sel && !r.Any(x => x.Is("VALUES")))
-                               || k.U is "INSERT" or "UPDATE" or "DELETE" && kind == "WITH" && !sel
+                        bool go = k.Is("SELECT") && kind == "INSERT" && !sel && !r.Any(x => x.Is("VALUES"))
                                || k.Is("SET") && kind == "UPDATE" && !set;
                         if (!go) break;
                         if (k.Is("SET")) set = true; else sel = true;
@@ -266,10 +251,10 @@ namespace SqlServerStandIn
             return r;
         }
 
-        /// <summary>CREATE PROC|FUNCTION name [(] @p TYPE [= default] [OUTPUT|READONLY], ... [)] [RETURNS type] AS body</summary>
+        /// <summary>CREATE PROC|FUNCTION name [(] @p TYPE [= default] [READONLY], ... [)] [RETURNS type] AS body</summary>
         public Routine Routine()
         {
-            P = t[1].Is("OR") ? 4 : 2;
+            P = 2;
             var r = new Routine { Name = QName() };
             if (AtSym("(")) P++;
             while (At()?.K == TK.Var)
@@ -277,8 +262,8 @@ namespace SqlServerStandIn
                 var a = new Param { Name = t[P++].T };
                 if (AtIs("AS")) P++;
                 a.Type = Type();
-                if (AtSym("=")) { P++; a.Def = new(); while (At() is { } k && !(k.Sym(",") || k.Sym(")") || k.Is("OUTPUT") || k.Is("OUT") || k.Is("READONLY") || k.Is("AS"))) { a.Def.Add(k); P++; } }
-                while (AtIs("OUTPUT") || AtIs("OUT") || AtIs("READONLY")) { a.Out |= !AtIs("READONLY"); P++; }
+                if (AtSym("=")) { P++; a.Def = new(); while (At() is { } k && !(k.Sym(",") || k.Sym(")") || k.Is("READONLY") || k.Is("AS"))) { a.Def.Add(k); P++; } }
+                if (AtIs("READONLY")) P++;
                 r.Ps.Add(a);
                 if (AtSym(",")) P++;
             }

@@ -8,7 +8,6 @@ namespace SqlServerStandIn
     sealed partial class Session
     {
         static readonly Regex DateSlash = new(@"^\d{4}/\d{1,2}/\d{1,2}( |$)");
-        static readonly Dictionary<string, string> Styles = new() { ["101"] = "%m/%d/%Y", ["103"] = "%d/%m/%Y", ["112"] = "%Y%m%d", ["23"] = "%Y-%m-%d", ["120"] = "%Y-%m-%d %H:%M:%S", ["108"] = "%H:%M:%S" };
 
         /// <summary>T-SQL tokens → SQLite text; the variables used go into prm as parameters.</summary>
         string Tr(List<Tok> t, Ctx c, Dictionary<string, object?> prm) => Tx(t, 0, t.Count, c, prm);
@@ -35,7 +34,7 @@ namespace SqlServerStandIn
                             {
                                 int e = t[i + 2].Sym("(") ? Parser.Close(t, i + 2) : i + 2;
                                 var n = Tx(t, i + 2, e + 1, c, prm); i = e;
-                                if (i + 1 < to && t[i + 1].Is("PERCENT")) i++; else { lim.Pop(); lim.Push(n); }
+                                lim.Pop(); lim.Push(n);
                             }
                             break;
                         case "OFFSET":
@@ -47,14 +46,11 @@ namespace SqlServerStandIn
                             s = $"LIMIT {b} OFFSET {a}"; lim.Pop(); lim.Push(null);
                             break;
                         case "ISNULL": s = "IFNULL"; break;
-                        case "GETDATE" or "SYSDATETIME" when nx?.Sym("(") == true: s = "(datetime('now','localtime'))"; i += 2; break;
+                        case "GETDATE" when nx?.Sym("(") == true: s = "(datetime('now','localtime'))"; i += 2; break;
                         case "SCOPE_IDENTITY" when nx?.Sym("(") == true: s = "last_insert_rowid()"; i += 2; break;
-                        case "CAST" or "CONVERT" when nx?.Sym("(") == true: { int e = Parser.Close(t, i + 1); s = Cast(t, i, e, c, prm); i = e; break; }
-                        case "TRUNCATE" when i == from: s = "DELETE FROM"; i++; break;
+                        case "CAST" when nx?.Sym("(") == true: { int e = Parser.Close(t, i + 1); s = Cast(t, i, e, c, prm); i = e; break; }
                         case "INSERT" when i == from && nx?.Is("INTO") == false: s = "INSERT INTO"; break;
                         case "DELETE" when i == from && nx?.Is("FROM") == false: s = "DELETE FROM"; break;
-                        case "WITH" when nx?.Sym("(") == true && i + 2 < to && t[i + 2].Is("NOLOCK"): i = Parser.Close(t, i + 1); continue;
-                        case "CLUSTERED" or "NONCLUSTERED": continue;
                     }
                 o.Append(s).Append(' ');
             }
@@ -73,13 +69,7 @@ namespace SqlServerStandIn
 
         string VarSql(string name, Ctx c, Dictionary<string, object?> prm)
         {
-            switch (name.ToUpperInvariant())
-            {
-                case "@@IDENTITY": return "last_insert_rowid()";
-                case "@@ROWCOUNT": prm["@__rc"] = rowCount; return "@__rc";
-                case "@@TRANCOUNT": return InTransaction ? "1" : "0";
-                case "@@ERROR": return "0";
-            }
+            if (name.Equals("@@IDENTITY", StringComparison.OrdinalIgnoreCase)) return "last_insert_rowid()";
             if (!c.V.TryGetValue(name, out var v)) throw new SqlError(137, $"Must declare the scalar variable \"{name}\".");
             if (v.Val is Tvp tv) return "[" + tv.Table + "]";
             var pn = "@v_" + name.Substring(1).ToLowerInvariant();
@@ -87,34 +77,25 @@ namespace SqlServerStandIn
             return pn;
         }
 
-        /// <summary>CAST(x AS type) / CONVERT(type, x[, style]) between i and e (its ')').</summary>
+        /// <summary>CAST(x AS type) between i and e (its ')').</summary>
         string Cast(List<Tok> t, int i, int e, Ctx c, Dictionary<string, object?> prm)
         {
-            int ty, xa, xb; string? style = null;
-            if (t[i].Is("CAST"))
-            {
-                xa = i + 2; xb = e;
-                for (int j = i + 2, d = 0; j < e; j++) { if (t[j].Sym("(")) d++; else if (t[j].Sym(")")) d--; else if (d == 0 && t[j].Is("AS")) xb = j; }
-                ty = xb + 1;
-            }
-            else
-            {
-                ty = i + 2; xa = t[ty + 1].Sym("(") ? Parser.Close(t, ty + 1) + 2 : ty + 2; xb = e;
-                for (int j = xa, d = 0; j < e; j++) { if (t[j].Sym("(")) d++; else if (t[j].Sym(")")) d--; else if (d == 0 && t[j].Sym(",")) { xb = j; style = t[j + 1].T; break; } }
-            }
-            var x = Tx(t, xa, xb, c, prm); var tn = t[ty].U;
+            int xb = e;
+            for (int j = i + 2, d = 0; j < e; j++) { if (t[j].Sym("(")) d++; else if (t[j].Sym(")")) d--; else if (d == 0 && t[j].Is("AS")) xb = j; }
+            int ty = xb + 1;
+            var x = Tx(t, i + 2, xb, c, prm); var tn = t[ty].U;
             var scale = ty + 4 < e && t[ty + 1].Sym("(") && t[ty + 3].Sym(",") ? t[ty + 4].T : null;
             var clr = Engine.ClrOf(tn);
             if (tn == "DATE") return $"date({x})";
             if (clr == typeof(DateTime)) return $"datetime({x})";
-            if (clr == typeof(string)) return style != null && Styles.TryGetValue(style, out var f) ? $"strftime('{f}',{x})" : $"CAST({x} AS TEXT)";
+            if (clr == typeof(string)) return $"CAST({x} AS TEXT)";
             if (clr == typeof(int) || clr == typeof(long) || clr == typeof(bool)) return $"CAST({x} AS INTEGER)";
             if (clr == typeof(decimal)) return scale != null ? $"ROUND(CAST({x} AS REAL),{scale})" : $"CAST({x} AS REAL)";
             if (clr == typeof(double)) return $"CAST({x} AS REAL)";
             return x;
         }
 
-        /// <summary>Column types that a SELECT states itself: CAST/CONVERT items and variables of a declared type.</summary>
+        /// <summary>Column types that a SELECT states itself: CAST items and variables of a declared type.</summary>
         static List<(Type? Type, string? Alias)>? Forced(List<Tok> t, Ctx c)
         {
             if (t.Count < 2 || !t[0].Is("SELECT")) return null;
@@ -123,15 +104,15 @@ namespace SqlServerStandIn
             var f = new List<(Type?, string?)>(); int b = i, d = 0;
             for (; i <= t.Count; i++)
             {
-                if (i == t.Count || d == 0 && (t[i].Sym(",") || t[i].K == TK.Word && t[i].U is "FROM" or "WHERE" or "ORDER" or "UNION" or "GROUP" or "INTO"))
+                if (i == t.Count || d == 0 && (t[i].Sym(",") || t[i].K == TK.Word && t[i].U is "FROM" or "WHERE" or "ORDER" or "GROUP" or "INTO"))
                 {
                     var it = t.GetRange(b, i - b); b = i + 1;
                     if (it.Count == 0 || it[^1].Sym("*")) break;
                     Type? ty = null; int e = 0;
-                    if ((it[0].Is("CAST") || it[0].Is("CONVERT")) && it.Count > 1 && it[1].Sym("("))
+                    if (it[0].Is("CAST") && it.Count > 1 && it[1].Sym("("))
                     {
                         e = Parser.Close(it, 1);
-                        if (it.Count - e <= 3) ty = Engine.ClrOf(it[0].Is("CONVERT") ? it[2].T : it[it.FindLastIndex(e, e - 1, x => x.Is("AS")) + 1].T);
+                        if (it.Count - e <= 3) ty = Engine.ClrOf(it[it.FindLastIndex(e, e - 1, x => x.Is("AS")) + 1].T);
                     }
                     else if (it[0].Is("GETDATE")) ty = typeof(DateTime);
                     else if (it[0].K == TK.Var && it.Count <= 3 && c.V.TryGetValue(it[0].T, out var v)) ty = Engine.ClrOf(v.Type);

@@ -151,7 +151,7 @@ namespace SqlServerStandIn
                     string pn = Str(msg[pos++]);
                     byte flags = msg[pos++];
                     var v = ReadValue(ReadTypeInfo());
-                    if ((flags & 2) == 0) ps.Add(new RpcParameter { Name = pn, Value = v, IsOutput = (flags & 1) != 0 });
+                    if ((flags & 2) == 0) ps.Add(new RpcParameter { Name = pn, Value = v });
                 }
                 if (pos < msg.Length) pos++;
                 w.Results(name == "#10" || name.EndsWith("sp_executesql", StringComparison.OrdinalIgnoreCase)
@@ -174,10 +174,8 @@ namespace SqlServerStandIn
                 case 0x28: break;                                                              // DATEN
                 case 0xA7: case 0xAF: case 0xE7: case 0xEF: max = U16(); pos += 5; break;      // (N)VARCHAR, (N)CHAR + collation
                 case 0xA5: case 0xAD: max = U16(); break;                                      // VARBINARY, BINARY
-                case 0x63: case 0x23: pos += 9; break;                                         // NTEXT, TEXT
-                case 0x22: pos += 4; break;                                                    // IMAGE
                 case 0xF3: Str(msg[pos++]); Str(msg[pos++]); table = Str(msg[pos++]); break;    // TVP: db, schema, type
-                default: max = msg[pos++]; break;                                              // INTN, BITN, FLTN, DATETIMN, GUID, MONEYN
+                default: max = msg[pos++]; break;                                              // INTN, BITN, FLTN, DATETIMN
             }
             return new TypeInfo(t, max, scale, table);
         }
@@ -193,17 +191,14 @@ namespace SqlServerStandIn
                     if (ti.Max == 0xFFFF) b = ReadPlp();
                     else { int n = U16(); b = n == 0xFFFF ? null : Take(n); }
                     break;
-                case 0x63: case 0x23: case 0x22:
-                    { int n = BitConverter.ToInt32(msg, pos); pos += 4; b = n == -1 ? null : Take(n); }
-                    break;
                 default:
                     int len = msg[pos++];
                     if (len == 0) return null;
                     return Fixed(t, ti.Scale, Take(len));
             }
             if (b == null) return null;
-            if (t == 0xA5 || t == 0xAD || t == 0x22) return b;
-            return t == 0xE7 || t == 0xEF || t == 0x63 ? Encoding.Unicode.GetString(b) : Encoding.Latin1.GetString(b);
+            if (t == 0xA5 || t == 0xAD) return b;
+            return t == 0xE7 || t == 0xEF ? Encoding.Unicode.GetString(b) : Encoding.Latin1.GetString(b);
         }
 
         static object Fixed(byte t, byte scale, byte[] b)
@@ -214,8 +209,6 @@ namespace SqlServerStandIn
                 case 0x26: return len == 1 ? b[0] : len == 2 ? BitConverter.ToInt16(b) : len == 4 ? BitConverter.ToInt32(b) : (object)BitConverter.ToInt64(b);
                 case 0x68: return b[0] != 0;
                 case 0x6D: return len == 4 ? BitConverter.ToSingle(b) : (object)BitConverter.ToDouble(b);
-                case 0x24: return new Guid(b);
-                case 0x6E: return (len == 4 ? BitConverter.ToInt32(b) : (long)BitConverter.ToInt32(b) << 32 | BitConverter.ToUInt32(b, 4)) / 10000m;
                 case 0x6F:
                     return len == 4
                         ? new DateTime(1900, 1, 1).AddDays(BitConverter.ToUInt16(b)).AddMinutes(BitConverter.ToUInt16(b, 2))

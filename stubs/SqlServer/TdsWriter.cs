@@ -80,27 +80,18 @@ namespace SqlServerStandIn
             else if (r.Items.Count == 0) Done(0xFD, 1, 0);
         }
 
-        // Per column: TDS type, fixed length, decimal scale, PLP (MAX) for long strings and binary. SqlClient reads a
-        // NOT NULL int/bit/float/datetime column as SQL Server sends it: a fixed-length type without length bytes.
-        sealed record Col(Type Clr, byte Type, byte Len, byte Scale, bool Plp, bool Fixed = false)
-        {
-            public byte FixedType => (byte)(!Fixed ? 0 : Type switch
-            {
-                0x26 => Len switch { 1 => 0x30, 2 => 0x34, 4 => 0x38, _ => 0x7F },
-                0x68 => 0x32, 0x6D => 0x3E, 0x6F => 0x3D, _ => 0
-            });
-        }
+        // Per column: TDS type, length, decimal scale, PLP (MAX) for long strings and binary.
+        sealed record Col(Type Clr, byte Type, byte Len, byte Scale, bool Plp);
 
         void Table(ResultSet rs)
         {
-            var cols = rs.Columns.Select((c, i) => Describe(c.ClrType, rs.Rows.Select(r => r[i]).Where(v => v != null).ToList()) with { Fixed = !c.Nullable }).ToArray();
+            var cols = rs.Columns.Select((c, i) => Describe(c.ClrType, rs.Rows.Select(r => r[i]).Where(v => v != null).ToList())).ToArray();
             w.Write((byte)0x81); w.Write((ushort)cols.Length);
             for (int i = 0; i < cols.Length; i++)
             {
                 var c = cols[i];
-                w.Write(0); w.Write((ushort)(rs.Columns[i].Nullable ? 1 : 0));
-                if (c.FixedType != 0) w.Write(c.FixedType);
-                else if (c.Type == 0xE7 || c.Type == 0xA5) { w.Write(c.Type); w.Write((ushort)(c.Plp ? 0xFFFF : 8000)); }
+                w.Write(0); w.Write((ushort)1);
+                if (c.Type == 0xE7 || c.Type == 0xA5) { w.Write(c.Type); w.Write((ushort)(c.Plp ? 0xFFFF : 8000)); }
                 else { w.Write(c.Type); w.Write(c.Len); }
                 if (c.Type == 0x6A) { w.Write((byte)38); w.Write(c.Scale); }
                 if (c.Type == 0xE7) w.Write(Collation);
@@ -144,9 +135,8 @@ namespace SqlServerStandIn
                 else { w.Write((ulong)b.Length); if (b.Length > 0) { w.Write(b.Length); w.Write(b); } w.Write(0); }
                 return;
             }
-            if (c.FixedType != 0) v ??= c.Type == 0x6F ? Base1900 : 0;
-            else if (v == null) { w.Write((byte)0); return; }
-            else w.Write(c.Len);
+            if (v == null) { w.Write((byte)0); return; }
+            w.Write(c.Len);
             var inv = CultureInfo.InvariantCulture;
             switch (c.Type)
             {
