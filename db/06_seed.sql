@@ -73,7 +73,7 @@ SET IDENTITY_INSERT _tModelListView ON;
 INSERT INTO _tModelListView (ID, Name, Caption, ID_Model, DataSource, IsAllowAdd) VALUES
 (1, 'Employee_ListView', 'Employees', 1, 'SELECT ID, Code, Name, DateHired, Salary, IsActive, ID_Company, Company, ID_CreatedBy FROM vEmployee', 1),
 (2, 'PaymentVoucher_ListView', 'Payment Vouchers', 2, 'SELECT ID, DocumentNo, Payee, Amount, Date, ID_Employee, Employee, ID_FilingStatus, FilingStatus, ID_CreatedBy FROM vPaymentVoucher', 1),
-(3, 'EmployeeDependent_ListView', 'Dependents', 3, 'SELECT ID, ID_Employee, Name, Relationship FROM tEmployee_Dependent WHERE ID_Employee = @ID_Employee', 0);
+(3, 'EmployeeDependent_ListView', 'Dependents', 3, 'SELECT ID, ID_Employee, Name, Relationship FROM tEmployee_Dependent WHERE ID_Employee = @ID_Employee ORDER BY Name', 0);
 SET IDENTITY_INSERT _tModelListView OFF;
 GO
 -- ID_Type: 1 text, 2 int, 3 bit, 4 decimal, 6 date, 9 list. ID_ControlType 3: lookup (list), 15: lookup (detail).
@@ -143,7 +143,8 @@ SET IDENTITY_INSERT _tReport ON;
 INSERT INTO _tReport (ID, Name, IsActive, Title, Subtitle, Caption, ReportFile, Layout, ID_Orientation, ID_ReportType, IsLoadImmediately, IsStoredProc, Script, ID_CreatedBy) VALUES
 (1, 'EmployeeList', 1, 'Employee List', 'All employees', 'Employee List', 'EmployeeList', NULL, 1, 1, 1, 0, NULL, 1),
 (2, 'PaymentVoucher', 1, 'Payment Voucher', NULL, 'Payment Voucher', 'PaymentVoucher', NULL, 1, 1, 1, 0, NULL, 1),
-(3, 'CompanyList', 1, 'Company List', NULL, 'Company List', NULL, NULL, 1, 1, 1, 0, NULL, 2);
+(3, 'CompanyList', 1, 'Company List', NULL, 'Company List', NULL, NULL, 1, 1, 1, 0, NULL, 2),
+(4, 'BlankReport', 1, 'Blank Report', NULL, 'Blank Report', NULL, NULL, 1, 1, 1, 0, NULL, 1);
 SET IDENTITY_INSERT _tReport OFF;
 GO
 SET IDENTITY_INSERT _tReport_Parameter ON;

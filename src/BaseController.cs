@@ -16,9 +16,8 @@ namespace DrateRo.Controllers
 
         public dynamic GetDetailViewModelObject(int ID, string ViewName)
         {
-            // Throws when ViewName has no underscore, since LastIndexOf returns -1; the trimmed
-            // value is not used afterwards.
-            ViewName = ViewName.Substring(0, ViewName.LastIndexOf("_"));
+            // The trimmed value is not used afterwards; a name without an underscore stays whole.
+            ViewName = ViewName.LastIndexOf("_") < 0 ? ViewName : ViewName.Substring(0, ViewName.LastIndexOf("_"));
             DBCollection dbc = new DBCollection();
             return dbc.GetDynamicObject("EXEC _pGetModelDetailViewObject " + ID);
         }

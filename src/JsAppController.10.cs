@@ -112,30 +112,39 @@ namespace DrateRo.Controllers
                             // shutdown.
                             Thread.CurrentThread.IsBackground = true;
 
-                            using (SqlConnection oSQLConnection = JSCommon.GetSQLConnection())
+                            // An exception left on this thread would end the whole process, so a failed audit entry is
+                            // only logged.
+                            try
                             {
-                                oSQLConnection.Open();
-
-                                SqlCommand oSQLCommand = new SqlCommand();
-                                oSQLCommand.Connection = oSQLConnection;
-                                oSQLCommand.CommandType = CommandType.StoredProcedure;
-                                oSQLCommand.CommandText = "pGenerateAuditTrail";
-                                oSQLCommand.Parameters.Add(new SqlParameter { ParameterName = "@ID_Session", Value = CurrentUser.ID_Session });
-                                oSQLCommand.Parameters.Add(new SqlParameter { ParameterName = "@ID_Model", Value = ViewObject.ID_Model });
-                                oSQLCommand.Parameters.Add(new SqlParameter { ParameterName = "@ID_AuditType", Value = 4 });
-                                oSQLCommand.Parameters.Add(new SqlParameter { ParameterName = "@IsSendNotification", Value = false });
-                                
-                                if (ID_CurrentObject > 0)
+                                using (SqlConnection oSQLConnection = JSCommon.GetSQLConnection())
                                 {
-                                    oSQLCommand.Parameters.Add(new SqlParameter { ParameterName = "@ID_CurrentObject", Value = ID_CurrentObject });
+                                    oSQLConnection.Open();
+
+                                    SqlCommand oSQLCommand = new SqlCommand();
+                                    oSQLCommand.Connection = oSQLConnection;
+                                    oSQLCommand.CommandType = CommandType.StoredProcedure;
+                                    oSQLCommand.CommandText = "pGenerateAuditTrail";
+                                    oSQLCommand.Parameters.Add(new SqlParameter { ParameterName = "@ID_Session", Value = CurrentUser.ID_Session });
+                                    oSQLCommand.Parameters.Add(new SqlParameter { ParameterName = "@ID_Model", Value = ViewObject.ID_Model });
+                                    oSQLCommand.Parameters.Add(new SqlParameter { ParameterName = "@ID_AuditType", Value = 4 });
+                                    oSQLCommand.Parameters.Add(new SqlParameter { ParameterName = "@IsSendNotification", Value = false });
+                                
+                                    if (ID_CurrentObject > 0)
+                                    {
+                                        oSQLCommand.Parameters.Add(new SqlParameter { ParameterName = "@ID_CurrentObject", Value = ID_CurrentObject });
+                                    }
+
+                                    SqlParameter oSQLParameterDescription = new SqlParameter { ParameterName = "@Description" };
+                                    oSQLParameterDescription.Value = Summary;
+                                    oSQLCommand.Parameters.Add(oSQLParameterDescription);
+                                    oSQLCommand.ExecuteNonQuery();
+
+                                    oSQLConnection.Close();
                                 }
-
-                                SqlParameter oSQLParameterDescription = new SqlParameter { ParameterName = "@Description" };
-                                oSQLParameterDescription.Value = Summary;
-                                oSQLCommand.Parameters.Add(oSQLParameterDescription);
-                                oSQLCommand.ExecuteNonQuery();
-
-                                oSQLConnection.Close();
+                            }
+                            catch (System.Exception ex)
+                            {
+                                System.Console.WriteLine(ex.Message);
                             }
                         })).Start();
                     }

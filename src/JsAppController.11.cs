@@ -18,6 +18,8 @@ namespace DrateRo.Controllers
             string SQL = Request["SQL"].ToString();
             bool IsExport = bool.Parse(Request["IsExport"].ToString());
             SQL = StringCipher.Decrypt(SQL, StringCipher.passPhrase);
+            // The literals of the request's filters and the items of its params arrays reach the SQL as these parameters.
+            var SQLParameters = new Dictionary<string, object>();
             if (Request["FilterExpr"] != null && Request["FilterExpr"] != "null")
             {
                 int id = 0;
@@ -26,12 +28,12 @@ namespace DrateRo.Controllers
                 {
                     id = SQL.ToUpper().IndexOf("ORDER BY");
                     SQL =
-                    SQL.Substring(0, id) + (SQL.Contains("WHERE") ? "" : " WHERE ( -1 = -1 )") + " AND (" + Request["FilterExpr"].ToString() + ") " +
+                    SQL.Substring(0, id) + (SQL.ToUpper().Contains("WHERE") ? "" : " WHERE ( -1 = -1 )") + " AND (" + SQLFilter.Where(Request["FilterExpr"].ToString(), SQLParameters) + ") " +
                     SQL.Substring(id, SQL.Length - id);
                 }
                 else
                 {
-                    SQL = SQL + (SQL.ToUpper().Contains("WHERE") ? "" : " WHERE ( -1 = -1 )") + " AND (" + Request["FilterExpr"].ToString() + ")";
+                    SQL = SQL + (SQL.ToUpper().Contains("WHERE") ? "" : " WHERE ( -1 = -1 )") + " AND (" + SQLFilter.Where(Request["FilterExpr"].ToString(), SQLParameters) + ")";
                 }
             }
 
@@ -68,9 +70,13 @@ namespace DrateRo.Controllers
                 {
 
                     string ParameterName = match.Groups[1].Value.Replace("@", "");
+                    if (SQLParameters.ContainsKey(match.Groups[1].Value))
+                    {
+                        continue;
+                    }
                     if (((Newtonsoft.Json.Linq.JObject)paramsObj).Properties().Where(p => p.Name == ParameterName).ToArray().Length == 0)
                     {
-                        SQL = SQL.Replace(match.Groups[1].Value, "NULL");
+                        SQL = Regex.Replace(SQL, match.Groups[1].Value + @"\b", m => "NULL");
 
                     }
                     else if (paramsObj[ParameterName].GetType() == typeof(Newtonsoft.Json.Linq.JArray))
@@ -79,24 +85,24 @@ namespace DrateRo.Controllers
                         List<Newtonsoft.Json.Linq.JToken> Parameters = ((Newtonsoft.Json.Linq.JArray)paramsObj[ParameterName]).ToList();
                         if (Parameters.Count > 0)
                         {
-                            SQL = SQL.Replace(match.Groups[1].Value, String.Join(",", Parameters));
+                            SQL = Regex.Replace(SQL, match.Groups[1].Value + @"\b", m => String.Join(",", Parameters.Select(p => SQLFilter.Parameter(((Newtonsoft.Json.Linq.JValue)p).Value, SQLParameters))));
                         }
                         else
                         {
-                            SQL = SQL.Replace(match.Groups[1].Value, "-1");
+                            SQL = Regex.Replace(SQL, match.Groups[1].Value + @"\b", m => "-1");
                         }
 
 
                     }
                     else if (IsNumber(paramsObj[ParameterName].Value))
                     {
-                        SQL = SQL.Replace(match.Groups[1].Value, paramsObj[ParameterName].Value.ToString());
+                        SQL = Regex.Replace(SQL, match.Groups[1].Value + @"\b", m => paramsObj[ParameterName].Value.ToString());
 
                     }
                     else
                     {
                         String ParameterValue = paramsObj[ParameterName].Value != null ? "'" + paramsObj[ParameterName].Value.ToString().Replace("'", "''") + "'" : "NULL";
-                        SQL = SQL.Replace(match.Groups[1].Value, ParameterValue);
+                        SQL = Regex.Replace(SQL, match.Groups[1].Value + @"\b", m => ParameterValue);
                     }
                 }
             }
@@ -117,14 +123,15 @@ namespace DrateRo.Controllers
                     orderIndex = SQL.IndexOf("ORDER BY");
                     orderClause = SQL.Substring(SQL.IndexOf("ORDER BY"), SQL.Length - SQL.IndexOf("ORDER BY"));
                 }
-                if (!SQL.Contains("WHERE"))
+                SQL = SQL.Substring(0, orderIndex == 0 ? SQL.Length : orderIndex - 1);
+                if (!SQL.ToUpper().Contains("WHERE"))
                 {
-                    SQL = SQL.Substring(0, orderIndex == 0 ? SQL.Length : orderIndex - 1) + " WHERE ( 1 = 1 ) ";
+                    SQL = SQL + " WHERE ( 1 = 1 ) ";
                 }
 
 
                 List<string> whereClause = new List<string>();
-                foreach (DataRow dr in JSLibrary.JSCommon.SQL.GetSQLSchema(SQL, true).Rows)
+                foreach (DataRow dr in JSLibrary.JSCommon.SQL.GetSQLSchema(SQL, true, SQLParameters).Rows)
                 {
                     Type ClassFieldType = (Type)dr["DataType"];
                     string ColumnName = dr["ColumnName"].ToString();
@@ -160,16 +167,17 @@ namespace DrateRo.Controllers
             if (queryFilterString != null && queryFilterString != "null" && queryFilterString != "null" && queryFilterString != "undefined")
             {
                 int id = 0;
+                queryFilterString = SQLFilter.Where(queryFilterString, SQLParameters);
                 if (SQL.ToUpper().Contains("ORDER BY"))
                 {
                     id = SQL.ToUpper().IndexOf("ORDER BY");
                     SQL =
-                    SQL.Substring(0, id) + (SQL.Contains("WHERE") ? "" : " WHERE ") + (SQL.Contains("WHERE") ? " AND " : "") + " (" + queryFilterString + ") " +
+                    SQL.Substring(0, id) + (SQL.ToUpper().Contains("WHERE") ? "" : " WHERE ") + (SQL.ToUpper().Contains("WHERE") ? " AND " : "") + " (" + queryFilterString + ") " +
                     SQL.Substring(id, SQL.Length - id);
                 }
                 else
                 {
-                    SQL = SQL + (SQL.Contains("WHERE") ? "" : " WHERE ") + (SQL.Contains("WHERE") ? " AND " : " ") + " (" + queryFilterString + ")";
+                    SQL = SQL + (SQL.ToUpper().Contains("WHERE") ? "" : " WHERE ") + (SQL.ToUpper().Contains("WHERE") ? " AND " : " ") + " (" + queryFilterString + ")";
                 }
             }
 
@@ -184,9 +192,9 @@ namespace DrateRo.Controllers
 
                     SQL = SQL.Substring(0, SQL.IndexOf(" ORDER BY ", StringComparison.CurrentCultureIgnoreCase));
                 }
-                string FilterExpr = Request["filter"].ToString();
+                string FilterExpr = SQLFilter.Where(Request["filter"].ToString(), SQLParameters);
 
-                if (SQL.Contains("WHERE"))
+                if (SQL.ToUpper().Contains("WHERE"))
                 {
                     SQL = SQL + " AND " + FilterExpr;
                 }
@@ -207,7 +215,7 @@ namespace DrateRo.Controllers
                 {
                     pageSize = int.Parse(Request["pageSize"].ToString());
                 }
-                string orderClause = Request["SortingExpr"] != null && Request["SortingExpr"] != "null" ? Request["SortingExpr"] : null;
+                string orderClause = Request["SortingExpr"] != null && Request["SortingExpr"] != "null" ? SQLFilter.OrderBy(Request["SortingExpr"]) : null;
                 if (orderClause != null)
                 {
                     if (SQL.ToUpper().IndexOf("ORDER BY") > -1)
@@ -254,12 +262,12 @@ namespace DrateRo.Controllers
                     {
                         for (int i = 0; i < summaryColumns.Count; i++)
                         {
-                            selectClauses.Add("ISNULL(" + summaryColumns[i]["operator"] + ",0) AS " + summaryColumns[i]["name"]);
+                            selectClauses.Add("ISNULL(" + SQLFilter.Aggregate((string)summaryColumns[i]["operator"]) + ",0) AS " + SQLFilter.Column((string)summaryColumns[i]["name"]));
                         }
                     }
 
 
-                    recordSummaryString = GetRecordSummaries(SQL, selectClauses);
+                    recordSummaryString = GetRecordSummaries(SQL, selectClauses, SQLParameters);
                 }
             }
 
@@ -269,7 +277,7 @@ namespace DrateRo.Controllers
             {
                 using (DBCollection db = new DBCollection())
                 {
-                    response = db.ToJson(SQL);
+                    response = db.ToJson(SQL, SQLParameters);
                 }
             }
             catch (global::System.Data.SqlClient.SqlException sqlEx)

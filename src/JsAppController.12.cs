@@ -14,7 +14,7 @@ namespace DrateRo.Controllers
     {
 
         int ID_Model;
-        protected string GetRecordSummaries(string SQL, List<string> FieldSummaries) {
+        protected string GetRecordSummaries(string SQL, List<string> FieldSummaries, IDictionary<string, object> Parameters) {
             if (SQL.ToUpper().IndexOf(" ORDER ") > -1)
             {
                 SQL = "SELECT " + String.Join(",",FieldSummaries) + " " + SQL.Substring(SQL.ToUpper().IndexOf("FROM"), SQL.ToUpper().IndexOf(" ORDER ") - SQL.ToUpper().IndexOf("FROM"));
@@ -22,8 +22,8 @@ namespace DrateRo.Controllers
             else {
                 SQL = "SELECT " + String.Join(",", FieldSummaries) + " " + SQL.Substring(SQL.ToUpper().IndexOf("FROM"));
             }
-            DBCollection DBC = new DBCollection();
-            return DBC.ToJson(SQL);
+            using (DBCollection DBC = new DBCollection())
+                return DBC.ToJson(SQL, Parameters);
 
         }
         private bool IsViewControllerPath(string path)
@@ -146,8 +146,8 @@ namespace DrateRo.Controllers
             if (file != null && file.ContentLength > 0)
             {
                 using (var stream = file.InputStream)
+                using (Excel.IExcelDataReader _Excel = Excel.ExcelReaderFactory.CreateBinaryReader(stream))
                 {
-                    Excel.IExcelDataReader _Excel = Excel.ExcelReaderFactory.CreateBinaryReader(stream);
                     _Excel.IsFirstRowAsColumnNames = true;
 
                     var result = _Excel.AsDataSet();

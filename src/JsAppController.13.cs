@@ -81,7 +81,7 @@ namespace DrateRo.Controllers
                 comm.CommandTimeout = JSUtility.SQL_COMMAND_TIMEOUT;
 
                 SqlDataReader reader = comm.ExecuteReader();
-                reader.Read();
+                if (!reader.Read()) return null;
 
                 textFile = reader["TextFile"].ToString();
                 DocumentNo = reader["DocumentNo"].ToString();

@@ -129,7 +129,7 @@ namespace DrateRo.Controllers
                                         {
                                             List<dynamic> oldSubChildCollection = ((IDictionary<string, object>)oldChild)[childProperty.Name] as List<dynamic>;
                                             if (oldSubChildCollection != null)
-                                                oldSubChild = oldSubChildCollection.Where(p => p.ID == int.Parse(newSubChild["ID"].ToString())).Single();
+                                                oldSubChild = oldSubChildCollection.Where(p => p.ID == int.Parse(newSubChild["ID"].ToString())).FirstOrDefault();
                                         }
 
                                         this.InitAuditDetailRow(null, oldSubChild, newSubChild, GetFields(childProperty.InsertStmt.ToString()), GetFields(childProperty.UpdateStmt.ToString()), dataTable, childProperty.ID_PropertyModel, description);

@@ -152,9 +152,8 @@ namespace DrateRo.Controllers
                                         dr1["PropertyName"] = pDisplayProperty;
                                         dr1["NewValue"] = newObject[pDisplayProperty] == null ? null : newObject[pDisplayProperty].ToString();
                                         dr1["OldValue"] = oldObject[pDisplayProperty] == null ? null : oldObject[pDisplayProperty].ToString();
-                                        dr1["OldValue"] = null;
                                         dr1["ID_CurrentObject"] = newObject["ID"] == null ? DBNull.Value : newObject["ID"];
-                                        dr1["AuditType"] = "I";
+                                        dr1["AuditType"] = "U";
                                         dr1["ID_Model"] = ID_Model;
                                         dt.Rows.Add(dr1);
                                     }

@@ -18,7 +18,8 @@ namespace DrateRo.Controllers
     public partial class JsAppController : BaseController
     {
 
-        private string GetSQLStatement(string SQL, List<string> Fields, dynamic DynamicObject)
+        // Text values are added to Parameters; the returned SQL names them.
+        private string GetSQLStatement(string SQL, List<string> Fields, dynamic DynamicObject, List<SqlParameter> Parameters)
         {
             dynamic CurrentUser = Session["CurrentUser"];
             string CurrentField = null;
@@ -116,7 +117,8 @@ namespace DrateRo.Controllers
                                     }
                                     else
                                     {
-                                        SQL = SQL.Replace(FieldType, "'" + CurrentData.Replace("'", "''") + "'");
+                                        SQL = SQL.Replace(FieldType, "@" + Field);
+                                        Parameters.Add(new SqlParameter("@" + Field, CurrentData));
                                     }
                                     break;
                                 case SqlDbType.Bit:

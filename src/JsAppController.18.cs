@@ -160,7 +160,8 @@ namespace DrateRo.Controllers
                         ,
                         ErrorMessage = e.Message
                         ,
-                        ErrorStackTrace = e.StackTrace
+                        // The stack trace is not sent to the browser.
+                        ErrorStackTrace = (string)null
                         ,
                         ErrorNumber = errorNumber
                         ,
@@ -254,7 +255,7 @@ namespace DrateRo.Controllers
 
             if (image.Size.Height > canvasHeight || image.Size.Width > canvasWidth)
             {
-                ratio = 0.6;
+                ratio = Math.Min(ratio_w, ratio_h);
             }
 
             else
@@ -267,6 +268,7 @@ namespace DrateRo.Controllers
             int topOffset = Convert.ToInt32((canvasHeight - newHeight) / 2);
             graphic.Clear(Color.White);
             graphic.DrawImage(image, leftOffset, topOffset, newWidth, newHeight);
+            graphic.Dispose();
 
             ImageCodecInfo.GetImageEncoders();
             EncoderParameters encoderParameters = new EncoderParameters(1);

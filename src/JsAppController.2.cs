@@ -40,7 +40,7 @@ namespace DrateRo.Controllers
 
                     SqlDataReader Reader = Cmd.ExecuteReader();
 
-                    Reader.Read();
+                    if (!Reader.Read()) return null;
 
                     name = Reader["Name"].ToString();
                     path = Reader["TemplatePath"].ToString();
@@ -64,7 +64,7 @@ namespace DrateRo.Controllers
             var fileBytes = System.IO.File.ReadAllBytes(filePath);
 
 
-            return File(fileBytes, "application/octet-stream", name + "_" + DateTime.Now.ToString("yyyymmddss") + ".xlsx");
+            return File(fileBytes, "application/octet-stream", name + "_" + DateTime.Now.ToString("yyyyMMddss") + ".xlsx");
         }
 
         [HttpPost]
@@ -102,7 +102,9 @@ namespace DrateRo.Controllers
                     {
                         row = dt.NewRow();
                         string[] cells = Regex.Split(sr.ReadLine(), ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)");
-                        for (int i = 0; i < value.Length; i++)
+                        // A blank line adds no row, and a row with fewer fields leaves the rest empty.
+                        if (cells.Length == 1 && cells[0].Trim().Length == 0) continue;
+                        for (int i = 0; i < value.Length && i < cells.Length; i++)
                         {
                             row[value[i]] = cells[i];
                         }

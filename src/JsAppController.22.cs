@@ -74,7 +74,7 @@ namespace DrateRo.Controllers
 
             if (!s)
             {
-                string field = columns.Where(c => c.Name != "ID").ToList()[0].Name;
+                string field = columns.Where(c => c.Name != "ID").Select(c => (string)c.Name).FirstOrDefault();
                 
             }
 

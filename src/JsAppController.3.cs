@@ -237,10 +237,14 @@ namespace DrateRo.Controllers
                             par.DbType = DbType.Int32;
                             par.Value = (int)Proc_Params[param.Name.Replace("@", "")];
                         }
+                        else if (dataObject.Type == JTokenType.Float)
+                        {
+                            par.DbType = DbType.Decimal;
+                            par.Value = (decimal)Proc_Params[param.Name.Replace("@", "")];
+                        }
                         else if (dataObject.Type == JTokenType.Null || dataObject.Type == JTokenType.None)
                         {
-                            // Float values and any other token type not handled above leave Value
-                            // unset.
+                            // Any other token type not handled above leaves Value unset.
                             par.Value = DBNull.Value;
                         }
                         else if (dataObject.Type == JTokenType.Date)

@@ -55,7 +55,7 @@ namespace DrateRo.Controllers
 
             Byte[] bytes = reader.ReadBytes(report.ContentLength);
 
-            using (var xtraReport = XtraReport.FromStream(report.InputStream, true))
+            using (var xtraReport = XtraReport.FromStream(new MemoryStream(bytes), true))
             {
                 using (var SQLCon = JSCommon.GetSQLConnection())
                 {
@@ -81,6 +81,7 @@ namespace DrateRo.Controllers
                         if (SqlDS.Queries.IndexOf(Query) != 0)
                         {
                             string dataSourceSQL = null;
+                            parameters = null;
                             if (Query.GetType() == typeof(DevExpress.DataAccess.Sql.SelectQuery))
                             {
                                 dataSourceSQL = ((DevExpress.DataAccess.Sql.SelectQuery)(Query)).GetSql(SqlDS.DBSchema);

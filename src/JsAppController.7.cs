@@ -24,6 +24,9 @@ namespace DrateRo.Controllers
 {
     public partial class JsAppController : BaseController
     {
+        // The pictures that SaveUser and SaveProfilePicture keep in the web-served folders.
+        private static readonly string[] ImageExtensions = { ".png", ".jpg", ".jpeg", ".gif", ".bmp" };
+
         [System.Web.Mvc.HttpPost]
         public ActionResult SaveUser()
         {
@@ -61,7 +64,13 @@ namespace DrateRo.Controllers
                                 }
                             }
 
-                            string storedFileName = Path.GetFileName(fileName);
+                            // A name of its own, so that no upload replaces another user's picture.
+                            string extension = Path.GetExtension(fileName).ToLower();
+                            if (Array.IndexOf(ImageExtensions, extension) < 0)
+                            {
+                                throw new Exception("Only image files can be uploaded.");
+                            }
+                            string storedFileName = Guid.NewGuid().ToString() + extension;
 
                             using (FileStream fileStream = System.IO.File.Create(Path.Combine(Server.MapPath(location), storedFileName)))
                             {
@@ -98,7 +107,7 @@ namespace DrateRo.Controllers
                 
             }
 
-            if(eo.Keys.Count > 0)
+            if(eo.ContainsKey("ImageFile"))
                 dr["ImageFile"] = eo["ImageFile"].ToString();
 
             dtImage.Rows.Add(dr);
@@ -155,11 +164,10 @@ namespace DrateRo.Controllers
 
                     using (var ms = new Bitmap(img, width, height))
                     {
-                        using (var stream = new MemoryStream())
-                        {
-                            ms.Save(stream, img.RawFormat);
-                            return Image.FromStream(stream);
-                        }
+                        // The returned image reads from this stream for as long as it lives, so it stays open.
+                        var stream = new MemoryStream();
+                        ms.Save(stream, img.RawFormat);
+                        return Image.FromStream(stream);
                     }
                 }
             }
@@ -197,6 +205,10 @@ namespace DrateRo.Controllers
                         using (Stream myStream = hpf.InputStream)
                         {
                             string fn = hpf.FileName;
+                            if (Array.IndexOf(ImageExtensions, Path.GetExtension(fn).ToLower()) < 0)
+                            {
+                                throw new Exception("Only image files can be uploaded.");
+                            }
                             string FileName = Guid.NewGuid().ToString() + Path.GetExtension(fn);
 
                             string ImageDir = location + FileName;
@@ -217,6 +229,8 @@ namespace DrateRo.Controllers
                                     ImageLocation = Path.Combine(ImageLocation, FileName);
 
                                     thumbImg.Save(ImageLocation);
+                                    thumbImg.Dispose();
+                                    t.Dispose();
 
                                     using (SqlConnection myConnection = JSCommon.GetSQLConnection())
                                     {
@@ -236,6 +250,7 @@ namespace DrateRo.Controllers
                                 catch (Exception ex)
                                 {
                                     Console.Write(ex.Message);
+                                    throw;
                                 }
                             }
                             continue;

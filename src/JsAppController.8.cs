@@ -114,6 +114,10 @@ namespace DrateRo.Controllers
                         SQL.Substring(0, SQL.ToUpper().IndexOf("WHERE")) + 
                         "  WHERE ( ID = "+long.Parse(Request["Key"].ToString())+" )";
                 }
+                else
+                {
+                    SQL += "  WHERE ( ID = " + long.Parse(Request["Key"].ToString()) + " )";
+                }
             }
             else
             {
@@ -125,7 +129,7 @@ namespace DrateRo.Controllers
                 {
                     string EscapedSearchValue = SearchValue == null ? null : SearchValue.Replace("'", "''");
                     SQL += (
-                                (SQL.Contains("WHERE") ? " AND " : " WHERE ") +
+                                (SQL.ToUpper().Contains("WHERE") ? " AND " : " WHERE ") +
                                 "(" + string.Join(" OR ",
                                         Request["SearchExpr"].Split(',').Select(s => QuoteColumnName(s) + " LIKE '%" + EscapedSearchValue + "%'").ToList()
                                 ) + ")"
@@ -163,6 +167,10 @@ namespace DrateRo.Controllers
 
             var T = Request["Url"].ToString();
             ViewBag.CurrentUser = ID_Session;
+            if (!StaysInsideViewsFolder(T))
+            {
+                return HttpNotFound();
+            }
 
             string controllerName = "~/App_Content/ViewControllers/" + T + ".cshtml";
 

@@ -37,7 +37,12 @@ namespace DrateRo.Controllers
             string excelPath;
             var folderPath = "App_Content/Files/ItemExcel/";
             var uploadedName = System.IO.Path.GetFileName(file.FileName);
-            var fileName = uploadedName.Split('.')[0] + "_" + DateTime.Now.ToString("yyyymmddss") + "." + uploadedName.Split('.')[1];
+            var extension = System.IO.Path.GetExtension(uploadedName).ToLower();
+            if (extension != ".xls" && extension != ".xlsx")
+            {
+                throw new Exception("Only Excel files (.xls, .xlsx) can be uploaded.");
+            }
+            var fileName = System.IO.Path.GetFileNameWithoutExtension(uploadedName) + "_" + DateTime.Now.ToString("yyyyMMddss") + extension;
             using (var filestream = file.InputStream)
             {
                 var folder = Server.MapPath("~/" + folderPath);
@@ -60,126 +65,139 @@ namespace DrateRo.Controllers
 
             //Turning Excel file into JS object list.
             Application application = new Application();
-            Microsoft.Office.Interop.Excel.Workbook workbook = application.Workbooks.Open(excelPath);
-            _Worksheet worksheet = workbook.Sheets[1];
-            Range range = worksheet.UsedRange;
-
-            dynamic rowCount = range.Rows.Count;
-            dynamic colCount = range.Columns.Count;
+            Microsoft.Office.Interop.Excel.Workbook workbook = null;
+            _Worksheet worksheet = null;
+            Range range = null;
 
             List<dynamic> itemExcelList = new List<dynamic>();
             List<string> validationErrorList = new List<string>();
             string[] ErrorColumnList = new string[0];
-            int codeColumn = 0;
-            int qtyCol = 0;
-            int upCol = 0;
-            int descCol = 0;
 
-
-            for(int row=1; row<=rowCount; row++)
+            // Excel and its objects are released however the reading ends.
+            try
             {
-                if (range.Cells[row, 1] != null && range.Cells[row, 1].Value2 != null)
+                workbook = application.Workbooks.Open(excelPath);
+                worksheet = workbook.Sheets[1];
+                range = worksheet.UsedRange;
+
+                dynamic rowCount = range.Rows.Count;
+                dynamic colCount = range.Columns.Count;
+
+                int codeColumn = 0;
+                int qtyCol = 0;
+                int upCol = 0;
+                int descCol = 0;
+
+
+                for(int row=1; row<=rowCount; row++)
                 {
-                    string cellVal = TrimCell(range.Cells[row, 1].Value2.ToString().ToUpper());
-
-                    if (cellVal == f_IAMSCODE.ToUpper())
+                    if (range.Cells[row, 1] != null && range.Cells[row, 1].Value2 != null)
                     {
-                        codeColumn = 1;
+                        string cellVal = TrimCell(range.Cells[row, 1].Value2.ToString().ToUpper());
 
-                        for (int col=1; col <= colCount; col++)
+                        if (cellVal == f_IAMSCODE.ToUpper())
                         {
-                            if (range.Cells[row, col] != null && range.Cells[row, col].Value2 != null)
+                            codeColumn = 1;
+
+                            for (int col=1; col <= colCount; col++)
                             {
-                                cellVal = TrimCell(range.Cells[row, col].Value2.ToString().ToUpper());
-
-                                if (cellVal == f_QTY.ToUpper())
+                                if (range.Cells[row, col] != null && range.Cells[row, col].Value2 != null)
                                 {
-                                    qtyCol = col;
-                                }
-                                else if (cellVal == f_UNITPRICE.ToUpper())
-                                {
-                                    upCol = col;
-                                }
-                                else if (cellVal == f_DESC.ToUpper())
-                                {
-                                    descCol = col;
-                                }
-                            }
-                        }
+                                    cellVal = TrimCell(range.Cells[row, col].Value2.ToString().ToUpper());
 
-
-                        
-
-                        if(upCol == 0)
-                        {
-                            validationErrorList.Add("Unit Price column is required");
-                            break;
-                        }
-
-                        if(qtyCol == 0)
-                        {
-                            validationErrorList.Add("Quantity column is required");
-                            break;
-                        }
-                        
-                        bool isAMS = CompanyId == 12483 ? true : false;
-                        for (int i=row+1; i<=rowCount; i++)
-                        {                     
-
-                            dynamic IAMSCode = range.Cells[i, codeColumn].Value2;
-                            dynamic Qty = range.Cells[i, qtyCol].Value2;
-                            dynamic UP = range.Cells[i, upCol].Value2;
-                            dynamic Desc = range.Cells[i, descCol].Value2;
-
-                            if (IAMSCode == null && (Qty == null || Qty == 0))
-                            {
-                                continue;
-                            }
-
-                            if (IAMSCode == null)
-                            {
-                                validationErrorList.Add("IAMS Code is required on row " + i + ", column " + codeColumn);
-                            }
-                            else if (IAMSCode != null)
-                            {
-                                if ((Qty == null || Qty == 0) && isAMS)
-                                {
-                                    validationErrorList.Add("Qty is required on row " + i + ", column " + qtyCol);
-                                }
-                                else
-                                {
-                                    itemExcelList.Add(new
+                                    if (cellVal == f_QTY.ToUpper())
                                     {
-                                        IAMSCode = IAMSCode,
-                                        Qty = Qty,
-                                        UnitPrice = UP,
-                                        Name = Desc,
-                                    });
+                                        qtyCol = col;
+                                    }
+                                    else if (cellVal == f_UNITPRICE.ToUpper())
+                                    {
+                                        upCol = col;
+                                    }
+                                    else if (cellVal == f_DESC.ToUpper())
+                                    {
+                                        descCol = col;
+                                    }
+                                }
+                            }
+
+
+                        
+
+                            if(upCol == 0)
+                            {
+                                validationErrorList.Add("Unit Price column is required");
+                                break;
+                            }
+
+                            if(qtyCol == 0)
+                            {
+                                validationErrorList.Add("Quantity column is required");
+                                break;
+                            }
+                        
+                            bool isAMS = CompanyId == 12483 ? true : false;
+                            for (int i=row+1; i<=rowCount; i++)
+                            {                     
+
+                                dynamic IAMSCode = range.Cells[i, codeColumn].Value2;
+                                dynamic Qty = range.Cells[i, qtyCol].Value2;
+                                dynamic UP = range.Cells[i, upCol].Value2;
+                                dynamic Desc = descCol == 0 ? null : range.Cells[i, descCol].Value2;
+
+                                if (IAMSCode == null && (Qty == null || Qty == 0))
+                                {
+                                    continue;
                                 }
 
+                                if (IAMSCode == null)
+                                {
+                                    validationErrorList.Add("IAMS Code is required on row " + i + ", column " + codeColumn);
+                                }
+                                else if (IAMSCode != null)
+                                {
+                                    if ((Qty == null || Qty == 0) && isAMS)
+                                    {
+                                        validationErrorList.Add("Qty is required on row " + i + ", column " + qtyCol);
+                                    }
+                                    else
+                                    {
+                                        itemExcelList.Add(new
+                                        {
+                                            IAMSCode = IAMSCode,
+                                            Qty = Qty,
+                                            UnitPrice = UP,
+                                            Name = Desc,
+                                        });
+                                    }
 
-                            }
+
+                                }
                             
+                            }
+                            break;
                         }
-                        break;
                     }
                 }
-            }
 
-            if(codeColumn == 0)
+                if(codeColumn == 0)
+                {
+                    validationErrorList.Add("IAMS Column is required");
+                }
+            }
+            finally
             {
-                validationErrorList.Add("IAMS Column is required");
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                if (range != null) Marshal.ReleaseComObject(range);
+                if (worksheet != null) Marshal.ReleaseComObject(worksheet);
+                if (workbook != null)
+                {
+                    workbook.Close();
+                    Marshal.ReleaseComObject(workbook);
+                }
+                application.Quit();
+                Marshal.ReleaseComObject(application);
             }
-
-
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
-            Marshal.ReleaseComObject(range);
-            Marshal.ReleaseComObject(worksheet);
-            workbook.Close();
-            Marshal.ReleaseComObject(workbook);
-            application.Quit();
-            Marshal.ReleaseComObject(application);
 
             if (itemExcelList.Count == 0)
                 validationErrorList.Add("Template is Empty.");
@@ -206,6 +224,7 @@ namespace DrateRo.Controllers
 
                 dr["Code"] = row.IAMSCode;
                 dr["Quantity"] = row.Qty;
+                dr["Description"] = row.Name;
                 dr["UnitPrice"] = row.UnitPrice;
 
                 itemExcelTVP.Rows.Add(dr);

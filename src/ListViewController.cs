@@ -54,6 +54,8 @@ namespace DrateRo.Controllers
             }
 
             List<string> lstWhere = null;
+            // The literals of the request's filters and the items of its params arrays reach the SQL as these parameters.
+            var SQLParameters = new Dictionary<string, object>();
 
             var Params = Request["params"] != null ? Request["params"].ToString() : null;
 
@@ -68,11 +70,11 @@ namespace DrateRo.Controllers
                         var arrValues = ((JArray)dynObj[key]).ToList();
                         if (arrValues.Count > 0)
                         {
-                            SQL = SQL.Replace(m.Groups[1].Value, string.Join(",", arrValues));
+                            SQL = Regex.Replace(SQL, m.Groups[1].Value + @"\b", x => string.Join(",", arrValues.Select(v => SQLFilter.Parameter(((JValue)v).Value, SQLParameters))));
                         }
                         else
                         {
-                            SQL = SQL.Replace(m.Groups[1].Value, "-1");
+                            SQL = Regex.Replace(SQL, m.Groups[1].Value + @"\b", x => "-1");
                         }
                     }
                     else
@@ -81,11 +83,11 @@ namespace DrateRo.Controllers
 
                         if (IsNumber(value))
                         {
-                            SQL = SQL.Replace(m.Groups[1].Value, value.ToString());
+                            SQL = Regex.Replace(SQL, m.Groups[1].Value + @"\b", x => value.ToString());
                         }
                         else
                         {
-                            SQL = SQL.Replace(m.Groups[1].Value, "'" + value.ToString().Replace("'", "''") + "'");
+                            SQL = Regex.Replace(SQL, m.Groups[1].Value + @"\b", x => "'" + value.ToString().Replace("'", "''") + "'");
                         }
                     }
                 }
@@ -109,14 +111,15 @@ namespace DrateRo.Controllers
                     subStringOrderBy = SQL.Substring(SQL.IndexOf("ORDER BY"), SQL.Length - SQL.IndexOf("ORDER BY"));
                 }
 
-                if (!SQL.Contains("WHERE"))
+                SQL = SQL.Substring(0, indexOfOrderBy == 0 ? SQL.Length : indexOfOrderBy - 1);
+                if (!SQL.ToUpper().Contains("WHERE"))
                 {
-                    SQL = SQL.Substring(0, indexOfOrderBy == 0 ? SQL.Length : indexOfOrderBy - 1) + " WHERE ( 1 = 1 ) ";
+                    SQL = SQL + " WHERE ( 1 = 1 ) ";
                 }
 
                 lstWhere = new List<string>();
 
-                foreach (DataRow item in JSLibrary.JSCommon.SQL.GetSQLSchema(SQL, true).Rows)
+                foreach (DataRow item in JSLibrary.JSCommon.SQL.GetSQLSchema(SQL, true, SQLParameters).Rows)
                 {
                     var dataType = (System.Type)item["DataType"];
                     var ColumnName = item["ColumnName"].ToString();
@@ -152,9 +155,9 @@ namespace DrateRo.Controllers
                     SQL = SQL.Substring(0, SQL.IndexOf(" ORDER BY ", StringComparison.CurrentCultureIgnoreCase));
                 }
 
-                var filter = Request["filter"].ToString();
+                var filter = SQLFilter.Where(Request["filter"].ToString(), SQLParameters);
 
-                if (SQL.Contains("WHERE"))
+                if (SQL.ToUpper().Contains("WHERE"))
                 {
                     SQL = SQL + " AND " + filter;
                 }
@@ -176,7 +179,7 @@ namespace DrateRo.Controllers
                 string fltrStr = null;
                 if (FilterString != null && FilterString != "null")
                 {
-                    fltrStr = FilterString + " AND ";
+                    fltrStr = "(" + FilterString + ") AND ";
                 }
                 dynamic currentUser = Session["CurrentUser"];
                 FilterString = fltrStr + " ID_CreatedBy = " + currentUser.ID;
@@ -184,14 +187,15 @@ namespace DrateRo.Controllers
 
             if (FilterString != null && FilterString != "null")
             {
+                FilterString = SQLFilter.Where(FilterString, SQLParameters);
                 if (SQL.ToUpper().Contains("ORDER BY"))
                 {
                     var indexOfOrderBy = SQL.ToUpper().IndexOf("ORDER BY");
-                    SQL = SQL.Substring(0, indexOfOrderBy) + (SQL.Contains("WHERE") ? " AND " : " WHERE ") + " (" + FilterString + ") " + SQL.Substring(indexOfOrderBy, SQL.Length - indexOfOrderBy);
+                    SQL = SQL.Substring(0, indexOfOrderBy) + (SQL.ToUpper().Contains("WHERE") ? " AND " : " WHERE ") + " (" + FilterString + ") " + SQL.Substring(indexOfOrderBy, SQL.Length - indexOfOrderBy);
                 }
                 else
                 {
-                    SQL = SQL + (SQL.Contains("WHERE") ? " AND " : " WHERE ") + " (" + FilterString + ")";
+                    SQL = SQL + (SQL.ToUpper().Contains("WHERE") ? " AND " : " WHERE ") + " (" + FilterString + ")";
                 }
             }
 
@@ -207,14 +211,14 @@ namespace DrateRo.Controllers
                 {
                     for (int i = 0; i < SummaryColumns.Count; i++)
                     {
-                        FieldSummaries.Add("ISNULL(" + SummaryColumns[i]["operator"] + ",0) AS " + SummaryColumns[i]["name"]);
+                        FieldSummaries.Add("ISNULL(" + SQLFilter.Aggregate((string)SummaryColumns[i]["operator"]) + ",0) AS " + SQLFilter.Column((string)SummaryColumns[i]["name"]));
                     }
                 }
 
-                SummarySQL = GetRecordSummaries(SQL, FieldSummaries);
+                SummarySQL = GetRecordSummaries(SQL, FieldSummaries, SQLParameters);
             }
 
-            var SortingClause = Request["SortingExpr"] != null && Request["SortingExpr"] != "null" ? Request["SortingExpr"] : null;
+            var SortingClause = Request["SortingExpr"] != null && Request["SortingExpr"] != "null" ? SQLFilter.OrderBy(Request["SortingExpr"]) : null;
 
             if (SortingClause != null)
             {
@@ -243,13 +247,13 @@ namespace DrateRo.Controllers
             string json = null;
             using (var DB = new DBCollection())
             {
-                json = DB.ToJson(SQL);
+                json = DB.ToJson(SQL, SQLParameters);
             }
 
             return Json(json + "£" + SummarySQL, JsonRequestBehavior.AllowGet);
         }
 
-        protected string GetRecordSummaries(string SQL, List<string> FieldSummaries)
+        protected string GetRecordSummaries(string SQL, List<string> FieldSummaries, IDictionary<string, object> Parameters)
         {
             if (SQL.ToUpper().IndexOf(" ORDER ") > -1)
             {
@@ -261,7 +265,8 @@ namespace DrateRo.Controllers
                 SQL = "SELECT " + string.Join(",", FieldSummaries) + " " + SQL.Substring(SQL.ToUpper().IndexOf("FROM"));
             }
 
-            return new DBCollection().ToJson(SQL);
+            using (var DB = new DBCollection())
+                return DB.ToJson(SQL, Parameters);
         }
 
         private static bool IsNumber(object value)

@@ -40,11 +40,12 @@ namespace DrateRo.Controllers
 
         public ActionResult GetCompanies()
         {
-            DBCollection DB = new DBCollection();
+            using (DBCollection DB = new DBCollection())
+            {
+                string Query = "SELECT * FROM vCompany WHERE IsActive = 1";
 
-            string Query = "SELECT * FROM vCompany WHERE IsActive = 1";
-
-            return Json(DB.ToJson(Query) + "£-", JsonRequestBehavior.AllowGet);
+                return Json(DB.ToJson(Query) + "£-", JsonRequestBehavior.AllowGet);
+            }
         }
 
         private dynamic GetCurrentUser(string Username, string Password)

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Web;
 using System.Web.Mvc;
 using System.Data.SqlClient;
@@ -27,7 +28,11 @@ namespace DrateRo.Controllers
             DevExpress.XtraReports.UI.XtraReport report = null;            
             if (ID_Report != -1)
             {
-                JSLibrary.JSCommonModel.Report r = new JSLibrary.DBCollection().GetCollection<JSLibrary.JSCommonModel.Report>("SELECT ID,Name, ReportFile, Layout FROM _tReport WHERE ID = " + ID_Report)[0];
+                JSLibrary.JSCommonModel.Report r = new JSLibrary.DBCollection().GetCollection<JSLibrary.JSCommonModel.Report>("SELECT ID,Name, ReportFile, Layout FROM _tReport WHERE ID = " + ID_Report).FirstOrDefault();
+                if (r == null)
+                {
+                    return HttpNotFound();
+                }
                 reportName = r.Name;
                 fieldreport = r.ReportFile;
                 if (r.ReportFile != null)
@@ -151,7 +156,7 @@ namespace DrateRo.Controllers
                     SqlTransaction trans = conn.BeginTransaction();
                     byte[] reportData = DevExpress.Web.Mvc.ReportDesignerExtension.GetReportXml("designer");
                     new SqlCommand(
-                        "UPDATE tReport SET Layout = '" + Convert.ToBase64String(reportData, Base64FormattingOptions.None) + "' WHERE ID = " + ID_Report,
+                        "UPDATE _tReport SET Layout = '" + Convert.ToBase64String(reportData, Base64FormattingOptions.None) + "' WHERE ID = " + ID_Report,
                         conn, trans).ExecuteNonQuery();
                 
                     trans.Commit();

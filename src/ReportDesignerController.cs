@@ -14,6 +14,8 @@ using Newtonsoft.Json;
 using System.Drawing.Printing;
 using System.Configuration;
 using System.Data.SqlClient;
+using System.Text.RegularExpressions;
+using ElviVia.Utility;
 
 namespace DrateRo.Controllers {
     public partial class ReportDesignerController : Controller
@@ -22,6 +24,8 @@ namespace DrateRo.Controllers {
         public ActionResult GenerateLayoutReport()
         {
             dynamic JSON = JObject.Parse(Request["CurrentObject"].ToString());
+            // The SQL comes back encrypted, as the site handed it to the browser.
+            JSON.SQL = StringCipher.Decrypt((string)JSON.SQL, StringCipher.passPhrase);
             var columns = ((IEnumerable<dynamic>)JSON.Columns).OrderBy(p => p.SeqNo).ToList();
             string sqlServer = ConfigurationManager.AppSettings["Server"];
             string Database = ConfigurationManager.AppSettings["Database"];
@@ -44,7 +48,7 @@ namespace DrateRo.Controllers {
 
             xtraReport.StyleSheet.Add(defaultStyle);
             ds.Queries.Add(new CustomSqlQuery("DsCompany", "SELECT TOP 1 * FROM tCompany"));
-            ds.Queries.Add(new CustomSqlQuery("dsMain", "SELECT * " + finalQuery.Substring(finalQuery.ToUpper().IndexOf("FROM"))));
+            ds.Queries.Add(new CustomSqlQuery("dsMain", "SELECT * " + finalQuery.Substring(Regex.Match(finalQuery, @"\bFROM\b", RegexOptions.IgnoreCase).Index)));
             xtraReport.DataSource = ds;
             xtraReport.DataMember = "dsMain";
 

@@ -23,7 +23,7 @@ namespace DrateRo.Controllers
         [HttpPost]
         public ActionResult GeSQLSchema()
         {
-            string vSQL = Request["SQL"];
+            string vSQL = ElviVia.Utility.StringCipher.Decrypt(Request["SQL"], ElviVia.Utility.StringCipher.passPhrase);
             List<dynamic> vResult = DBCollection.GetDynamicObjectList(JSCommon.SQL.GetSQLSchema(vSQL));
             string vReturn = Newtonsoft.Json.JsonConvert.SerializeObject(vResult, Newtonsoft.Json.Formatting.Indented,
 new Newtonsoft.Json.JsonSerializerSettings
@@ -59,7 +59,10 @@ new Newtonsoft.Json.JsonSerializerSettings
                 _SQLCommand.Parameters.AddWithValue("@ApproverKey", vKey);
 
                 SqlDataReader _SQLDataReader = _SQLCommand.ExecuteReader();
-                _SQLDataReader.Read();
+                if (!_SQLDataReader.Read())
+                {
+                    return HttpNotFound();
+                }
 
                 vReportFile = _SQLDataReader["ReportFile"].ToString();
                 vID = int.Parse(_SQLDataReader["ID_CurrentObject"].ToString());

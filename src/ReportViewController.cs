@@ -43,10 +43,14 @@ namespace DrateRo.Controllers
                 r = XtraReport.FromStream(new MemoryStream(Convert.FromBase64String(report.Layout)), true);
                 ((SqlDataSource)r.DataSource).Connection.ConnectionString = JSCommon.GetSQLConnectionString();
             }
-            List<SqlQuery> queries = ((SqlDataSource)r.DataSource).Queries.Where(q => q.Name.ToUpper() != "DSCOMPANY").ToList();
+            List<SqlQuery> queries = r.DataSource == null ? new List<SqlQuery>() : ((SqlDataSource)r.DataSource).Queries.Where(q => q.Name.ToUpper() != "DSCOMPANY").ToList();
             r.Parameters.Add(new Parameter { Name = "RemoteUrl", Value = Request["BaseUri"], Visible = false });
             r.RequestParameters = false;
-            if (queries[0].GetType() == typeof(StoredProcQuery))
+            if (queries.Count == 0)
+            {
+                // A blank report has no query to filter.
+            }
+            else if (queries[0].GetType() == typeof(StoredProcQuery))
             {
                 string ReportParams = Request["ReportParams"] == null ? "" : Request["ReportParams"].ToString();
                 if (ReportParams.Length > 0)
@@ -84,6 +88,8 @@ namespace DrateRo.Controllers
             {
                 CustomSqlQuery cq = queries[0] as CustomSqlQuery;
                 string query = cq.Sql;
+                // The literals of the filter and the values of the report parameters reach the SQL as these parameters.
+                var QueryParameters = new Dictionary<string, object>();
                 if (!query.ToUpper().Contains("WHERE"))
                 {
                     query += " WHERE (1 = 1)";
@@ -91,14 +97,14 @@ namespace DrateRo.Controllers
                 string FilterString = Request["FilterString"] != null && Request["FilterString"] != "null" ? Request["FilterString"].ToString() : null;
                 if (FilterString != null && FilterString.Trim().Length > 0)
                 {
-                    query += " AND " + Encoding.UTF8.GetString(Convert.FromBase64String(FilterString));
+                    query += " AND " + SQLFilter.Where(Encoding.UTF8.GetString(Convert.FromBase64String(FilterString)), QueryParameters);
                 }
 
                 List<string> LikeClauses = new List<string>();
                 string FullTextSearch = Request["FullTextSearch"] != null ? Request["FullTextSearch"].ToString() : null;
                 if (FullTextSearch != null && FullTextSearch.Trim().Length > 0)
                 {
-                    foreach (DataRow row in JSCommon.SQL.GetSQLSchema(query, true).Rows)
+                    foreach (DataRow row in JSCommon.SQL.GetSQLSchema(query, true, QueryParameters).Rows)
                     {
                         Type columnType = (Type)row["DataType"];
                         string columnName = row["ColumnName"].ToString();
@@ -124,12 +130,12 @@ namespace DrateRo.Controllers
                         JToken t = o[prop.Name];
                         if (t.GetType() == typeof(JArray))
                         {
-                            string arr = string.Join(",", ((JArray)t).Select(v => v.ToString()).ToList());
-                            query += " AND (" + prop.Name + " IN (" + arr + "))";
+                            string arr = string.Join(",", ((JArray)t).Select(v => SQLFilter.Parameter(((JValue)v).Value, QueryParameters)).ToList());
+                            query += " AND (" + SQLFilter.Column(prop.Name) + " IN (" + arr + "))";
                         }
                         else
                         {
-                            query += " AND (" + prop.Name + " = " + t + ")";
+                            query += " AND (" + SQLFilter.Column(prop.Name) + " = " + SQLFilter.Parameter(((JValue)t).Value, QueryParameters) + ")";
                         }
                     }
                 }
@@ -151,7 +157,7 @@ namespace DrateRo.Controllers
                             query += " WHERE (-1 = -1)";
                         }
 
-                        query += " AND CAST(" + columnName + " AS DATE) BETWEEN '" + startDate + "' AND '" + endDate + "'";
+                        query += " AND CAST(" + SQLFilter.Column(columnName) + " AS DATE) BETWEEN '" + startDate + "' AND '" + endDate + "'";
                         if (lblMonth != null)
                         {
                             lblMonth.Text = "From " + startDate + " To " + endDate;
@@ -159,6 +165,7 @@ namespace DrateRo.Controllers
                         }
                     }
                     cq.Sql = query;
+                    cq.Parameters.AddRange(QueryParameters.Select(p => new QueryParameter { Name = p.Key, Type = p.Value?.GetType(), Value = p.Value }));
                 }
             }
             ViewBag.Title = report.Title;
@@ -195,23 +202,31 @@ namespace DrateRo.Controllers
             {
                 Thread.CurrentThread.IsBackground = true;
 
-                using (SqlConnection conn = JSCommon.GetSQLConnection())
+                // An exception left on this thread would end the whole process, so a failed audit entry is only logged.
+                try
                 {
-                    conn.Open();
+                    using (SqlConnection conn = JSCommon.GetSQLConnection())
+                    {
+                        conn.Open();
 
-                    SqlCommand cmd = new SqlCommand();
-                    cmd.Connection = conn;
-                    cmd.CommandType = CommandType.StoredProcedure;
-                    cmd.CommandText = "pGenerateAuditTrail";
-                    cmd.Parameters.Add(new SqlParameter { ParameterName = "@ID_Session", Value = CurrentUser.ID_Session });
-                    cmd.Parameters.Add(new SqlParameter { ParameterName = "@ID_Model", Value = 3195 });
-                    cmd.Parameters.Add(new SqlParameter { ParameterName = "@ID_AuditType", Value = 4 });
-                    cmd.Parameters.Add(new SqlParameter { ParameterName = "@IsSendNotification", Value = false });
-                    cmd.Parameters.Add(new SqlParameter { ParameterName = "@ID_CurrentObject", Value = ID });
-                    cmd.Parameters.Add(new SqlParameter { ParameterName = "@Description", Value = Summary });
+                        SqlCommand cmd = new SqlCommand();
+                        cmd.Connection = conn;
+                        cmd.CommandType = CommandType.StoredProcedure;
+                        cmd.CommandText = "pGenerateAuditTrail";
+                        cmd.Parameters.Add(new SqlParameter { ParameterName = "@ID_Session", Value = CurrentUser.ID_Session });
+                        cmd.Parameters.Add(new SqlParameter { ParameterName = "@ID_Model", Value = 3195 });
+                        cmd.Parameters.Add(new SqlParameter { ParameterName = "@ID_AuditType", Value = 4 });
+                        cmd.Parameters.Add(new SqlParameter { ParameterName = "@IsSendNotification", Value = false });
+                        cmd.Parameters.Add(new SqlParameter { ParameterName = "@ID_CurrentObject", Value = ID });
+                        cmd.Parameters.Add(new SqlParameter { ParameterName = "@Description", Value = Summary });
 
-                    cmd.ExecuteNonQuery();
-                    conn.Close();
+                        cmd.ExecuteNonQuery();
+                        conn.Close();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(ex.Message);
                 }
             })).Start();
 

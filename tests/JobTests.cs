@@ -113,7 +113,7 @@ public class JobTests
 
         var dependents = s.Post("JsApp/GetSQLDataSet", ("SQL", s.ListViewSource(3)), ("IsExport", "false"), ("skip", "0"), ("pageSize", "10"),
             ("params", "{\"ID_Employee\":1}")).Grid;
-        Assert.Equal(new[] { 2, 1 }, Ids(dependents.Rows));
+        Assert.Equal(new[] { 1, 2 }, Ids(dependents.Rows));
         Assert.Equal(2, (int)dependents.Summary[0]["RecordCount"]);
     }
 
@@ -244,6 +244,8 @@ public class JobTests
         Assert.Equal(200, import.Status);
         Assert.Equal("", import.Text);
         Assert.Equal(599, s.Upload("JsApp/ImportExcel", new[] { ("file", "items.xlsx", Encoding.UTF8.GetBytes("not a workbook")) }).Status);
+        var notExcel = s.Upload("JsApp/UploadItemExcel", new[] { ("file", "items.txt", Encoding.UTF8.GetBytes("IAMS CODE,QTY")) }, ("ID_Model", "1"));
+        Assert.Equal((599, "Only Excel files (.xls, .xlsx) can be uploaded."), (notExcel.Status, notExcel.ErrorMsg));
     }
 
     [Fact]
@@ -253,19 +255,24 @@ public class JobTests
         var rows = s.Upload("JsApp/UploadCSV", new[] { ("file", "rows.csv", csv) }, ("Procedure", s.CsvProcedure("Preview")), ("Params", "null")).Json["_"].AsArray();
         Assert.Equal(new[] { "A1", "B2" }, rows.Select(r => (string)r["Code"]));
         Assert.Equal("\"x, y\"", (string)rows[0]["Name"]);
+        var ragged = s.Upload("JsApp/UploadCSV", new[] { ("file", "rows.csv", Encoding.UTF8.GetBytes("Code,Name\nA1,x\nB2\n\n")) },
+            ("Procedure", s.CsvProcedure("Preview")), ("Params", "null")).Json["_"].AsArray();
+        Assert.Equal(new[] { ("A1", "x"), ("B2", null) }, ragged.Select(r => ((string)r["Code"], (string)r["Name"])));
     }
 
     [Fact]
     public void J14_Users()
     {
         var png = Site.Png(4, 2);
-        string name = $"tests{Guid.NewGuid():N}", file = name + ".png";
-        var saved = s.Upload("JsApp/SaveUser", new[] { ("ImageFile", file, png) },
-            ("CurrentObject", $"{{\"ID\":-1,\"Username\":\"{name}\",\"Password\":\"pw1\",\"Name\":\"Test User\",\"ID_Employee\":2,\"ID_UserGroup\":2}}"),
+        string name = $"tests{Guid.NewGuid():N}", file = "photo.png";
+        JsonNode Save(string user, byte[] picture) => s.Upload("JsApp/SaveUser", new[] { ("ImageFile", file, picture) },
+            ("CurrentObject", $"{{\"ID\":-1,\"Username\":\"{user}\",\"Password\":\"pw1\",\"Name\":\"Test User\",\"ID_Employee\":2,\"ID_UserGroup\":2}}"),
             ("_DeletedItems", "{}"), ("$filesDetails", $"[{{\"fileName\":\"{file}\",\"propertyName\":\"ImageFile\"}}]")).Json;
+        var saved = Save(name, png);
         Assert.Equal("Ben Cruz", (string)saved["Employee"]);
-        Assert.Equal("~/App_Content/Image/User/" + file, (string)saved["ImageFile"]);
-        Assert.Equal(png, s.Get("App_Content/Image/User/" + file).Bytes);
+        Assert.Matches(@"^~/App_Content/Image/User/[0-9a-f-]{36}\.png$", (string)saved["ImageFile"]);
+        Assert.NotEqual((string)saved["ImageFile"], (string)Save(name + "b", Site.Png(2, 2))["ImageFile"]);
+        Assert.Equal(png, s.Get(((string)saved["ImageFile"]).Substring(2)).Bytes);
         Assert.Equal(1, (int)Site.SignIn(Site.Client(), name, "pw1")["Status"]);
         var renamed = s.Upload("JsApp/SaveUser", Array.Empty<(string, string, byte[])>(),
             ("CurrentObject", $"{{\"ID\":{(int)saved["ID"]},\"Username\":\"{name}\",\"Name\":\"Renamed\",\"ID_Employee\":2,\"ID_UserGroup\":2}}"), ("_DeletedItems", "{}")).Json;
@@ -281,6 +288,8 @@ public class JobTests
         var t = s.Get("App_Content/Image/Thumbnails/" + thumb).Bytes;
         Assert.Equal(new byte[] { 137, 80, 78, 71 }, t.Take(4));
         Assert.Equal(new byte[] { 0, 0, 0, 120, 0, 0, 0, 120 }, t.Skip(16).Take(8)); // 120 x 120
+        Assert.Equal(599, s.Upload("JsApp/SaveProfilePicture", new[] { ("file", "cv.pdf", Encoding.UTF8.GetBytes("%PDF-1.4")) }, ("ID_Employee", "5")).Status);
+        Assert.Equal(599, s.Upload("JsApp/SaveProfilePicture", new[] { ("file", "me.png", Encoding.UTF8.GetBytes("not a picture")) }, ("ID_Employee", "5")).Status);
     }
 
     [Fact]
@@ -343,7 +352,8 @@ public class JobTests
     internal const string ProcLayout = "<XtraReport Name=\"TestsVoucher\" DataMember=\"dsMain\"><SqlDataSource>" +
         "<Query Type=\"CustomSqlQuery\" Name=\"DsCompany\"><Sql>SELECT TOP 1 * FROM tCompany</Sql></Query>" +
         "<Query Type=\"StoredProcQuery\" Name=\"dsMain\" StoredProcName=\"pGetPaymentVoucher\"><Parameter Name=\"@ID\" Type=\"System.Int32\" Value=\"1\" />" +
-        "<Parameter Name=\"@ID_Session\" Type=\"System.Int32\" Value=\"0\" /></Query></SqlDataSource></XtraReport>";
+        "<Parameter Name=\"@ID_Session\" Type=\"System.Int32\" Value=\"0\" /></Query>" +
+        "<Query Type=\"CustomSqlQuery\" Name=\"dsPayees\"><Sql>SELECT DISTINCT Payee FROM tPaymentVoucher</Sql></Query></SqlDataSource></XtraReport>";
 
     [Fact]
     public void J19_ReportFiles()
@@ -366,7 +376,7 @@ public class JobTests
     public void J20_ReportDesigner()
     {
         Assert.Contains("dsMain.Code", s.Get("ReportDesigner/Index?ID_Report=1").Body);
-        var design = "{\"Name\":\"Tests Employees\",\"SQL\":\"SELECT ID, Code, Name, Salary FROM tEmployee\",\"ID_PageSize\":1,\"ID_Orientation\":\"1\",\"Columns\":[" +
+        var design = "{\"Name\":\"Tests Employees\",\"SQL\":\"" + s.ListViewSource(1) + "\",\"ID_PageSize\":1,\"ID_Orientation\":\"1\",\"Columns\":[" +
             "{\"Name\":\"Code\",\"Caption\":\"Code\",\"SeqNo\":1,\"IsActive\":true},{\"Name\":\"Name\",\"Caption\":\"Employee\",\"SeqNo\":2,\"IsActive\":true}," +
             "{\"Name\":\"Salary\",\"Caption\":\"Salary\",\"SeqNo\":3,\"IsActive\":true,\"ShowTotal\":true}]}";
         var generated = s.Post("ReportDesigner/GenerateLayoutReport", ("CurrentObject", design));
@@ -388,7 +398,7 @@ public class JobTests
         Assert.Contains("<title>Employee List</title>", viewer);
         Assert.Contains(Site.ViewerRows(viewer), r => r[1] == "E-001");
         Assert.Contains("_.DefaultDateFilter = \"DateHired\";", s.Get("ReportView/GetReportController?ID_Report=1").Body);
-        var schema = s.Post("ReportView/GeSQLSchema", ("SQL", "SELECT ID, Name FROM tCompany")).Json.AsArray();
+        var schema = s.Post("ReportView/GeSQLSchema", ("SQL", s.ColumnSql(1, "ID_Company"))).Json.AsArray();
         Assert.Equal(new[] { "ID", "Name" }, schema.Select(c => (string)c["ColumnName"]));
         var template = s.Get("ReportView/Template?ID=1&ID_CurrentObject=1,234").Body;
         Assert.Contains("data-current-object=\"1234\"", template);
@@ -403,6 +413,7 @@ public class JobTests
         Assert.Equal(200, s.Post("JsApp/GetSQLDataSet", ("SQL", sql), ("IsExport", "true")).Status);
         Assert.Contains("<dt>Status</dt><dd>Approved</dd>", s.Get("ReportView/DocApproval?key=KEY1").Body);
         Assert.Contains("<dt>Approved</dt><dd>Yes</dd>", s.Get("ReportView/DocApproval?key=KEY2").Body);
+        Assert.Equal(404, s.Get("ReportView/DocApproval?key=NOSUCHKEY").Status);
     }
 
     [Fact]

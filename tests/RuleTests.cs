@@ -57,12 +57,15 @@ public class RuleTests
         Assert.Equal(new[] { 3 }, Grid(("FilterString", "Payee LIKE '%Net%'")));
         Assert.Equal(new[] { 3, 1 }, Grid(("IsOwner", "true")));
         Assert.Equal(new[] { 1 }, Grid(("IsOwner", "true"), ("FilterString", "Amount > 1000")));
+        Assert.Equal(new[] { 3, 1 }, Grid(("IsOwner", "true"), ("FilterString", "Amount > 1000 OR Amount < 1000")));
         Assert.Equal(new[] { 2 }, Grid(("FullTextSearch", "power")));
         Assert.Equal(new[] { 2 }, Grid(("FullTextSearch", "3250")));
         Assert.Equal(new[] { 3, 2, 1 }, Grid(("FullTextSearch", "PV-")));
         Assert.Empty(Grid(("FullTextSearch", "PV-"), ("ColumnSearhOption", "Payee")));
         Assert.Equal(new[] { 3, 1, 2 }, Grid(("SortingExpr", "Amount ASC")));
         Assert.Equal(new[] { 3, 2, 1 }, Grid(("pageSize", "1"), ("IsExport", "true")));
+        var dependents = s.Post("ListView/GetDataSet", With(basic, new[] { ("DataSource", s.ListViewSource(3)), ("params", "{\"ID_Employee\":1}"), ("FullTextSearch", "Mia") })).Grid;
+        Assert.Equal(new[] { 2 }, Ids(dependents.Rows));
         var summary = s.Post("ListView/GetDataSet", With(basic, new[] { ("filter", "Amount > 1000"),
             ("SummaryColumns", "[{\"operator\":\"SUM(Amount)\",\"name\":\"Amount\"},{\"operator\":\"MAX(ID)\",\"name\":\"Last\"}]") })).Grid.Summary[0];
         Assert.Equal((2, 4750.5m, 2), ((int)summary["RecordCount"], (decimal)summary["Amount"], (int)summary["Last"]));
@@ -76,9 +79,12 @@ public class RuleTests
         int[] Grid(params (string, string)[] extra) => Ids(Post(extra).Grid.Rows);
         Assert.Equal(new[] { 3, 1 }, Grid(("FilterExpr", "ID_CreatedBy = #ID_CurrentUser")));
         Assert.Equal(new[] { 3, 1 }, Grid(("FilterExpr", "ID_Employee = #ID_Employee")));
+        Assert.Equal(new[] { 3, 1 }, Grid(("FilterExpr", "ID_Employee = #ID_Warehouse")));
         Assert.Equal(new[] { 3, 1 }, Grid(("FilterExpr", "ID IN (@ids)"), ("params", "{\"ids\":[1,3]}")));
         Assert.Empty(Grid(("FilterExpr", "ID IN (@ids)"), ("params", "{\"ids\":[]}")));
         Assert.Equal(new[] { 2 }, Grid(("FilterExpr", "Payee = @payee"), ("params", "{\"payee\":\"City Power\"}")));
+        Assert.Equal(new[] { 2, 1 }, Grid(("FilterExpr", "Payee IN (@payees)"), ("params", "{\"payees\":[\"City Power\",\"Office Depot\"]}")));
+        Assert.Equal(new[] { 2, 1 }, Grid(("FilterExpr", "Payee = @payee OR Payee = @payee2"), ("params", "{\"payee\":\"City Power\",\"payee2\":\"Office Depot\"}")));
         Assert.Empty(Grid(("FilterExpr", "Payee = @payee"), ("params", "{}")));
         Assert.Equal(new[] { 3 }, Grid(("filter", "Amount < 1000")));
         Assert.Equal(new[] { 3 }, Grid(("FilterString", "Amount < 1000")));
@@ -93,6 +99,8 @@ public class RuleTests
         Assert.Equal(new[] { 3 }, Ids(first.Rows));
         Assert.Equal((3, 899.99m), ((int)first.Summary[0]["RecordCount"], (decimal)first.Summary[0]["Least"]));
         Assert.Null(Post(("ShowSummaries", "false")).Grid.Summary);
+        var dependents = s.Post("JsApp/GetSQLDataSet", ("SQL", s.ListViewSource(3)), ("IsExport", "false"), ("params", "{\"ID_Employee\":1}"), ("FullTextSearch", "Mia")).Grid;
+        Assert.Equal(new[] { 2 }, Ids(dependents.Rows));
         var all = s.Post("JsApp/GetSQLDataSet", ("SQL", s.ListViewSource(2)), ("IsExport", "false")).Grid;
         Assert.Equal((3, true), (all.Rows.Count, all.Summary == null));
     }
@@ -120,6 +128,7 @@ public class RuleTests
         Assert.True((bool)answer["hasError"]);
         Assert.Equal((547, "Payment Voucher"), ((int)answer["ErrorNumber"], (string)answer["ErrorModels"]));
         Assert.Contains("REFERENCE constraint", (string)answer["ErrorMessage"]);
+        Assert.Null(answer["ErrorStackTrace"]);
         var dependents = s.Post("JsApp/GetSQLDataSet", ("SQL", s.ListViewSource(3)), ("IsExport", "false"), ("params", "{\"ID_Employee\":1}")).Grid;
         Assert.Equal(2, dependents.Rows.Count);
         var kept = s.Post("ListView/GetDataSet", ("DataSource", s.ListViewSource(1)), ("pageSize", "10"), ("skip", "0"), ("IsExport", "false"),
@@ -173,6 +182,9 @@ public class RuleTests
         Assert.Equal(new[] { "E-002" }, Codes("FullTextSearch=42000"));
         Assert.Equal(new[] { "E-004" }, Codes("ReportParams=" + Esc("{\"IsActive\":0}")));
         Assert.Equal(new[] { "E-001", "E-002", "E-005" }, Codes("ReportParams=" + Esc("{\"ID_Company\":[1]}")));
+        Assert.Equal(new[] { "E-002" }, Codes("ReportParams=" + Esc("{\"Code\":\"E-002\"}")));
+        Assert.Equal(new[] { "E-001", "E-005" }, Codes("ReportParams=" + Esc("{\"Code\":[\"E-001\",\"E-005\"]}")));
+        Assert.Contains("<title>Blank Report</title>", s.Get("Viewer?ID=4").Body);
         Assert.Equal(new[] { "E-005" }, Codes("FilterString=" + Esc(B64("Salary > 40000")) + "&FullTextSearch=Tan"));
         var range = s.Get("Viewer?ID=1&DateRangeParameter=DateHired&DateRangeParameterValue=" + Esc("{\"startDate\":\"2020-01-01\",\"endDate\":\"2021-12-31\"}")).Body;
         Assert.Contains("From 2020/01/01 To 2021/12/31", range);
@@ -219,6 +231,8 @@ public class RuleTests
         Assert.Equal(new[] { 2 }, Ids(Rows(("SearchValue", "E-002"), ("SearchExpr", "Code,Name"), ("Skip", "0"))));
         Assert.Empty(Rows(("SearchValue", "O'Neil"), ("SearchExpr", "Name"), ("Skip", "0")));
         Assert.Empty(Rows(("SearchValue", "Dan"), ("SearchExpr", "Name"), ("Skip", "0")));
+        var withoutWhere = s.Post("JsApp/GetDataCollection", ("SQL", s.ListViewSource(1)), ("Key", "2")).Grid.Rows;
+        Assert.Equal("Ben Cruz", (string)Assert.Single(withoutWhere)["Name"]);
     }
 
     [Fact]
@@ -229,12 +243,17 @@ public class RuleTests
         Assert.Equal(3600m, (decimal)cart["TotalAmount"]);
         var order = $"{{\"ID_CartOrder\":{(int)cart["ID_CartOrder"]}}}";
         Assert.Equal("Cancelled", (string)Api("CartCancel", order)["Status"]);
-        // Errors of the store procedures answer null.
-        Assert.Null(Api("CartCheckOut", order));
-        Assert.Null(Api("CartCancel", order));
-        Assert.Null(Api("GetCartOrderStatus", "{\"ID_CartOrder\":999}"));
-        Assert.Null(Api("AddToCart", "{\"CustomerCode\":\"NOBODY\",\"Items\":[{\"Code\":\"ITM-004\",\"Quantity\":1}]}"));
-        Assert.Null(Api("AddToCart", "{\"CustomerCode\":\"CUST-002\",\"Items\":[]}"));
-        Assert.Null(Api("AddToCart", "{\"CustomerCode\":\"CUST-002\",\"Items\":[{\"Code\":\"ITM-006\",\"Quantity\":1}]}"));
+        // Errors of the store procedures answer 500 with their message.
+        void Refused(string action, string json, string message)
+        {
+            var answer = s.Api("api/Data/" + action, json);
+            Assert.Equal((500, true), (answer.Status, answer.Body.Contains(message)));
+        }
+        Refused("CartCheckOut", order, "Only a pending cart order can be checked out.");
+        Refused("CartCancel", order, "Only a pending cart order can be cancelled.");
+        Refused("GetCartOrderStatus", "{\"ID_CartOrder\":999}", "Cart order not found.");
+        Refused("AddToCart", "{\"CustomerCode\":\"NOBODY\",\"Items\":[{\"Code\":\"ITM-004\",\"Quantity\":1}]}", "Customer not found.");
+        Refused("AddToCart", "{\"CustomerCode\":\"CUST-002\",\"Items\":[]}", "The cart is empty.");
+        Refused("AddToCart", "{\"CustomerCode\":\"CUST-002\",\"Items\":[{\"Code\":\"ITM-006\",\"Quantity\":1}]}", "Item not found.");
     }
 }

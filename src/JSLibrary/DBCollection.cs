@@ -14,9 +14,9 @@ namespace JSLibrary
     /// </summary>
     public class DBCollection : IDisposable
     {
-        public string ToJson(string SQL)
+        public string ToJson(string SQL, IDictionary<string, object> Parameters = null)
         {
-            return JsonConvert.SerializeObject(GetDynamicObjectList(getDataTable(SQL)), Formatting.None,
+            return JsonConvert.SerializeObject(GetDynamicObjectList(getDataTable(SQL, Parameters)), Formatting.None,
                 new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore, DateFormatString = JSUtility.DATEFORMAT });
         }
 
@@ -53,19 +53,19 @@ namespace JSLibrary
             return list;
         }
 
-        public DataTable getDataTable(string SQL)
+        public DataTable getDataTable(string SQL, IDictionary<string, object> Parameters = null)
         {
             using (SqlConnection conn = JSCommon.GetSQLConnection())
             {
                 conn.Open();
-                return GetDataTable(SQL, conn, null);
+                return GetDataTable(SQL, conn, null, Parameters);
             }
         }
 
-        public static DataTable GetDataTable(string SQL, SqlConnection conn, SqlTransaction tran)
+        public static DataTable GetDataTable(string SQL, SqlConnection conn, SqlTransaction tran, IDictionary<string, object> Parameters = null)
         {
             var table = new DataTable();
-            new SqlDataAdapter(new SqlCommand(SQL, conn, tran) { CommandTimeout = JSUtility.SQL_COMMAND_TIMEOUT }).Fill(table);
+            new SqlDataAdapter(JSCommon.AddParameters(new SqlCommand(SQL, conn, tran) { CommandTimeout = JSUtility.SQL_COMMAND_TIMEOUT }, Parameters)).Fill(table);
             return table;
         }
 

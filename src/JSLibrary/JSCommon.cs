@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
@@ -24,6 +26,14 @@ namespace JSLibrary
             return new SqlConnection(GetSQLConnectionString());
         }
 
+        /// <summary>Adds the named values (null as DBNull) to the command's parameters.</summary>
+        public static SqlCommand AddParameters(SqlCommand Command, IDictionary<string, object> Parameters)
+        {
+            foreach (var p in Parameters ?? new Dictionary<string, object>())
+                Command.Parameters.AddWithValue(p.Key, p.Value ?? DBNull.Value);
+            return Command;
+        }
+
         public static class SQL
         {
             public static void Execute(string SQL)
@@ -45,12 +55,12 @@ namespace JSLibrary
             }
 
             /// <summary>The columns of a query's result (ColumnName, DataType, ...), one row each.</summary>
-            public static DataTable GetSQLSchema(string SQL, bool SchemaOnly = false)
+            public static DataTable GetSQLSchema(string SQL, bool SchemaOnly = false, IDictionary<string, object> Parameters = null)
             {
                 using (var conn = GetSQLConnection())
                 {
                     conn.Open();
-                    using (var reader = new SqlCommand(SQL, conn).ExecuteReader(SchemaOnly ? CommandBehavior.SchemaOnly : CommandBehavior.Default))
+                    using (var reader = AddParameters(new SqlCommand(SQL, conn), Parameters).ExecuteReader(SchemaOnly ? CommandBehavior.SchemaOnly : CommandBehavior.Default))
                         return reader.GetSchemaTable();
                 }
             }

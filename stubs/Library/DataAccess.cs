@@ -34,7 +34,11 @@ namespace DevExpress.DataAccess.Sql
 {
     public class SqlDataConnection { public string ConnectionString { get; set; } }
 
-    public abstract class SqlQuery { public string Name { get; set; } }
+    public abstract class SqlQuery
+    {
+        public string Name { get; set; }
+        public List<QueryParameter> Parameters { get; } = new List<QueryParameter>();
+    }
 
     public class CustomSqlQuery : SqlQuery
     {
@@ -52,7 +56,6 @@ namespace DevExpress.DataAccess.Sql
     public class StoredProcQuery : SqlQuery
     {
         public string StoredProcName { get; set; }
-        public List<QueryParameter> Parameters { get; } = new List<QueryParameter>();
     }
 
     // A query over one table's columns (the stand-in keeps no database schema).

@@ -1,12 +1,12 @@
-// Stand-in for the ExcelDataReader 2.x API (namespace Excel): ExcelReaderFactory.CreateBinaryReader, IsFirstRowAsColumnNames
-// and AsDataSet, handing on to ExcelDataReader 3.6.0's reader (which reads .xls and .xlsx).
+// Stand-in for the ExcelDataReader 2.x API (namespace Excel): ExcelReaderFactory.CreateBinaryReader, IsFirstRowAsColumnNames,
+// AsDataSet and Dispose, handing on to ExcelDataReader 3.6.0's reader (which reads .xls and .xlsx).
 using System;
 using System.Data;
 using System.IO;
 
 namespace Excel
 {
-    public interface IExcelDataReader
+    public interface IExcelDataReader : IDisposable
     {
         bool IsFirstRowAsColumnNames { get; set; }
         DataSet AsDataSet();
@@ -47,9 +47,10 @@ namespace Excel
                         else table.Rows.Add(values);
                     }
                 } while (inner.NextResult());
-                inner.Dispose();
                 return set;
             }
+
+            public void Dispose() => inner.Dispose();
         }
     }
 }

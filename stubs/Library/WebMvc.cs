@@ -48,14 +48,14 @@ namespace DevExpress.Web.Mvc
                     {
                         cmd.CommandType = CommandType.StoredProcedure;
                         cmd.CommandText = sp.StoredProcName;
-                        foreach (var p in sp.Parameters)
-                        {
-                            object v = p.Value;
-                            if (v != null && p.Type != null && !p.Type.IsInstanceOfType(v)) v = Convert.ChangeType(v, p.Type, CultureInfo.InvariantCulture);
-                            cmd.Parameters.AddWithValue(p.Name.StartsWith("@") ? p.Name : "@" + p.Name, v ?? DBNull.Value);
-                        }
                     }
                     else cmd.CommandText = query is SelectQuery s ? s.GetSql(ds.DBSchema) : ((CustomSqlQuery)query).Sql;
+                    foreach (var p in query.Parameters)
+                    {
+                        object v = p.Value;
+                        if (v != null && p.Type != null && !p.Type.IsInstanceOfType(v)) v = Convert.ChangeType(v, p.Type, CultureInfo.InvariantCulture);
+                        cmd.Parameters.AddWithValue(p.Name.StartsWith("@") ? p.Name : "@" + p.Name, v ?? DBNull.Value);
+                    }
                     conn.Open();
                     using (var r = cmd.ExecuteReader())
                     {

@@ -180,13 +180,13 @@ namespace ElviVia.API {
 
                 switch (SQL) {
                     case "pEPP_CartOrderToSalesOrder":
-                        File.AppendAllText(FilePath + "\\ApprovedCartOrder_" + DateTime.Now.ToString("yyyyMMddhhmmsss") + ".txt", job);
+                        File.AppendAllText(FilePath + "\\ApprovedCartOrder_" + DateTime.Now.ToString("yyyyMMddHHmmsss") + ".txt", job);
                         break;
                     case "pEPP_CartOrderCancel":
-                        File.AppendAllText(FilePath + "\\CartOrderCancel_" + DateTime.Now.ToString("yyyyMMddhhmmsss") + ".txt", job);
+                        File.AppendAllText(FilePath + "\\CartOrderCancel_" + DateTime.Now.ToString("yyyyMMddHHmmsss") + ".txt", job);
                         break;
                     case "pEPP_CreateCartOrder":
-                        File.AppendAllText(FilePath + "\\CartOrder_" + DateTime.Now.ToString("yyyyMMddhhmmsss") + ".txt", job);
+                        File.AppendAllText(FilePath + "\\CartOrder_" + DateTime.Now.ToString("yyyyMMddHHmmsss") + ".txt", job);
                         break;
                     default:
                         break;
@@ -195,7 +195,8 @@ namespace ElviVia.API {
 
                 Result = JSUtility._ExecSQLProc(null, SQL, job);
             } catch (Exception e) {
-                File.AppendAllText(FilePath + "\\CartOrder_" + DateTime.Now.ToString("yyyyMMddhhmmsss") + "_ERROR.txt", job + Environment.NewLine + "//" + e.Message);
+                File.AppendAllText(FilePath + "\\CartOrder_" + DateTime.Now.ToString("yyyyMMddHHmmsss") + "_ERROR.txt", job + Environment.NewLine + "//" + e.Message);
+                throw;
             }
             var JsonResult = JsonConvert.SerializeObject(Result, Formatting.Indented, new JsonSerializerSettings {
                 ReferenceLoopHandling = ReferenceLoopHandling.Ignore,

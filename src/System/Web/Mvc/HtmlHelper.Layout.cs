@@ -60,8 +60,12 @@ namespace System.Web.Mvc
 
         public static string RandomString()
         {
-            return new string(Enumerable.Repeat("ABCDEFGHIJKLMNOPQRSTUVWXYZ", 10)
-                .Select(s => s[random.Next(s.Length)]).ToArray());
+            // Random is not thread-safe, so concurrent requests take turns with it.
+            lock (random)
+            {
+                return new string(Enumerable.Repeat("ABCDEFGHIJKLMNOPQRSTUVWXYZ", 10)
+                    .Select(s => s[random.Next(s.Length)]).ToArray());
+            }
         }
 
 
