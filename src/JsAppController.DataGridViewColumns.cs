@@ -27,84 +27,84 @@ namespace DrateRo.Controllers
         private string DataGridViewColumns(string PropertyName, dynamic ListView)
         {
             List<string> lstCol = new List<string>();
-            foreach (dynamic CEReverseDetailsXML in ListView.ModeListViewDetails)
+            foreach (dynamic detail in ListView.ModeListViewDetails)
             {
                 // A null IsVisible counts as visible. Only an explicit false hides the column.
-                if (CEReverseDetailsXML.IsVisible != false)
+                if (detail.IsVisible != false)
                 {
-                    string s1 = "ID_Column : " + CEReverseDetailsXML.ID;
-                    string s2 = null;
-                    if (CEReverseDetailsXML.ID_ModelProperty != null)
+                    string idColumn = "ID_Column : " + detail.ID;
+                    string idModelProperty = null;
+                    if (detail.ID_ModelProperty != null)
                     {
-                        s2 = "ID_ModelProperty : " + CEReverseDetailsXML.ID_ModelProperty;
+                        idModelProperty = "ID_ModelProperty : " + detail.ID_ModelProperty;
                     }
 
-                    string s3 = "data:'" + CEReverseDetailsXML.Name + "'";
-                    string s4 = "caption:'" + CEReverseDetailsXML.Caption + "'";
-                    string s5 = (CEReverseDetailsXML.Width > 0) ? ("width:" + CEReverseDetailsXML.Width) : null;
-                    string s6 = null;
-                    string s7 = null;
+                    string data = "data:'" + detail.Name + "'";
+                    string caption = "caption:'" + detail.Caption + "'";
+                    string width = (detail.Width > 0) ? ("width:" + detail.Width) : null;
+                    string type = null;
+                    string format = null;
                     // readOnly is emitted only when IsAllowEdit is explicitly false.
                     // AllowEdit:false below is also emitted when it is null, so a null setting
                     // yields AllowEdit:false without readOnly.
-                    string s8 = (CEReverseDetailsXML.IsAllowEdit == false) ? "readOnly:true" : null;
-                    string s9 = (CEReverseDetailsXML.IsAllowEdit != true) ? "AllowEdit:false" : null;
-                    string s10 = null;
-                    string s11 = null;
-                    string s12 = null;
-                    string s13 = null;
-                    string s14 = null;
+                    string readOnly = (detail.IsAllowEdit == false) ? "readOnly:true" : null;
+                    string allowEdit = (detail.IsAllowEdit != true) ? "AllowEdit:false" : null;
+                    string editor = null;
+                    string className = null;
+                    string dataSource = null;
+                    string sql = null;
+                    string displayProperty = null;
 
                     // ID_Type goes through ToString and Int32.Parse, so a non-numeric value throws
                     // FormatException. A number not handled below leaves the type and format
                     // unset.
-                    int colDataType = (CEReverseDetailsXML.ID_Type != null) ? Int32.Parse(CEReverseDetailsXML.ID_Type.ToString()) : -1;
+                    int colDataType = (detail.ID_Type != null) ? Int32.Parse(detail.ID_Type.ToString()) : -1;
                     if (colDataType != -1)
                     {
                         switch (colDataType)
                         {
                             case 2:
-                                s6 = "type:'numeric'";
+                                type = "type:'numeric'";
                                 break;
                             case 3:
-                                s6 = "type:'checkbox'";
-                                s11 = "className:'htCenter htMiddle'";
+                                type = "type:'checkbox'";
+                                className = "className:'htCenter htMiddle'";
                                 break;
                             case 4:
                             // Types 4 and 5 share the numeric type with two decimals and thousands
                             // grouping, e.g. 1234.5 shows as 1,234.50.
                             case 5:
-                                s6 = "type:'numeric'";
-                                s7 = "format:'0,0.00'";
+                                type = "type:'numeric'";
+                                format = "format:'0,0.00'";
                                 break;
                         }
                     }
 
-                    int id_ControlType = (CEReverseDetailsXML.ID_ControlType != null) ? Int32.Parse(CEReverseDetailsXML.ID_ControlType.ToString()) : -1;
-                    bool isRequired = CEReverseDetailsXML.IsRequired;
+                    int id_ControlType = (detail.ID_ControlType != null) ? Int32.Parse(detail.ID_ControlType.ToString()) : -1;
+                    bool isRequired = detail.IsRequired;
                     if (id_ControlType != -1)
                     {
                         switch (id_ControlType) {
                             case 17:
-                                s10 = "dxListView";
+                                editor = "dxListView";
                                 // Unlike the select box, this encrypts DataSource without checking
                                 // it for null.
-                                s13 = HtmlHelperExtensions._EncryptSQL(CEReverseDetailsXML.DataSource, forceMinify);
+                                sql = HtmlHelperExtensions._EncryptSQL(detail.DataSource, forceMinify);
                                 break;
                             case 3:
-                                s10 = "dxSelectBox";
-                                if (CEReverseDetailsXML.DataSource != null)
+                                editor = "dxSelectBox";
+                                if (detail.DataSource != null)
                                 {
                                     // With IsLoadData the query runs now and its rows are embedded
                                     // in the column definition. Otherwise only the encrypted SQL
                                     // is sent, for the client to request the data later.
-                                    if (CEReverseDetailsXML.IsLoadData == true)
+                                    if (detail.IsLoadData == true)
                                     {
-                                        s12 = "dataSource : " + JsonHelper.ConvertDataTabletoString(new DBCollection().getDataTable(CEReverseDetailsXML.DataSource));
+                                        dataSource = "dataSource : " + JsonHelper.ConvertDataTabletoString(new DBCollection().getDataTable(detail.DataSource));
                                     }
                                     else
                                     {
-                                        s13 = HtmlHelperExtensions._EncryptSQL(CEReverseDetailsXML.DataSource, forceMinify);
+                                        sql = HtmlHelperExtensions._EncryptSQL(detail.DataSource, forceMinify);
                                     }
                                 }
                                 break;
@@ -113,36 +113,36 @@ namespace DrateRo.Controllers
 
                     // The editor and SQL values are wrapped only after both switches, so a null
                     // stays null and emits no key.
-                    s10 = (s10 != null) ? ("editor: '" + s10 + "'") : null;
-                    s13 = (s13 != null) ? ("SQL:'" + s13 + "'") : null;
+                    editor = (editor != null) ? ("editor: '" + editor + "'") : null;
+                    sql = (sql != null) ? ("SQL:'" + sql + "'") : null;
 
-                    if (CEReverseDetailsXML.DisplayProperty != null)
+                    if (detail.DisplayProperty != null)
                     {
-                        s14 = "DisplayProperty:'" + CEReverseDetailsXML.DisplayProperty + "'";
+                        displayProperty = "DisplayProperty:'" + detail.DisplayProperty + "'";
                     }
 
-                    string s15 = null;
-                    string s16 = null;
+                    string validator = null;
+                    string isValidated = null;
                     // Every numeric type (2, 4 and 5) gets no validator or IsValidated function,
                     // so a required numeric column is flagged only through IsRequired.
-                    if (s6 != "type:'numeric'")
+                    if (type != "type:'numeric'")
                     {
-                        s15 = "validator : _.ColumnValidator";
+                        validator = "validator : _.ColumnValidator";
                         // When the column is required, a null value fails validation. Otherwise
                         // the generated function always returns true.
-                        s16 = "IsValidated : function(c,value) { \r\n" +
+                        isValidated = "IsValidated : function(c,value) { \r\n" +
                                 "                    " + (isRequired ? "if (     value === null) return false;" : "") + "\r\n" +
                                 "                        return true;\r\n" +
                                 "                    }";
                     }
 
-                    var v1 = "currentColClassName: 'currentColumn'";
-                    var v2 = isRequired ? "IsRequired : true" : null;
+                    var currentColClassName = "currentColClassName: 'currentColumn'";
+                    var required = isRequired ? "IsRequired : true" : null;
 
                     // Null entries are dropped, so an unset setting produces no key at all.
                     // allowInvalid is always present.
                     lstCol.Add("{" + string.Join(",",
-                        new string[] { s3, s1, s2, s4, s5, s6, s7, s10, s9, s13, s12, s8, s14, s11, s15, "allowInvalid: true", s16, v1, v2 }.Where(s => s != null).ToArray()) + "}");
+                        new string[] { data, idColumn, idModelProperty, caption, width, type, format, editor, allowEdit, sql, dataSource, readOnly, displayProperty, className, validator, "allowInvalid: true", isValidated, currentColClassName, required }.Where(s => s != null).ToArray()) + "}");
                 }
             }
 
