@@ -42,13 +42,13 @@ namespace DrateRo.Controllers
         [HttpPost]
         public ActionResult GetCurrentObject()
         {
-            dynamic ID_Session = Session["CurrentUser"];
+            dynamic CurrentUser = Session["CurrentUser"];
 
             if (Request["DataSourceKey"] != null)
             {
                 string DataSourceKey = Request["DataSourceKey"].ToString();
 
-                string DataSource1 = Session[DataSourceKey].ToString();
+                string SessionDataSource = Session[DataSourceKey].ToString();
 
                 string prms = null;
                 if (Request["params"] != null)
@@ -57,7 +57,7 @@ namespace DrateRo.Controllers
                
                 }
 
-                var obj = JSUtility._ExecSQLProc(ID_Session, DataSource1, prms, true, -1);
+                var obj = JSUtility._ExecSQLProc(CurrentUser, SessionDataSource, prms, true, -1);
 
                 return Json(JsonConvert.SerializeObject(obj, Formatting.Indented, new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore, DateFormatString = JSUtility.DATEFORMAT }), JsonRequestBehavior.AllowGet);
             }
@@ -72,17 +72,16 @@ namespace DrateRo.Controllers
             dynamic ret = null;
 
 
-            string prms1 = Request["params"] == null ? null : Request["params"] == "null" ? null : Request["params"].ToString();
-            if (prms1 != null)
+            string parameters = Request["params"] == null ? null : Request["params"] == "null" ? null : Request["params"].ToString();
+            if (parameters != null)
             {
-                var obj1 = JSUtility._ExecSQLProc(ID_Session, DataSource, prms1, true, ID_CurrentObject);
-                ret = obj1;
+                ret = JSUtility._ExecSQLProc(CurrentUser, DataSource, parameters, true, ID_CurrentObject);
             }
             else
             {
                 using (DBCollection DBC = new DBCollection())
                 {
-                    ret = (DBC.GetDynamicObject("EXEC " + DataSource + " @ID = " + ID_CurrentObject + " , @ID_Session = " + ID_Session.ID_Session));
+                    ret = (DBC.GetDynamicObject("EXEC " + DataSource + " @ID = " + ID_CurrentObject + " , @ID_Session = " + CurrentUser.ID_Session));
                 }
             }
 
@@ -101,10 +100,7 @@ namespace DrateRo.Controllers
         [HttpPost]
         public ActionResult GetDataCollection()
         {
-            string DataSource = Request["SQL"];
-
-            DataSource = StringCipher.Decrypt(DataSource, StringCipher.passPhrase);
-            string SQL = DataSource;
+            string SQL = StringCipher.Decrypt(Request["SQL"], StringCipher.passPhrase);
 
             if (Request.Form.AllKeys.Contains("Key"))
             {
@@ -153,8 +149,8 @@ namespace DrateRo.Controllers
 
         public ActionResult GetScript()
         {
-            dynamic ID_Session = Session["CurrentUser"];
-            ViewBag.IsDebug = ID_Session.IsDeveloperMode;
+            dynamic CurrentUser = Session["CurrentUser"];
+            ViewBag.IsDebug = CurrentUser.IsDeveloperMode;
             if (Request["ID"] != null)
             {
                 ViewBag.ID = int.Parse(Request["ID"].ToString());
@@ -165,20 +161,20 @@ namespace DrateRo.Controllers
                 ViewBag.ViewName = Request["ViewName"].ToString();
             }
 
-            var T = Request["Url"].ToString();
-            ViewBag.CurrentUser = ID_Session;
-            if (!StaysInsideViewsFolder(T))
+            var url = Request["Url"].ToString();
+            ViewBag.CurrentUser = CurrentUser;
+            if (!StaysInsideViewsFolder(url))
             {
                 return HttpNotFound();
             }
 
-            string controllerName = "~/App_Content/ViewControllers/" + T + ".cshtml";
+            string controllerName = "~/App_Content/ViewControllers/" + url + ".cshtml";
 
             string path = System.Configuration.ConfigurationManager.AppSettings["AppContentPath"];
             if (!String.IsNullOrEmpty(path))
-                controllerName = path + "/App_Content/ViewControllers/" + T + ".cshtml";
+                controllerName = path + "/App_Content/ViewControllers/" + url + ".cshtml";
             
-            if(T.Contains("VC_HomeController"))
+            if(url.Contains("VC_HomeController"))
                 ViewBag.TabLimit = JSCommon.SQL.ExecuteScalar("SELECT ISNULL(IntValue,6) FROM dbo.tSetting WHERE ID = 2");
 
             return View(controllerName);

@@ -35,7 +35,6 @@ namespace DrateRo.Controllers
             // before anything is built.
             int ID = int.Parse(Request["ID"].ToString());
             string viewName = Request["ViewName"].ToString();
-            string isModal = Request["IsModal"];
 
             // Only "1" turns minify on and a missing value leaves it off; any other non-numeric
             // value throws.
@@ -57,11 +56,11 @@ namespace DrateRo.Controllers
             var columns = (IEnumerable<dynamic>) ViewBag.ListViewModelObject.ModeListViewDetails;
             var arrayColumn = new List<string>();
 
-            var s = Session["IsDevelopersMode"] != null ? bool.Parse(Session["IsDevelopersMode"].ToString()) : false;
+            var isDevelopersMode = Session["IsDevelopersMode"] != null ? bool.Parse(Session["IsDevelopersMode"].ToString()) : false;
 
             // Minify overrides developer mode for this controller, but the model's IsDeveloperMode
             // below still takes the raw session value.
-            this.IsDeveloperMode = s;
+            this.IsDeveloperMode = isDevelopersMode;
             if (forceMinify)
             {
                 this.IsDeveloperMode = false;
@@ -71,12 +70,6 @@ namespace DrateRo.Controllers
             
             // Builds a script array literal from the column entries; no columns gives "[]".
             ViewBag.DataColumns = "[" + string.Join("\n, ", arrayColumn) + "]";
-
-            if (!s)
-            {
-                string field = columns.Where(c => c.Name != "ID").Select(c => (string)c.Name).FirstOrDefault();
-                
-            }
 
             List<string> columnItems = new List<string>();
 
@@ -92,13 +85,13 @@ namespace DrateRo.Controllers
                 }
             }
             
-            var summaryColumns = ((IEnumerable<dynamic>) ViewBag.ListViewModelObject.ModeListViewDetails).Where(d => d.ID_SummaryType != null).ToList();
+            var summaryColumns = columns.Where(d => d.ID_SummaryType != null).ToList();
             var arraySummary = new List<string>();
-            foreach (var s1 in summaryColumns)
+            foreach (var summaryColumn in summaryColumns)
             {
                 var summaryType = "SUM";
                 // Any ID_SummaryType other than Sum, Avarage or Count keeps the SUM default.
-                switch (int.Parse(s1.ID_SummaryType.ToString()))
+                switch (int.Parse(summaryColumn.ID_SummaryType.ToString()))
                 {
                     case (int) SummaryType.Sum :
                         summaryType = "SUM";
@@ -117,13 +110,13 @@ namespace DrateRo.Controllers
                 // formatted as 'n3'.
                 arraySummary.Add(@"
                     {
-                        name:  '" + s1.Name + @"_Summary',
-                        showInColumn: '" + s1.Name + @"',
+                        name:  '" + summaryColumn.Name + @"_Summary',
+                        showInColumn: '" + summaryColumn.Name + @"',
                         summaryType: 'custom',
                         type : '" + summaryType + @"',
                         customizeText : function() { 
-                            " + (s1.Precision == null ? @"return _.$Summary." + s1.Name + @" == undefined ? '0.00' : Globalize.format(_.$Summary." + s1.Name + @" ,'n2');"
-                            : @"return _.$Summary." + s1.Name + @" == undefined ? Globalize.format(0,'n" + s1.Precision + @"') : Globalize.format(_.$Summary." + s1.Name + @" ,'n" + s1.Precision + @"')" )
+                            " + (summaryColumn.Precision == null ? @"return _.$Summary." + summaryColumn.Name + @" == undefined ? '0.00' : Globalize.format(_.$Summary." + summaryColumn.Name + @" ,'n2');"
+                            : @"return _.$Summary." + summaryColumn.Name + @" == undefined ? Globalize.format(0,'n" + summaryColumn.Precision + @"') : Globalize.format(_.$Summary." + summaryColumn.Name + @" ,'n" + summaryColumn.Precision + @"')" )
                             + @"
                             
 
@@ -138,16 +131,16 @@ namespace DrateRo.Controllers
                 gridContextMenu.Append("SummaryColumns = [" + string.Join(",", arraySummary) + "];");
             }
 
-            if (((IEnumerable<dynamic>)((IEnumerable<dynamic>) ViewBag.ListViewModelObject.ModeListViewDetails).ToArray().Where(c => c.Name == "ID_CreatedBy")).Count() > 0)
+            if (columns.Where(c => c.Name == "ID_CreatedBy").Count() > 0)
             {
                 // Added only when the view includes an ID_CreatedBy column.
                 gridContextMenu.Append("_.IsHasCreatedByColumn = true;");
             }
-            ViewBag.ListViewModelObject.IsDeveloperMode = s;
+            ViewBag.ListViewModelObject.IsDeveloperMode = isDevelopersMode;
 
 
             // DisplayProperty falls back to PropertyName when it is null.
-            ViewBag.SearchColumns = JsonConvert.SerializeObject(((IEnumerable<dynamic>)((IEnumerable<dynamic>)ViewBag.ListViewModelObject.ModeListViewDetails).Where(c => c.IsSearchColumn == true)).Select( c => new { ID = c.ID, DisplayProperty = c.DisplayProperty == null ? c.PropertyName : c.DisplayProperty, Caption = c.Caption  }).ToList());
+            ViewBag.SearchColumns = JsonConvert.SerializeObject(columns.Where(c => c.IsSearchColumn == true).Select( c => new { ID = c.ID, DisplayProperty = c.DisplayProperty == null ? c.PropertyName : c.DisplayProperty, Caption = c.Caption  }).ToList());
             ViewBag.GridContextMenus = gridContextMenu.ToString();
             
             ViewBag.forceMinify = forceMinify;

@@ -61,10 +61,10 @@ namespace DrateRo.Controllers
             string SQL = Request["SQL"].ToString();
             SQL = StringCipher.Decrypt(SQL, StringCipher.passPhrase);
             string Params = Request["Params"];
-            dynamic _Data = JSUtility._ExecSQLProc(CurrentUser, SQL, Params, true, -1);
+            dynamic currentObject = JSUtility._ExecSQLProc(CurrentUser, SQL, Params, true, -1);
 
-            var jsonResult = Json(JsonConvert.SerializeObject(_Data, Newtonsoft.Json.Formatting.Indented, new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore, DateFormatString = JSUtility.DATEFORMAT }), JsonRequestBehavior.AllowGet);
-            ((JsonResult)jsonResult).MaxJsonLength = int.MaxValue;
+            var jsonResult = Json(JsonConvert.SerializeObject(currentObject, Newtonsoft.Json.Formatting.Indented, new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore, DateFormatString = JSUtility.DATEFORMAT }), JsonRequestBehavior.AllowGet);
+            jsonResult.MaxJsonLength = int.MaxValue;
             return jsonResult;
         }
 
@@ -86,14 +86,13 @@ namespace DrateRo.Controllers
             if (!(string.IsNullOrEmpty(AppContentPath))) {
                 DirectoryPath = AppContentPath + "/App_Content/ViewControllers";
             }
-            DirectoryInfo DInfo = new DirectoryInfo(Server.MapPath(DirectoryPath));
-            FileInfo[] FilePaths =  DInfo.GetFiles("*.cshtml",System.IO.SearchOption.AllDirectories);
-            List<object> DList = new List<object>();
-            foreach (FileInfo w in FilePaths) {
-                dynamic val = new { Path = w.FullName, Name = w.Name };
-                DList.Add(val);
+            DirectoryInfo directory = new DirectoryInfo(Server.MapPath(DirectoryPath));
+            FileInfo[] FilePaths =  directory.GetFiles("*.cshtml",System.IO.SearchOption.AllDirectories);
+            List<object> files = new List<object>();
+            foreach (FileInfo file in FilePaths) {
+                files.Add(new { Path = file.FullName, Name = file.Name });
             }
-            return Json( JsonConvert.SerializeObject(DList, Newtonsoft.Json.Formatting.Indented, new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore, DateFormatString = JSUtility.DATEFORMAT }), JsonRequestBehavior.AllowGet);
+            return Json( JsonConvert.SerializeObject(files, Newtonsoft.Json.Formatting.Indented, new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore, DateFormatString = JSUtility.DATEFORMAT }), JsonRequestBehavior.AllowGet);
         }
         [HttpPost]
         public ActionResult GetViewScript()
@@ -101,12 +100,12 @@ namespace DrateRo.Controllers
             string DirectoryPath = Request["DirectoryPath"].ToString();
             if (Request["ID_Model"] != null)
             {
-                string ss = "~/App_Content/ViewControllers/" + DirectoryPath + ".cshtml";
+                string viewPath = "~/App_Content/ViewControllers/" + DirectoryPath + ".cshtml";
                 string AppContentPath = System.Configuration.ConfigurationManager.AppSettings["AppContentPath"];
                 if (!(string.IsNullOrEmpty(AppContentPath))) {
-                    ss = AppContentPath + "/App_Content/ViewControllers/" + DirectoryPath + ".cshtml";
+                    viewPath = AppContentPath + "/App_Content/ViewControllers/" + DirectoryPath + ".cshtml";
                 }
-                DirectoryPath = Server.MapPath(ss);
+                DirectoryPath = Server.MapPath(viewPath);
             }
             if (!IsViewControllerPath(DirectoryPath))
             {
@@ -146,11 +145,11 @@ namespace DrateRo.Controllers
             if (file != null && file.ContentLength > 0)
             {
                 using (var stream = file.InputStream)
-                using (Excel.IExcelDataReader _Excel = Excel.ExcelReaderFactory.CreateBinaryReader(stream))
+                using (Excel.IExcelDataReader excelReader = Excel.ExcelReaderFactory.CreateBinaryReader(stream))
                 {
-                    _Excel.IsFirstRowAsColumnNames = true;
+                    excelReader.IsFirstRowAsColumnNames = true;
 
-                    var result = _Excel.AsDataSet();
+                    excelReader.AsDataSet();
                 }
             }
             return Json("", JsonRequestBehavior.AllowGet);
@@ -168,7 +167,6 @@ namespace DrateRo.Controllers
         [HttpPost]
         public ActionResult DeleteFileAttachments()
         {
-            object CurrentUser = Session["CurrentUser"];
             int ID_FileAttachment_Detail = int.Parse(Request["ID_FileAttachment_Detail"].ToString());
             JSCommon.SQL.Execute("UPDATE tFileAttachment_Detail SET isActive = 0 WHERE ID = " + ID_FileAttachment_Detail);
 

@@ -65,7 +65,7 @@ namespace DrateRo.Controllers
                     SQLCmd.Parameters.AddWithValue("@Name", Request["ReportName"].ToString());
                     SQLCmd.Parameters.AddWithValue("@Title", Request["ReportName"].ToString());
                     SQLCmd.Parameters.AddWithValue("@IsActive", true);
-                    SQLCmd.Parameters.AddWithValue("@ReportFile", reportFileName.Split('.')[0].ToString());
+                    SQLCmd.Parameters.AddWithValue("@ReportFile", reportFileName.Split('.')[0]);
 
                     var SQLReader = SQLCmd.ExecuteReader();
                     SQLReader.Read();
@@ -109,22 +109,22 @@ namespace DrateRo.Controllers
 
                                 //varchar = 167,  date = 40,  datetime = 61,  decimal = 106,  nvarchar = 231
 
-                                var ContolType = 1;//textbox
+                                var ControlType = 1;//textbox
                                 switch (parameterSystemType)
                                 {
                                     case 56://int
-                                        ContolType = 2;// number
+                                        ControlType = 2;// number
                                         break;
                                     case 61://datetime
                                     case 40://date
                                     case 41://time
-                                        ContolType = 6;// datebox
+                                        ControlType = 6;// datebox
                                         break;
                                     case 104://bit
-                                        ContolType = 3;// checkbox
+                                        ControlType = 3;// checkbox
                                         break;
                                     case 106://decimal
-                                        ContolType = 4;// numberrange
+                                        ControlType = 4;// numberrange
                                         break;
                                 }
 
@@ -162,7 +162,7 @@ namespace DrateRo.Controllers
                                                         NULL , -- ID_ControlType - int
                                                         @ParameterName , -- Caption - varchar(100)
                                                         NULL , -- DataSource - varchar(max)
-                                                        " + ContolType + @" , -- ID_PropertyType - int
+                                                        " + ControlType + @" , -- ID_PropertyType - int
                                                         NULL , -- FormatKey - varchar(100)
                                                         0 , -- SeqNo - int
                                                         NULL  -- IsReportDateFilter - bit

@@ -35,10 +35,10 @@ namespace DrateRo.Controllers
             int id = int.Parse(currObj["ID"].ToString());
 
             var CurrentUser = Session["CurrentUser"];
-            IDictionary<string, object> eo = new ExpandoObject();
+            IDictionary<string, object> storedFiles = new ExpandoObject();
 
-            var dtImage = PrepareDataTableType("UserType");
-            DataRow dr = dtImage.NewRow();
+            var dtUser = PrepareDataTableType("UserType");
+            DataRow dr = dtUser.NewRow();
 
             if (Request.Files.Count > 0)
             {
@@ -75,14 +75,14 @@ namespace DrateRo.Controllers
                             using (FileStream fileStream = System.IO.File.Create(Path.Combine(Server.MapPath(location), storedFileName)))
                             {
                                 myStream.CopyTo(fileStream);
-                                eo[propName] = location + storedFileName;
+                                storedFiles[propName] = location + storedFileName;
                             }
                         }
                     }
                 }
             }
 
-            foreach (DataColumn col in dtImage.Columns)
+            foreach (DataColumn col in dtUser.Columns)
             {
                 if (currObj[col.ColumnName] == null)
                 {
@@ -107,10 +107,10 @@ namespace DrateRo.Controllers
                 
             }
 
-            if(eo.ContainsKey("ImageFile"))
-                dr["ImageFile"] = eo["ImageFile"].ToString();
+            if(storedFiles.ContainsKey("ImageFile"))
+                dr["ImageFile"] = storedFiles["ImageFile"].ToString();
 
-            dtImage.Rows.Add(dr);
+            dtUser.Rows.Add(dr);
 
             using (SqlConnection myConnection = JSCommon.GetSQLConnection())
             {
@@ -123,7 +123,7 @@ namespace DrateRo.Controllers
 
                 myCommand.Parameters.Clear();
 
-                SqlParameter param = myCommand.Parameters.AddWithValue("@UserType", dtImage);
+                SqlParameter param = myCommand.Parameters.AddWithValue("@UserType", dtUser);
                 param.SqlDbType = SqlDbType.Structured;
 
                 //select session
@@ -162,11 +162,11 @@ namespace DrateRo.Controllers
                 {
                     var height = (int)(img.Height / ((double)img.Width / width));
 
-                    using (var ms = new Bitmap(img, width, height))
+                    using (var resized = new Bitmap(img, width, height))
                     {
                         // The returned image reads from this stream for as long as it lives, so it stays open.
                         var stream = new MemoryStream();
-                        ms.Save(stream, img.RawFormat);
+                        resized.Save(stream, img.RawFormat);
                         return Image.FromStream(stream);
                     }
                 }
@@ -204,12 +204,12 @@ namespace DrateRo.Controllers
                     {
                         using (Stream myStream = hpf.InputStream)
                         {
-                            string fn = hpf.FileName;
-                            if (Array.IndexOf(ImageExtensions, Path.GetExtension(fn).ToLower()) < 0)
+                            string uploadedName = hpf.FileName;
+                            if (Array.IndexOf(ImageExtensions, Path.GetExtension(uploadedName).ToLower()) < 0)
                             {
                                 throw new Exception("Only image files can be uploaded.");
                             }
-                            string FileName = Guid.NewGuid().ToString() + Path.GetExtension(fn);
+                            string FileName = Guid.NewGuid().ToString() + Path.GetExtension(uploadedName);
 
                             string ImageDir = location + FileName;
                             ImageDir = ImageDir.Replace("~/", "");
@@ -220,9 +220,9 @@ namespace DrateRo.Controllers
                                 try
                                 {
                                     fileStream.Position = 0;
-                                    Image t = Image.FromStream(fileStream);
+                                    Image picture = Image.FromStream(fileStream);
 
-                                    Image thumbImg = FixedSize(t, 120, 120);
+                                    Image thumbImg = FixedSize(picture, 120, 120);
 
                                     string thumbFolder = Path.Combine("~/App_Content/Image/", "Thumbnails");
                                     string ImageLocation = Server.MapPath(thumbFolder);
@@ -230,7 +230,7 @@ namespace DrateRo.Controllers
 
                                     thumbImg.Save(ImageLocation);
                                     thumbImg.Dispose();
-                                    t.Dispose();
+                                    picture.Dispose();
 
                                     using (SqlConnection myConnection = JSCommon.GetSQLConnection())
                                     {

@@ -16,8 +16,6 @@ namespace DrateRo.Controllers
 
             if(CurrentUser != null)
             {
-                var currentUser = Session["CurrentUser"];
-
                 return RedirectToAction("Index", "Home");
             }
 
@@ -30,8 +28,8 @@ namespace DrateRo.Controllers
             string Username = Request["Username"].ToString();
             string Password = Request["Password"].ToString();
 
-            dynamic d = GetCurrentUser(Username, Password);
-            return Json(JsonConvert.SerializeObject(d, Formatting.Indented, new JsonSerializerSettings()
+            dynamic user = GetCurrentUser(Username, Password);
+            return Json(JsonConvert.SerializeObject(user, Formatting.Indented, new JsonSerializerSettings()
             {
                 ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
                 DateFormatString = JSUtility.DATEFORMAT
@@ -59,11 +57,11 @@ namespace DrateRo.Controllers
             {
                 string[] HostNameParts = Dns.GetHostEntry(Request.ServerVariables["remote_addr"]).HostName.Split('.');
                 machine_name = Environment.MachineName;
-                remote_host = HostNameParts[0].ToString();
+                remote_host = HostNameParts[0];
             }
-            catch(Exception OMG)
+            catch(Exception ex)
             {
-                Console.Write(OMG.Message);
+                Console.Write(ex.Message);
                 machine_name = "(Unknown)";
                 remote_host = "(Unknown)";
             }
@@ -89,19 +87,17 @@ namespace DrateRo.Controllers
 
                 CurrentUser.Status = 1;
 
-                string ID_Session = CurrentUser.ID_Session.ToString();
-
                 Session.Clear();
 
                 CurrentUser.IsDeveloperMode =
                     (CurrentUser.ID == 1 ||
-                    CurrentUser.IsSystemUser == true) ? true : false;
+                    CurrentUser.IsSystemUser == true);
 
                 Session["CurrentUser"] = CurrentUser;
 
                 Session["IsDevelopersMode"] =
                     (CurrentUser.ID == 1 ||
-                    CurrentUser.IsSystemUser == true) ? true : false;
+                    CurrentUser.IsSystemUser == true);
             }
             catch(Exception ex)
             {
