@@ -64,7 +64,7 @@ namespace DrateRo.Controllers
         [HttpPost]
         public ActionResult DeleteModelObject()
         {
-            var iD_Model = int.Parse(Request["ID_Model"].ToString());
+            var ID_Model = int.Parse(Request["ID_Model"].ToString());
             dynamic CurrentUser = Session["CurrentUser"];
             SqlTransaction sqlTransaction = null;
 
@@ -79,17 +79,17 @@ namespace DrateRo.Controllers
                 {
                     sqlTransaction = cn.BeginTransaction();
                     string idList = ToIdList(_items);
-                    DataTable dt = DBCollection.GetDataTable("SELECT * FROM _tModel WHERE ID = " + iD_Model, cn, sqlTransaction);
+                    DataTable dt = DBCollection.GetDataTable("SELECT * FROM _tModel WHERE ID = " + ID_Model, cn, sqlTransaction);
                     String ModelName = (dt.Rows[0]["DisplayName"] != DBNull.Value) ? dt.Rows[0]["DisplayName"].ToString() : dt.Rows[0]["Name"].ToString();
 
                     foreach (var item in _items)
                     {
 
                         string information = CurrentUser.Name + " has deleted " + ModelName + " record (" + item + ").";
-                        new SqlCommand("EXEC pGenerateObjectAuditTrail @ID_AuditType = 3, @ID_Model = " + iD_Model + ", @ID_CurrentObject = " + int.Parse(item) + ", @Description = '" + information.Replace("'", "''") + "',@ID_Session = " + CurrentUser.ID_Session.ToString(), cn, sqlTransaction).ExecuteNonQuery();
+                        new SqlCommand("EXEC pGenerateObjectAuditTrail @ID_AuditType = 3, @ID_Model = " + ID_Model + ", @ID_CurrentObject = " + int.Parse(item) + ", @Description = '" + information.Replace("'", "''") + "',@ID_Session = " + CurrentUser.ID_Session.ToString(), cn, sqlTransaction).ExecuteNonQuery();
 
                     }
-                    DataTable dtModelChildItems = DBCollection.GetDataTable("SELECT * FROM dbo._vModelChildTables WHERE ID_Model = " + iD_Model, cn, sqlTransaction);
+                    DataTable dtModelChildItems = DBCollection.GetDataTable("SELECT * FROM dbo._vModelChildTables WHERE ID_Model = " + ID_Model, cn, sqlTransaction);
                     if (dtModelChildItems.Rows.Count > 0)
                     {
                         foreach (DataRow dr in dtModelChildItems.Rows)
@@ -129,9 +129,9 @@ namespace DrateRo.Controllers
                         Console.WriteLine("e");
                         try
                         {
-                            int right = ex.Message.IndexOf("table \"dbo.") + "table \"dbo.".Length;
-                            int left = ex.Message.IndexOf("\", column");
-                            var tableName = ex.Message.Substring(right, left - right);
+                            int start = ex.Message.IndexOf("table \"dbo.") + "table \"dbo.".Length;
+                            int end = ex.Message.IndexOf("\", column");
+                            var tableName = ex.Message.Substring(start, end - start);
 
                             using (SqlConnection refConnection = JSCommon.GetSQLConnection())
                             {
@@ -242,8 +242,8 @@ namespace DrateRo.Controllers
             Console.WriteLine("Original Width : " + OriginalWidth);
             Console.WriteLine("Original Height : " + OriginalHeight);
 
-            Bitmap cavas = new Bitmap(canvasWidth, canvasHeight);
-            Graphics graphic = Graphics.FromImage(cavas);
+            Bitmap canvas = new Bitmap(canvasWidth, canvasHeight);
+            Graphics graphic = Graphics.FromImage(canvas);
             graphic.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
             graphic.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
             graphic.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
@@ -274,7 +274,7 @@ namespace DrateRo.Controllers
             EncoderParameters encoderParameters = new EncoderParameters(1);
             encoderParameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 100L);
 
-            return cavas;
+            return canvas;
 
         }
 

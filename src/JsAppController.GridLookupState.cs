@@ -12,18 +12,18 @@ namespace DrateRo.Controllers
         public ActionResult SaveViewGridLookupState()
         {
             // A request without format or formatKey throws before any database work.
-            var v = Request["format"].ToString();
+            var format = Request["format"].ToString();
             var formatKey = Request["formatKey"].ToString();
 
 
-            dynamic obj = JObject.Parse(v);
+            dynamic obj = JObject.Parse(format);
             using (var con = JSCommon.GetSQLConnection())
             {
                 con.Open();
                 var qryFormat = new SqlCommand("SELECT ID FROM dbo.[_tListViewFormat] WHERE formatKey = @formatKey", con);
                 qryFormat.Parameters.AddWithValue("@formatKey", formatKey);
                 var cmdQryFormat = qryFormat.ExecuteReader();
-                int? idF = null;
+                int? ID_ListViewFormat = null;
                 if (!cmdQryFormat.HasRows)
                 {
                     // Close the lookup reader before the insert runs on the same connection.
@@ -34,13 +34,13 @@ namespace DrateRo.Controllers
                     insertFormat.Parameters.AddWithValue("@formatKey", formatKey);
                     var idFormat = insertFormat.ExecuteReader();
                     idFormat.Read();
-                    idF = int.Parse(idFormat[0].ToString());
+                    ID_ListViewFormat = int.Parse(idFormat[0].ToString());
                     idFormat.Close();
                 }
                 else
                 {
                     cmdQryFormat.Read();
-                    idF = int.Parse(cmdQryFormat["ID"].ToString());
+                    ID_ListViewFormat = int.Parse(cmdQryFormat["ID"].ToString());
                     cmdQryFormat.Close();
                 }
 
@@ -50,10 +50,10 @@ namespace DrateRo.Controllers
                     // with no visible property is still saved.
                     if (!(col.visible == false))
                     {
-                        var v1 = (string)col.dataField;
+                        var dataField = (string)col.dataField;
                         // Columns bound to fields starting with "ID_" are never stored. A column
                         // with no dataField would throw here.
-                        if (!v1.StartsWith("ID_"))
+                        if (!dataField.StartsWith("ID_"))
                         {
 
                             string caption = col.caption != null ? (string)col.caption : null;
@@ -66,8 +66,8 @@ namespace DrateRo.Controllers
                             string fixedPosition = col["fixedPosition"] != null ? col["fixedPosition"].ToString() : null;
 
                             string query = "";
-                            var selectDetail = new SqlCommand("SELECT ID FROM dbo.[_tListViewFormat_Detail] WHERE ID_ListViewFormat = " + idF + " AND Name = @name", con);
-                            selectDetail.Parameters.AddWithValue("@name", v1);
+                            var selectDetail = new SqlCommand("SELECT ID FROM dbo.[_tListViewFormat_Detail] WHERE ID_ListViewFormat = " + ID_ListViewFormat + " AND Name = @name", con);
+                            selectDetail.Parameters.AddWithValue("@name", dataField);
                             var reader = selectDetail.ExecuteReader();
                             // Rows are matched by view ID and column name. A match is updated in
                             // place and anything else is inserted, so saving the same layout twice
@@ -86,7 +86,7 @@ namespace DrateRo.Controllers
                             }
                             else
                             {
-                                query = "INSERT INTO dbo.[_tListViewFormat_Detail] (Name,ID_ListViewFormat,Caption,Width, SeqNo, GroupIndex, IsFixed, FixedPosition ) VALUES (@name," + idF + "," +
+                                query = "INSERT INTO dbo.[_tListViewFormat_Detail] (Name,ID_ListViewFormat,Caption,Width, SeqNo, GroupIndex, IsFixed, FixedPosition ) VALUES (@name," + ID_ListViewFormat + "," +
                                         "@caption," + (!width.HasValue ? "NULL" : width.ToString()) + ",@seqNo," + (groupIndex.HasValue ? groupIndex.ToString() : "NULL") + "," + isFixed +
                                         ",@fixedPosition)";
                             }
@@ -94,7 +94,7 @@ namespace DrateRo.Controllers
                             // connection, because only one open reader per connection is allowed.
                             reader.Close();
                             var cmd = new SqlCommand(query, con);
-                            cmd.Parameters.AddWithValue("@name", v1);
+                            cmd.Parameters.AddWithValue("@name", dataField);
                             cmd.Parameters.AddWithValue("@seqNo", seqNo);
                             // A null caption is stored as SQL NULL, not as an empty string.
                             cmd.Parameters.AddWithValue("@caption", (object)caption ?? DBNull.Value);

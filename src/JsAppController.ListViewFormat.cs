@@ -15,8 +15,8 @@ namespace DrateRo.Controllers
             JObject state = JObject.Parse(Request["State"].ToString());
             int id_listView = int.Parse(Request["ID_ListView"].ToString());
             JArray columns = (JArray)state["columns"];
-            using (SqlConnection sqllConn = JSCommon.GetSQLConnection()) {
-                sqllConn.Open();
+            using (SqlConnection sqlConn = JSCommon.GetSQLConnection()) {
+                sqlConn.Open();
                 foreach (dynamic column in columns) {
                     if (((JObject)column).Property("fixed") != null)
                     {
@@ -28,7 +28,7 @@ namespace DrateRo.Controllers
 
                     // Columns absent from the JSON keep their stored width and fixedPosition, but
                     // a missing groupIndex clears the grouping to NULL.
-                    SqlCommand command = new SqlCommand("UPDATE _tModelListView_Detail SET GroupIndex = " + ((((JObject)column).Property("groupIndex") == null) ? "NULL" : "@GroupIndex") + " ,Fixed = " + ((column.Fixed == true) ? "1" : "NULL") + " , SeqNo = @SeqNo, IsVisible = " + ((column.visible == true) ? "1" : "0") + ((((JObject)column).Property("width") == null) ? "" : ", width  = @Width") + ((((JObject)column).Property("fixedPosition") == null) ? "" : ", fixedPosition = @FixedPosition") + " WHERE ( Name = @DataField OR DisplayProperty = @DataField ) AND ID_ModelListView = @ID_ModelListView", sqllConn);
+                    SqlCommand command = new SqlCommand("UPDATE _tModelListView_Detail SET GroupIndex = " + ((((JObject)column).Property("groupIndex") == null) ? "NULL" : "@GroupIndex") + " ,Fixed = " + ((column.Fixed == true) ? "1" : "NULL") + " , SeqNo = @SeqNo, IsVisible = " + ((column.visible == true) ? "1" : "0") + ((((JObject)column).Property("width") == null) ? "" : ", width  = @Width") + ((((JObject)column).Property("fixedPosition") == null) ? "" : ", fixedPosition = @FixedPosition") + " WHERE ( Name = @DataField OR DisplayProperty = @DataField ) AND ID_ModelListView = @ID_ModelListView", sqlConn);
                     if (((JObject)column).Property("groupIndex") != null)
                     {
                         // The zero-based grid index is stored one-based, so groupIndex 0 saves as
@@ -50,7 +50,7 @@ namespace DrateRo.Controllers
                     command.Parameters.AddWithValue("@ID_ModelListView", id_listView);
                     command.ExecuteNonQuery();
                 }
-                sqllConn.Close();
+                sqlConn.Close();
             }
             return Json("OK", JsonRequestBehavior.DenyGet);
         }

@@ -22,7 +22,7 @@ namespace DrateRo.Controllers
 
             if (Request["IsModal"] != null)
             {
-                ViewBag.IsModal = Request["IsModal"].ToString() == "1" ? true : false;
+                ViewBag.IsModal = Request["IsModal"].ToString() == "1";
             }
             ViewBag.IsDeveloperMode = Session["IsDevelopersMode"] != null ? Session["IsDevelopersMode"] : false;
             ViewBag.ControllerName = Request["ViewController"];
@@ -41,11 +41,10 @@ namespace DrateRo.Controllers
 
             SQL = ElviVia.Utility.StringCipher.Decrypt(SQL, ElviVia.Utility.StringCipher.passPhrase);
 
-            var gridPage = int.Parse(Request["skip"].ToString());
+            var gridSkip = int.Parse(Request["skip"].ToString());
             var IsExport = bool.Parse(Request["IsExport"].ToString());
-            var gridRecordSkip = gridPageSize;
 
-            var SummarySQL = "-";
+            var summaryJson = "-";
             var FullTextSearch = Request["FullTextSearch"] != null ? Request["FullTextSearch"].ToString() : null;
 
             if (FullTextSearch == "null")
@@ -199,7 +198,7 @@ namespace DrateRo.Controllers
                 }
             }
 
-            if (gridPage == 0)
+            if (gridSkip == 0)
             {
                 var SummaryColumns = Request["SummaryColumns"] != null ? JArray.Parse(Request["SummaryColumns"].ToString()) : null;
 
@@ -215,7 +214,7 @@ namespace DrateRo.Controllers
                     }
                 }
 
-                SummarySQL = GetRecordSummaries(SQL, FieldSummaries, SQLParameters);
+                summaryJson = GetRecordSummaries(SQL, FieldSummaries, SQLParameters);
             }
 
             var SortingClause = Request["SortingExpr"] != null && Request["SortingExpr"] != "null" ? SQLFilter.OrderBy(Request["SortingExpr"]) : null;
@@ -241,7 +240,7 @@ namespace DrateRo.Controllers
 
             if (!IsExport)
             {
-                SQL = SQL + " OFFSET " + gridPage + " ROWS FETCH NEXT " + gridRecordSkip + " ROWS ONLY;";
+                SQL = SQL + " OFFSET " + gridSkip + " ROWS FETCH NEXT " + gridPageSize + " ROWS ONLY;";
             }
 
             string json = null;
@@ -250,7 +249,7 @@ namespace DrateRo.Controllers
                 json = DB.ToJson(SQL, SQLParameters);
             }
 
-            return Json(json + "£" + SummarySQL, JsonRequestBehavior.AllowGet);
+            return Json(json + "£" + summaryJson, JsonRequestBehavior.AllowGet);
         }
 
         protected string GetRecordSummaries(string SQL, List<string> FieldSummaries, IDictionary<string, object> Parameters)
