@@ -24,7 +24,7 @@ namespace DrateRo.Controllers
             int ID_Report = (Request["ID_Report"] != null) ? int.Parse(Request["ID_Report"]) : -1;
             ViewBag.ID_Report = ID_Report;
             ViewBag.IsShowHeader = Request["IsShowHeader"] != "0";               
-             string fieldreport= null,reportName="";           
+             string reportFile= null,reportName="";           
             DevExpress.XtraReports.UI.XtraReport report = null;            
             if (ID_Report != -1)
             {
@@ -34,7 +34,7 @@ namespace DrateRo.Controllers
                     return HttpNotFound();
                 }
                 reportName = r.Name;
-                fieldreport = r.ReportFile;
+                reportFile = r.ReportFile;
                 if (r.ReportFile != null)
                 {
                     report = DevExpress.XtraReports.UI.XtraReport.FromFile(GetReportFilePath(r.ReportFile), true);
@@ -52,12 +52,11 @@ namespace DrateRo.Controllers
                     report.DataSource = dataSource;
                 }                
             }
-            dynamic dc = new { SQL = "", Name = reportName, ReportFile = fieldreport };
-            ViewBag.SQL = dc.SQL;
+            ViewBag.SQL = "";
               
             
-            ViewBag.Name = dc.Name;
-            ViewBag.ReportFile = dc.ReportFile != null ? dc.ReportFile : dc.Name;
+            ViewBag.Name = reportName;
+            ViewBag.ReportFile = reportFile != null ? reportFile : reportName;
             return View(report);
         }
         [HttpPost]

@@ -25,9 +25,9 @@ namespace DrateRo.Controllers
             DataTable TableSchema = null;
             using (SqlConnection SQLConn = JSCommon.GetSQLConnection())
             {
-                SqlCommand SQlComm = new SqlCommand(SQL, SQLConn);
+                SqlCommand SQLComm = new SqlCommand(SQL, SQLConn);
                 SQLConn.Open();
-                TableSchema = SQlComm.ExecuteReader().GetSchemaTable();
+                TableSchema = SQLComm.ExecuteReader().GetSchemaTable();
                 SQLConn.Close();
             }
             return TableSchema;
@@ -41,8 +41,8 @@ namespace DrateRo.Controllers
                 .ToList();
 
             DataTable d = GetSQLSchema((string)CurrentObject.SQL);
-            Font HeaderFont = new Font("Tahoma", (float)8.25, FontStyle.Bold);
-            Font RowFont = new Font("Tahoma", (float)9.25);
+            Font HeaderFont = new Font("Tahoma", 8.25f, FontStyle.Bold);
+            Font RowFont = new Font("Tahoma", 9.25f);
             int i = 0;
 
             foreach (dynamic p in col)

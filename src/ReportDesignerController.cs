@@ -68,27 +68,27 @@ namespace DrateRo.Controllers {
                 xtraReport.Landscape = true;
             }
 
-            int dpi = xtraReport.PageWidth-(xtraReport.Margins.Left+ xtraReport.Margins.Right);
+            int pageWidth = xtraReport.PageWidth-(xtraReport.Margins.Left+ xtraReport.Margins.Right);
             xtraReport.FindControl("ReportHeader", false).HeightF = 0;
             xtraReport.FindControl("ReportHeader", false).CanGrow = true;
-            XRLabel xrLabel1 = (XRLabel)xtraReport.FindControl("txtReportTitle", false);
-            xrLabel1.Text = reportname;
+            XRLabel lblReportTitle = (XRLabel)xtraReport.FindControl("txtReportTitle", false);
+            lblReportTitle.Text = reportname;
             XRLabel lblCompany = (XRLabel)xtraReport.FindControl("txtCompanyName", false);
             XRLabel lblCompanyAdd = (XRLabel)xtraReport.FindControl("txtCompanyAddress", false);
             ((XRLabel)xtraReport.FindControl("lblReportDateRange", false)).Visible = false;
 
-            lblCompany.WidthF = dpi;
-            lblCompanyAdd.WidthF = dpi;
-            xrLabel1.WidthF = dpi;
-            xrLabel1.Font = new Font("Arial", 18F, FontStyle.Bold | FontStyle.Underline);
+            lblCompany.WidthF = pageWidth;
+            lblCompanyAdd.WidthF = pageWidth;
+            lblReportTitle.WidthF = pageWidth;
+            lblReportTitle.Font = new Font("Arial", 18F, FontStyle.Bold | FontStyle.Underline);
 
             lblCompany.DataBindings.Add("Text", ds, "DsCompany.Name");
             lblCompanyAdd.DataBindings.Add("Text", ds, "DsCompany.Address");
 
             XRControl lblReportDate = xtraReport.FindControl("lblReportDateRange", false);
-            lblReportDate.LeftF = (dpi - lblReportDate.WidthF) / 2;
+            lblReportDate.LeftF = (pageWidth - lblReportDate.WidthF) / 2;
             XRPageInfo pageInfo = (XRPageInfo)xtraReport.FindControl("xrTotalPages", false);
-            pageInfo.LeftF = (dpi - pageInfo.WidthF)  ;
+            pageInfo.LeftF = (pageWidth - pageInfo.WidthF)  ;
         
             int rowHeight = 30 ;
 
@@ -130,7 +130,7 @@ namespace DrateRo.Controllers {
                 colCount = ((IEnumerable<dynamic>)JSON.Columns).Where(r => r.IsActive == true).Count();
             }
             
-            var arr = columns
+            var firstColumn = columns
               .Where(p => p.GroupIndex == null && p.IsActive == true).ToList()[0];
 
             var groupByCol = columns
@@ -145,7 +145,7 @@ namespace DrateRo.Controllers {
             Font captionFont = new Font("Arial", 9.25f, FontStyle.Bold);
             int level = 0;
             int indent = 0;
-            int colWidth = dpi / colCount;
+            int colWidth = pageWidth / colCount;
 
             var activeCols = ((IEnumerable<dynamic>)JSON.Columns)
               .Where(p => p.IsActive == true).OrderBy(p => p.SeqNo).ToList();
@@ -189,10 +189,10 @@ namespace DrateRo.Controllers {
                 if (groupByCol.Last() == col)
                 {
                     xrtableheadercalc = new XRTable();
-                    xrtableheadercalc.WidthF = dpi;
+                    xrtableheadercalc.WidthF = pageWidth;
                     xrtableheadercalc.HeightF = 30;
                     XRTableRow xrrowheadercalcs = new XRTableRow();
-                    xrrowheadercalcs.WidthF = dpi;
+                    xrrowheadercalcs.WidthF = pageWidth;
                     xrrowheadercalcs.HeightF = xrtableheadercalc.HeightF;
 
                     int WidthF = 100;
@@ -261,7 +261,7 @@ namespace DrateRo.Controllers {
                 grouprowCount.HeightF = 30;
                 grouprowCount.TextAlignment = DevExpress.XtraPrinting.TextAlignment.MiddleLeft;
                 grouprowCount.Padding = new DevExpress.XtraPrinting.PaddingInfo(5, 0, 0, 0);
-                grouprowCount.DataBindings.Add("Text", ds, "dsMain." + arr.Name.ToString());
+                grouprowCount.DataBindings.Add("Text", ds, "dsMain." + firstColumn.Name.ToString());
                 grouprowCount.Summary = new XRSummary()
                 {
                     Func = SummaryFunc.RecordNumber,
@@ -278,7 +278,7 @@ namespace DrateRo.Controllers {
                 var xrArrowBandTable = new XRTable();
                 xrArrowBandTable.LeftF = indent;
                 xrArrowBandTable.TopF = 5F;
-                xrArrowBandTable.WidthF = dpi/2 ;
+                xrArrowBandTable.WidthF = pageWidth/2 ;
                 xrArrowBandTable.HeightF = 30;
                 xrArrowBandTable.Rows.Add(groupheaderrow);
 
@@ -298,14 +298,14 @@ namespace DrateRo.Controllers {
                     groupFooter.GroupUnion = GroupFooterUnion.WithLastDetail;
                     groupFooter.HeightF = 60;
 
-                    XRTable xrTable9 = new XRTable();
+                    XRTable groupFooterTable = new XRTable();
 
-                    XRTableRow xrTableRow9 = new XRTableRow();
-                    xrTableRow9.WidthF = dpi;
-                    xrTable9.WidthF = dpi;
+                    XRTableRow groupFooterRow = new XRTableRow();
+                    groupFooterRow.WidthF = pageWidth;
+                    groupFooterTable.WidthF = pageWidth;
 
-                    GenerateField("dsMain", JSON, null, xrTableRow9, ds, null, true, SummaryRunning.Group);
-                    foreach (XRControl xrcontrol in xrTableRow9.Controls)
+                    GenerateField("dsMain", JSON, null, groupFooterRow, ds, null, true, SummaryRunning.Group);
+                    foreach (XRControl xrcontrol in groupFooterRow.Controls)
                     {
                         xrcontrol.WidthF = colWidth;
                         xrcontrol.Borders = DevExpress.XtraPrinting.BorderSide.Top;
@@ -314,20 +314,20 @@ namespace DrateRo.Controllers {
                         xrcontrol.Font = headerFont;
                     }
 
-                    xrTable9.Rows.Add(xrTableRow9);
+                    groupFooterTable.Rows.Add(groupFooterRow);
 
                     var xrResultHeader = new XRLabel();
                     xrResultHeader.Font = new System.Drawing.Font("Arial", 12, System.Drawing.FontStyle.Regular);
                     xrResultHeader.CanGrow = true;
-                    xrResultHeader.WidthF = dpi/2;
+                    xrResultHeader.WidthF = pageWidth/2;
                     xrResultHeader.TopF = 5;
 
                     xrResultHeader.DataBindings.Add("Text", ds, "dsMain." + col.Name.ToString(), "Total for {0}");
 
-                    xrTable9.TopF = xrResultHeader.HeightF + 10;
+                    groupFooterTable.TopF = xrResultHeader.HeightF + 10;
 
                     groupFooter.Controls.Add(xrResultHeader);
-                    groupFooter.Controls.Add(xrTable9);
+                    groupFooter.Controls.Add(groupFooterTable);
 
                     xtraReport.Bands.Add(groupFooter);
                 }
@@ -360,14 +360,14 @@ namespace DrateRo.Controllers {
                 ReportFooterBand rptfooter = (ReportFooterBand)xtraReport.FindControl("ReportFooter", true);
 
                 var pageinfo2 = xtraReport.FindControl("pageInfo2", true);
-                pageinfo2.WidthF = dpi;
+                pageinfo2.WidthF = pageWidth;
                 pageinfo2.TopF = 170 - pageinfo2.HeightF;
                 
 
                 XRLabel lblgrandtotal = new XRLabel();
                 lblgrandtotal.Font = new System.Drawing.Font("Arial", 14, System.Drawing.FontStyle.Bold);
                 lblgrandtotal.CanGrow = true;
-                lblgrandtotal.WidthF = dpi/2;
+                lblgrandtotal.WidthF = pageWidth/2;
 
 
                 lblgrandtotal.Text = "GRAND TOTAL";
@@ -384,9 +384,9 @@ namespace DrateRo.Controllers {
                 rptfooterTable.HeightF = 70;
 
                 XRTableRow rptfooterTableRow = new XRTableRow();
-                rptfooterTableRow.WidthF = dpi;
+                rptfooterTableRow.WidthF = pageWidth;
                 rptfooterTableRow.HeightF = 70;
-                rptfooterTable.WidthF = dpi;
+                rptfooterTable.WidthF = pageWidth;
                 GenerateField("dsMain", JSON, null, rptfooterTableRow, ds, null, true, SummaryRunning.Page);
                 foreach (XRControl xrcontrol in rptfooterTableRow.Controls)
                 {
@@ -411,10 +411,10 @@ namespace DrateRo.Controllers {
 
 
 
-            tableHeader.WidthF = dpi;
-            tableHeaderRow.WidthF = dpi;
-            detailTable.WidthF = dpi;
-            detailRow.WidthF = dpi;
+            tableHeader.WidthF = pageWidth;
+            tableHeaderRow.WidthF = pageWidth;
+            detailTable.WidthF = pageWidth;
+            detailRow.WidthF = pageWidth;
 
             detailTable.EndInit();
             tableHeader.EndInit();

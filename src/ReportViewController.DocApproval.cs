@@ -44,7 +44,7 @@ new Newtonsoft.Json.JsonSerializerSettings
             string vEmployee = "";
             int vID_Model = -1;
             string vColor = "";
-            string vPK = "";
+            string vApprovalSQL = "";
             string vFilingStatus = null;
             bool vIsApproved = false;
             string vUserLogin = "";
@@ -72,7 +72,7 @@ new Newtonsoft.Json.JsonSerializerSettings
                 vIsApproved = (_SQLDataReader["DateApproved"] != System.DBNull.Value);
 
                 vID_Model = int.Parse(_SQLDataReader["ID_Model"].ToString());
-                vPK = _SQLDataReader["DocApprovalSQL"].ToString();
+                vApprovalSQL = _SQLDataReader["DocApprovalSQL"].ToString();
                 vFilingStatus = _SQLDataReader["FilingStatus"].ToString();
                 vUserLogin = _SQLDataReader["Username"].ToString();
                 vColor = _SQLDataReader["PrimaryColor"].ToString();
@@ -90,7 +90,7 @@ new Newtonsoft.Json.JsonSerializerSettings
             List<CustomSqlQuery> _cQueryList = (from q in (rpt.DataSource as SqlDataSource).Queries
                                                 where q.Name.ToUpper() != "DSCOMPANY"
                                                 select q as CustomSqlQuery).ToList();
-            string query1 = (_cQueryList[0] as CustomSqlQuery).Sql;
+            string query1 = _cQueryList[0].Sql;
 
             if (query1.ToUpper().Contains("WHERE") == false)
             {
@@ -98,7 +98,7 @@ new Newtonsoft.Json.JsonSerializerSettings
             }
 
             query1 = query1 + " AND ID = " + vID;
-            (_cQueryList[0] as CustomSqlQuery).Sql = query1;
+            _cQueryList[0].Sql = query1;
 
 
             //set sto varibles
@@ -108,7 +108,7 @@ new Newtonsoft.Json.JsonSerializerSettings
             ViewBag.ID_Model = vID_Model;
             ViewBag.FilingStatus = vFilingStatus;
             ViewBag.IsApproved = vIsApproved;
-            ViewBag.ApprovalSQL = HtmlHelperExtensions._EncryptSQL(vPK, false);
+            ViewBag.ApprovalSQL = HtmlHelperExtensions._EncryptSQL(vApprovalSQL, false);
             ViewBag.PrimaryColor = vColor;
             ViewBag.Username = vUserLogin;
 

@@ -20,21 +20,21 @@ namespace DrateRo.Controllers
     {
         public ActionResult GetReportController()
         {
-            int param_ID_Report = Int32.Parse(Request["ID_Report"].ToString());
-            dynamic DTRep = new DBCollection().GetDynamicObject("EXEC pGetReport @ID = " + param_ID_Report,true);
+            int ID_Report = Int32.Parse(Request["ID_Report"].ToString());
+            dynamic report = new DBCollection().GetDynamicObject("EXEC pGetReport @ID = " + ID_Report,true);
             StringBuilder columns_array = new StringBuilder();
             List<string> fields = null;
-            dynamic column_field = null;
-            dynamic DTRepParams = null;
-            if (DTRep.Parameters != null)
+            dynamic defaultDateFilter = null;
+            dynamic dateFilters = null;
+            if (report.Parameters != null)
             {
                 // The default date filter is the first date-typed parameter flagged as a report
                 // date filter, taken in stored order; if none is flagged, no default date filter
                 // is set.
-                DTRepParams = ((IEnumerable<dynamic>)DTRep.Parameters).Where(d => d.ID_PropertyType == 6 && d.IsReportDateFilter == true).ToArray();
-                if(((Array)DTRepParams).Length > 0) column_field = DTRepParams[0];
+                dateFilters = ((IEnumerable<dynamic>)report.Parameters).Where(d => d.ID_PropertyType == 6 && d.IsReportDateFilter == true).ToArray();
+                if(((Array)dateFilters).Length > 0) defaultDateFilter = dateFilters[0];
                 fields = new List<string>();
-                foreach (dynamic parameter in (IEnumerable)DTRep.Parameters)
+                foreach (dynamic parameter in (IEnumerable)report.Parameters)
                 {
                     if (parameter.IsActive  == true)
                     {
@@ -49,15 +49,15 @@ namespace DrateRo.Controllers
                         int propertyType = parameter.ID_PropertyType == null ? 1 : parameter.ID_PropertyType;
                         string dataType = null;
                         string sql = null;
-                        string id = null;
+                        string formatKey = null;
                         string param = "ID_ReportParameter:" + parameter.ID;
                         string parent = "ID_Parent:" + parameter.ID_Report;
-                        string columnType = null;
+                        string filterOperation = null;
                         switch (propertyType)
                         {
                             case 1:
                                 dataType = "string";
-                                columnType = "selectedFilterOperation:'contains'";
+                                filterOperation = "selectedFilterOperation:'contains'";
                                 break;
                             case 2:
                             case 4:
@@ -69,7 +69,7 @@ namespace DrateRo.Controllers
                                 break;
                             case 6:
                                 dataType = "date";
-                                columnType = "selectedFilterOperation:'='";
+                                filterOperation = "selectedFilterOperation:'='";
                                 break;
                             case 7:
                             case 8:
@@ -85,10 +85,10 @@ namespace DrateRo.Controllers
 
                         if (parameter.ID_ControlType != null)
                         {
-                            int propType = parameter.ID_ControlType;
-                            if (propType == 3 || propType == 17)
+                            int controlType = parameter.ID_ControlType;
+                            if (controlType == 3 || controlType == 17)
                             {
-                                source = "controlType:" + propType;
+                                source = "controlType:" + controlType;
                                 // Lookup controls cannot be rendered without a source query, so
                                 // the whole view fails here instead of building a column that has
                                 // nothing to load.
@@ -97,13 +97,13 @@ namespace DrateRo.Controllers
                                 // Only lookup controls (types 3 and 17) carry a query, and it is
                                 // sent to the page encrypted rather than as plain SQL text.
                                 sql = "SQL:'" + System.Web.Mvc.HtmlHelperExtensions._EncryptSQL(parameter.DataSource,false) + "'";
-                                if (parameter.FormatKey != null) id = "FormatKey:'"+ HttpUtility.JavaScriptStringEncode(Convert.ToString(parameter.FormatKey)) + "'";
+                                if (parameter.FormatKey != null) formatKey = "FormatKey:'"+ HttpUtility.JavaScriptStringEncode(Convert.ToString(parameter.FormatKey)) + "'";
                             }
                         }
                         // Each column becomes one JavaScript object literal; null pieces are
                         // dropped so a missing alignment, filter operation, source or query leaves
                         // no empty key behind.
-                        fields.Add("{" + string.Join(",", (new string[] { dataField, parent, param, columnType, alignment, dataType, width, caption, source, sql, id }).Where(s => s != null).ToArray()) + "}");
+                        fields.Add("{" + string.Join(",", (new string[] { dataField, parent, param, filterOperation, alignment, dataType, width, caption, source, sql, formatKey }).Where(s => s != null).ToArray()) + "}");
                     }
                 }
             }
@@ -124,13 +124,13 @@ namespace DrateRo.Controllers
 
             }
 
-            ViewBag.ReportScript = (DTRep.Script != null) ? DTRep.Script : "";
+            ViewBag.ReportScript = (report.Script != null) ? report.Script : "";
             // The filter is shown whenever parameters exist, even if none of them are active.
-            ViewBag.ShowFilter = (DTRep.Parameters != null);
-            ViewBag.CurrentReport = DTRep;
-            ViewBag.DefaultDateFilter = column_field != null ? column_field.Name : null;
+            ViewBag.ShowFilter = (report.Parameters != null);
+            ViewBag.CurrentReport = report;
+            ViewBag.DefaultDateFilter = defaultDateFilter != null ? defaultDateFilter.Name : null;
             // The cast throws if the stored definition has no IsStoredProc value.
-            ViewBag.IsStoredProc = (bool)DTRep.IsStoredProc;
+            ViewBag.IsStoredProc = (bool)report.IsStoredProc;
             return View("JsReport");
         }
     }

@@ -26,12 +26,12 @@ namespace DrateRo
                 // ToString and a non-numeric value throws from int.Parse.
                 ViewBag.ReportID = int.Parse(Request["ID"].ToString());
 
-                int ParseInteger = -1;
+                int ID_CurrentObject = -1;
                 // ID_CurrentObject may be non-numeric; when it fails to parse, commas are stripped
                 // and the string is passed on, so "1,234" reaches the view as "1234".
-                if (int.TryParse(Request["ID_CurrentObject"].ToString(), out ParseInteger))
+                if (int.TryParse(Request["ID_CurrentObject"].ToString(), out ID_CurrentObject))
                 {
-                    ViewBag.ID_CurrentObject = int.Parse(Request["ID_CurrentObject"].ToString());
+                    ViewBag.ID_CurrentObject = ID_CurrentObject;
                 }
                 else
                 {
@@ -40,7 +40,7 @@ namespace DrateRo
 
                 // Requires a CurrentUser object in Session; the dynamic access fails at runtime if
                 // it is absent.
-                ViewBag.IsDeveloerMode = ((dynamic)Session["CurrentUser"]).IsDeveloperMode;
+                ViewBag.IsDeveloperMode = ((dynamic)Session["CurrentUser"]).IsDeveloperMode;
 
                 ViewBag.IsHasReportDateFilter = false;
 

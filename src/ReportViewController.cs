@@ -26,12 +26,12 @@ namespace DrateRo.Controllers
             int ID = int.Parse(Request["ID"].ToString());
             Report report = new DBCollection().GetCollection<Report>("SELECT ID, Layout, ReportFile, Title FROM _tReport WHERE ID = " + ID)[0];
             XtraReport r = null;
-            XRLabel lblMonth = null;//date time
+            XRLabel lblDateRange = null;
             if (report.ReportFile != null)
             {
                 r = XtraReport.FromFile(Server.MapPath("~/App_Content/Reports/" + report.ReportFile + ".repx"), true);
                 ((SqlDataSource)r.DataSource).Connection.ConnectionString = JSCommon.GetSQLConnectionString();
-                lblMonth = r.FindControl("lblReportDateRange", true) as XRLabel;
+                lblDateRange = r.FindControl("lblReportDateRange", true) as XRLabel;
 
             }
             else if (report.Layout == null)
@@ -56,7 +56,7 @@ namespace DrateRo.Controllers
                 if (ReportParams.Length > 0)
                 {
                     JObject o = JObject.Parse(ReportParams);
-                    foreach (QueryParameter p in ((StoredProcQuery)(queries[0] as StoredProcQuery)).Parameters)
+                    foreach (QueryParameter p in ((StoredProcQuery)queries[0]).Parameters)
                     {
                         foreach (JProperty prop in o.Properties())
                         {
@@ -66,8 +66,7 @@ namespace DrateRo.Controllers
                                 {
                                     if (prop.Value != null)
                                     {
-                                        DateTime dateValue = DateTime.Parse(prop.Value.ToString());
-                                        p.Value = dateValue;
+                                        p.Value = DateTime.Parse(prop.Value.ToString());
                                     }
                                     else
                                     {
@@ -141,10 +140,10 @@ namespace DrateRo.Controllers
                 }
                 {
                     string columnName = Request["DateRangeParameter"];
-                    if (lblMonth != null)
+                    if (lblDateRange != null)
                     {
-                        lblMonth.DataBindings.Clear();
-                        lblMonth.Text = "";
+                        lblDateRange.DataBindings.Clear();
+                        lblDateRange.Text = "";
                     }
                     if (columnName != null && Request["DateRangeParameterValue"] != "null")
                     {
@@ -158,10 +157,10 @@ namespace DrateRo.Controllers
                         }
 
                         query += " AND CAST(" + SQLFilter.Column(columnName) + " AS DATE) BETWEEN '" + startDate + "' AND '" + endDate + "'";
-                        if (lblMonth != null)
+                        if (lblDateRange != null)
                         {
-                            lblMonth.Text = "From " + startDate + " To " + endDate;
-                            lblMonth.Visible = true;
+                            lblDateRange.Text = "From " + startDate + " To " + endDate;
+                            lblDateRange.Visible = true;
                         }
                     }
                     cq.Sql = query;

@@ -56,8 +56,8 @@ namespace ElviVia.Controllers.Analytics
                     },
                     ConfigureDataConnection = (sender, e) =>
                     {
-                        var dataParamas = e.ConnectionParameters as OlapConnectionParameters;
-                        var strConnectionParams = dataParamas.ConnectionString.Split(';');
+                        var dataParams = e.ConnectionParameters as OlapConnectionParameters;
+                        var strConnectionParams = dataParams.ConnectionString.Split(';');
                         var cubeName = null as string;
                         foreach (var prm in strConnectionParams)
                         {
@@ -68,9 +68,9 @@ namespace ElviVia.Controllers.Analytics
                             }
                         }
                         var server = ConfigurationManager.AppSettings["SASS_DataSource"];
-                        var intialcatalog = ConfigurationManager.AppSettings["SASS_InitialCatalog"];
-                        dataParamas.ConnectionString = "provider=msolap;data source=" + server + ";"
-                            + "initial catalog=" + intialcatalog + ";"
+                        var initialCatalog = ConfigurationManager.AppSettings["SASS_InitialCatalog"];
+                        dataParams.ConnectionString = "provider=msolap;data source=" + server + ";"
+                            + "initial catalog=" + initialCatalog + ";"
                             + "timeout=1200;"
                             + "Cube Name=" + cubeName + ";";
                     }
