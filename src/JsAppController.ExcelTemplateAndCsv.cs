@@ -89,13 +89,13 @@ namespace DrateRo.Controllers
                     StreamReader sr = new StreamReader(stream);
 
                     String line = sr.ReadLine();
-                    string[] value = line.Split(',');
+                    string[] headers = line.Split(',');
                     DataTable dt = new DataTable();
                     DataRow row;
 
-                    foreach (string dc in value)
+                    foreach (string header in headers)
                     {
-                        dt.Columns.Add(dc);
+                        dt.Columns.Add(header);
                     }
 
                     while (!sr.EndOfStream)
@@ -104,9 +104,9 @@ namespace DrateRo.Controllers
                         string[] cells = Regex.Split(sr.ReadLine(), ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)");
                         // A blank line adds no row, and a row with fewer fields leaves the rest empty.
                         if (cells.Length == 1 && cells[0].Trim().Length == 0) continue;
-                        for (int i = 0; i < value.Length && i < cells.Length; i++)
+                        for (int i = 0; i < headers.Length && i < cells.Length; i++)
                         {
-                            row[value[i]] = cells[i];
+                            row[headers[i]] = cells[i];
                         }
                         dt.Rows.Add(row);
                     }

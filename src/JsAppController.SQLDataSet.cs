@@ -22,14 +22,14 @@ namespace DrateRo.Controllers
             var SQLParameters = new Dictionary<string, object>();
             if (Request["FilterExpr"] != null && Request["FilterExpr"] != "null")
             {
-                int id = 0;
+                int orderByIndex = 0;
 
                 if (SQL.ToUpper().Contains("ORDER BY"))
                 {
-                    id = SQL.ToUpper().IndexOf("ORDER BY");
+                    orderByIndex = SQL.ToUpper().IndexOf("ORDER BY");
                     SQL =
-                    SQL.Substring(0, id) + (SQL.ToUpper().Contains("WHERE") ? "" : " WHERE ( -1 = -1 )") + " AND (" + SQLFilter.Where(Request["FilterExpr"].ToString(), SQLParameters) + ") " +
-                    SQL.Substring(id, SQL.Length - id);
+                    SQL.Substring(0, orderByIndex) + (SQL.ToUpper().Contains("WHERE") ? "" : " WHERE ( -1 = -1 )") + " AND (" + SQLFilter.Where(Request["FilterExpr"].ToString(), SQLParameters) + ") " +
+                    SQL.Substring(orderByIndex, SQL.Length - orderByIndex);
                 }
                 else
                 {
@@ -166,14 +166,14 @@ namespace DrateRo.Controllers
 
             if (queryFilterString != null && queryFilterString != "null" && queryFilterString != "null" && queryFilterString != "undefined")
             {
-                int id = 0;
+                int orderByIndex = 0;
                 queryFilterString = SQLFilter.Where(queryFilterString, SQLParameters);
                 if (SQL.ToUpper().Contains("ORDER BY"))
                 {
-                    id = SQL.ToUpper().IndexOf("ORDER BY");
+                    orderByIndex = SQL.ToUpper().IndexOf("ORDER BY");
                     SQL =
-                    SQL.Substring(0, id) + (SQL.ToUpper().Contains("WHERE") ? "" : " WHERE ") + (SQL.ToUpper().Contains("WHERE") ? " AND " : "") + " (" + queryFilterString + ") " +
-                    SQL.Substring(id, SQL.Length - id);
+                    SQL.Substring(0, orderByIndex) + (SQL.ToUpper().Contains("WHERE") ? "" : " WHERE ") + (SQL.ToUpper().Contains("WHERE") ? " AND " : "") + " (" + queryFilterString + ") " +
+                    SQL.Substring(orderByIndex, SQL.Length - orderByIndex);
                 }
                 else
                 {

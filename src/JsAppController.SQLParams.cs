@@ -23,7 +23,7 @@ namespace DrateRo.Controllers
         /// </summary>
         public List<SqlParameter> getSQLParams(String ProcedureName, string Params, Stream inputStream)
         {
-            dynamic UserID = Session["CurrentUser"];
+            dynamic CurrentUser = Session["CurrentUser"];
             List<SqlParameter> SQLParams = new List<SqlParameter>();
             JObject Proc_Params = new JObject();
             List<Object> ProcedureParams = JSUtility.GetProcedureParameters(ProcedureName);
@@ -61,7 +61,7 @@ namespace DrateRo.Controllers
                         // The first line of the stream must be the header row. An empty stream
                         // makes ReadLine return null and the Split throws.
                         StreamReader reader = new StreamReader(inputStream);
-                        var headerAray = reader.ReadLine().Split(',');
+                        var headerArray = reader.ReadLine().Split(',');
 
                         while (!reader.EndOfStream)
                         {
@@ -74,13 +74,13 @@ namespace DrateRo.Controllers
 
                             foreach (DataColumn column in tbl.Columns)
                             {
-                                for (int i = 0; i < headerAray.Length; i++)
+                                for (int i = 0; i < headerArray.Length; i++)
                                 {
                                     // Columns are matched to CSV headers by name, ignoring case
                                     // and surrounding spaces, so the file's column order does not
                                     // matter. A table column with no matching header stays DBNull
                                     // in every row.
-                                    if (headerAray[i].ToString().ToUpper().Trim() == column.ColumnName.ToUpper())
+                                    if (headerArray[i].ToString().ToUpper().Trim() == column.ColumnName.ToUpper())
                                     {
                                         // A value that fails to convert, or a line with fewer
                                         // fields than the header, is swallowed here and that cell
@@ -134,10 +134,10 @@ namespace DrateRo.Controllers
                     }
                     else // UploadExcelFromObject 
                     {
-                        var column_Names = ((JArray)Proc_Params[param.Name.Replace("@", "")]);
+                        var items = ((JArray)Proc_Params[param.Name.Replace("@", "")]);
                         // An empty array leaves the parameter's Value unset, but the parameter is
                         // still added.
-                        if (column_Names.Count > 0) {
+                        if (items.Count > 0) {
 
                             DataTable tblUpload = new DataTable();
                             foreach (string tbParam in ((string)param.TypeParameters).Split(','))
@@ -148,7 +148,7 @@ namespace DrateRo.Controllers
                                 tblUpload.Columns.Add(column_Name, JSUtility.GetTypeByID(type_SystemTypeID));
                             }
 
-                            foreach (var item in column_Names)
+                            foreach (var item in items)
                             {
                                 var newRow = tblUpload.NewRow();
 
@@ -189,7 +189,7 @@ namespace DrateRo.Controllers
                     {
                         // Needs a current user in session. If Session["CurrentUser"] is null, the
                         // dynamic member access throws.
-                        par.Value = UserID.ID_Session;
+                        par.Value = CurrentUser.ID_Session;
                     }
                     else if (param.Name.Equals("@ID_Company"))
                     {

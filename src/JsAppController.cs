@@ -43,7 +43,7 @@ namespace DrateRo.Controllers
                 throw new Exception("Only Excel files (.xls, .xlsx) can be uploaded.");
             }
             var fileName = System.IO.Path.GetFileNameWithoutExtension(uploadedName) + "_" + DateTime.Now.ToString("yyyyMMddss") + extension;
-            using (var filestream = file.InputStream)
+            using (var inputStream = file.InputStream)
             {
                 var folder = Server.MapPath("~/" + folderPath);
                 if (!System.IO.Directory.Exists(folder)) System.IO.Directory.CreateDirectory(folder);
@@ -58,7 +58,7 @@ namespace DrateRo.Controllers
 
                 using (var fileStream = new System.IO.FileStream(excelPath, System.IO.FileMode.Create, System.IO.FileAccess.Write))
                 {
-                    filestream.CopyTo(fileStream);
+                    inputStream.CopyTo(fileStream);
                     fileStream.Close();                    
                 }
             }
@@ -135,7 +135,7 @@ namespace DrateRo.Controllers
                                 break;
                             }
                         
-                            bool isAMS = CompanyId == 12483 ? true : false;
+                            bool isAMS = CompanyId == 12483;
                             for (int i=row+1; i<=rowCount; i++)
                             {                     
 
