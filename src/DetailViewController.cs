@@ -16,11 +16,8 @@ namespace DrateRo.Controllers {
 
             dynamic detailViewModelObjectModel = ViewBag.DetailViewModelObject;
             int orientation = ViewBag.DetailViewModelObject.ID_Orientation;
-            int controlDescriptionsCount =
-                (from p in (IEnumerable<dynamic>) detailViewModelObjectModel.ModelDetailViewDetails where p.ID_ControlType == 11 select p).ToList().Count;
 
-            bool isModal = false;
-            ViewBag.IsModal = isModal;
+            ViewBag.IsModal = false;
             if (Request["IsModal"] != null) {
                 ViewBag.IsModal = Request["IsModal"].ToString() == "1";
             }

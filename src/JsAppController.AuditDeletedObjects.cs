@@ -19,33 +19,33 @@ namespace DrateRo.Controllers
         {
             try
             {
-                string[] ProceedIn = new string[] { "DateCreated", "DateModified", "ID_Company", "ID", "ID_LastModifiedBy", "ID_CreatedBy" };
+                string[] defFields = new string[] { "DateCreated", "DateModified", "ID_Company", "ID", "ID_LastModifiedBy", "ID_CreatedBy" };
 
                 dynamic InsertStmt = GetFields(PropertyObject.InsertStmt.ToString());
 
-                foreach (var ent1 in DeletedObjects)
+                foreach (var deletedObject in DeletedObjects)
                 {
 
-                    foreach (string ent2 in InsertStmt)
+                    foreach (string field in InsertStmt)
                     {
 
                         // An entry like "@Amount^x" gives Amount: the part before '^', with '@'
                         // removed.
-                        var Name = ent2.Split('^')[0].Replace("@", "");
-                        if (!ProceedIn.Contains(Name))
+                        var Name = field.Split('^')[0].Replace("@", "");
+                        if (!defFields.Contains(Name))
                         {
                             // The cast to JObject means each deleted object must be a JObject; the
                             // field must also be present on it.
-                            if (((JObject)ent1).Properties().Select(x => x.Name).ToList().Contains(Name))
+                            if (((JObject)deletedObject).Properties().Select(x => x.Name).ToList().Contains(Name))
                             {
-                                if (ent1[Name] != null)
+                                if (deletedObject[Name] != null)
                                 {
                                     var Row = dt.NewRow();
                                     Row["PropertyName"] = Name;
                                     Row["NewValue"] = null;
-                                    Row["OldValue"] = ent1[Name].ToString();
-                                    // ent1["ID"] is read even though ID is skipped as a field.
-                                    Row["ID_CurrentObject"] = ent1["ID"];
+                                    Row["OldValue"] = deletedObject[Name].ToString();
+                                    // deletedObject["ID"] is read even though ID is skipped as a field.
+                                    Row["ID_CurrentObject"] = deletedObject["ID"];
                                     Row["AuditType"] = "D";
                                     Row["ID_Model"] = PropertyObject.ID_PropertyModel;
                                     dt.Rows.Add(Row);

@@ -144,7 +144,7 @@ namespace DrateRo.Controllers
                 {
                     // An empty deleted object skips the rest of this header, including the
                     // grandchild deletion pass below.
-                    if (((Newtonsoft.Json.Linq.JContainer)(Newtonsoft.Json.Linq.JObject)DeletedDynamicObject).Count == 0)
+                    if (((Newtonsoft.Json.Linq.JObject)DeletedDynamicObject).Count == 0)
                         continue;
 
                     bool childPropertyExist = ((Newtonsoft.Json.Linq.JObject)DeletedDynamicObject).Properties().ToArray().Where(s => s.Name == pList.Name).ToList().Count > 0;
@@ -164,7 +164,7 @@ namespace DrateRo.Controllers
                     {
                         if (DeletedDynamicObject != null)
                         {
-                            if (((Newtonsoft.Json.Linq.JContainer)(Newtonsoft.Json.Linq.JObject)DeletedDynamicObject).Count != 0)
+                            if (((Newtonsoft.Json.Linq.JObject)DeletedDynamicObject).Count != 0)
                             {
                                 bool childPropertyExist = ((Newtonsoft.Json.Linq.JObject)DeletedDynamicObject).Properties().ToArray().Where(s => s.Name == childProperty.Name).ToList().Count > 0;
                                 if (childPropertyExist)

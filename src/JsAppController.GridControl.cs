@@ -15,11 +15,11 @@ namespace DrateRo.Controllers
     {
         public string GetGridControl(dynamic Control)
         {
-            int controlType =int.Parse(Control.ID_Type.ToString());
-            string controlParameter3 = null;
-            string controlParameter1 = null;
+            int dataType =int.Parse(Control.ID_Type.ToString());
+            string editorOptions = null;
+            string editorType = null;
             // The name is inserted unescaped, so a quote in it would break the quoted text.
-            string controlParameter2 = "dataField : '"+Control.Name+"'";
+            string dataField = "dataField : '"+Control.Name+"'";
 
             List<String> dxEditorOption = new List<string>();
 
@@ -28,22 +28,22 @@ namespace DrateRo.Controllers
             // Control kind 15 takes precedence over the data type and always gives a jDxSelectBox,
             // even for a date field.
             if (sqlControlType == 15)
-                controlParameter1 = "jDxSelectBox";
+                editorType = "jDxSelectBox";
             else
-                switch (controlType)
+                switch (dataType)
                 {
                     case 1:
                     case 2:
                     case 4:
                     case 5:
-                        controlParameter1 = "dxTextBox";
+                        editorType = "dxTextBox";
                         break;
                     case 3:
-                        controlParameter1 = "dxCheckBox";
+                        editorType = "dxCheckBox";
                         break;
 
                     case 6:
-                        controlParameter1 = "dxDateBox";
+                        editorType = "dxDateBox";
                         dxEditorOption.Add("width: '100%'");
                         break;
 
@@ -58,14 +58,14 @@ namespace DrateRo.Controllers
 
 
             // Editor options are always written, as "editorOptions : {}" when none were added.
-            controlParameter3 = "editorOptions : {" + string.Join(",", dxEditorOption.Where(s => s != null).ToList()) + "}";
+            editorOptions = "editorOptions : {" + string.Join(",", dxEditorOption.Where(s => s != null).ToList()) + "}";
 
-            controlParameter1 = controlParameter1 != null ? "editorType : '" + controlParameter1 + "'" : null;
+            editorType = editorType != null ? "editorType : '" + editorType + "'" : null;
 
 
             // Entries left null drop out, so with no editor type the result holds only the field
             // name and editor options, e.g. "{dataField : 'Amount',editorOptions : {}}".
-            return "{" + string.Join(",", (new string[] { controlParameter1, controlParameter2, controlParameter3 }).Where(s => s != null).ToArray()) + "}";
+            return "{" + string.Join(",", (new string[] { editorType, dataField, editorOptions }).Where(s => s != null).ToArray()) + "}";
         }
     }
 }

@@ -134,9 +134,7 @@ namespace DrateRo.Controllers
                                         oSQLCommand.Parameters.Add(new SqlParameter { ParameterName = "@ID_CurrentObject", Value = ID_CurrentObject });
                                     }
 
-                                    SqlParameter oSQLParameterDescription = new SqlParameter { ParameterName = "@Description" };
-                                    oSQLParameterDescription.Value = Summary;
-                                    oSQLCommand.Parameters.Add(oSQLParameterDescription);
+                                    oSQLCommand.Parameters.Add(new SqlParameter { ParameterName = "@Description", Value = Summary });
                                     oSQLCommand.ExecuteNonQuery();
 
                                     oSQLConnection.Close();

@@ -125,11 +125,11 @@ namespace DrateRo.Controllers
                                     SQL = SQL.Replace(FieldType, (bool)DynamicObject[Field] ? "1" : "0");
                                     break;
                                 case SqlDbType.Int:
-                                    CurrentData = (string)DynamicObject[Field].ToString();
-                                    int TTempVal = int.Parse(CurrentData.Trim().Length == 0 ? "-1" : (string)DynamicObject[Field].ToString());
+                                    CurrentData = DynamicObject[Field].ToString();
+                                    int intValue = int.Parse(CurrentData.Trim().Length == 0 ? "-1" : CurrentData);
                                     if (Field.Contains("ID_"))
                                     {
-                                        if (TTempVal > 0)
+                                        if (intValue > 0)
                                         {
                                             SQL = SQL.Replace(FieldType, DynamicObject[Field].ToString());
                                         }
@@ -152,7 +152,7 @@ namespace DrateRo.Controllers
                                     break;
                                 case SqlDbType.Decimal:
                                     CurrentData = DynamicObject[Field].ToString();
-                                    if (((string)DynamicObject[Field].ToString()).Trim().Length == 0)
+                                    if (CurrentData.Trim().Length == 0)
                                     {
                                         DynamicObject[Field] = 0d;
                                     }

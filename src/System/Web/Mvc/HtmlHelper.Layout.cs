@@ -18,15 +18,13 @@ namespace System.Web.Mvc
 
         public static MvcHtmlString EncryptSQL(this HtmlHelper helper, string SQL, bool forceEncrypt = false)
         {
-            String StrEmpty = "";
-            SQL = SQL.Replace("\r\n", StrEmpty).Replace("\n", StrEmpty).Replace("\r", StrEmpty);  
+            SQL = SQL.Replace("\r\n", "").Replace("\n", "").Replace("\r", "");  
             return new MvcHtmlString(ElviVia.Utility.StringCipher.Encrypt(SQL,ElviVia.Utility.StringCipher.passPhrase));
         }
 
         public static string _EncryptSQL(string SQL, bool forceEncrypt = false)
         {
-            String StrEmpty = "";
-            SQL = SQL.Replace("\r\n", StrEmpty).Replace("\n", StrEmpty).Replace("\r", StrEmpty); 
+            SQL = SQL.Replace("\r\n", "").Replace("\n", "").Replace("\r", ""); 
             return ElviVia.Utility.StringCipher.Encrypt(SQL, ElviVia.Utility.StringCipher.passPhrase);
         }
 
@@ -228,9 +226,9 @@ namespace System.Web.Mvc
 
         public static System.Drawing.Color ChangeColorBrightness(System.Drawing.Color color, float correctionFactor)
         {
-            float red = (float)color.R;
-            float green = (float)color.G;
-            float blue = (float)color.B;
+            float red = color.R;
+            float green = color.G;
+            float blue = color.B;
             if (correctionFactor < 0)
             {
                 correctionFactor = 1 + correctionFactor;
@@ -244,7 +242,7 @@ namespace System.Web.Mvc
                 green = (255 - green) * correctionFactor + green;
                 blue = (255 - blue) * correctionFactor + blue;
             }
-            return System.Drawing.Color.FromArgb((int)color.A, (int)red, (int)green, (int)blue);
+            return System.Drawing.Color.FromArgb(color.A, (int)red, (int)green, (int)blue);
         }
         static string HexConverter(System.Drawing.Color c)
         {
