@@ -6,7 +6,7 @@ using static Tests.Site;
 
 namespace Tests;
 
-/// <summary>One test for each job of the plan, driven as the front end drives it.</summary>
+/// <summary>One test for each job the site does, driven as the front end drives it.</summary>
 [Collection("site")]
 public class JobTests
 {
@@ -15,7 +15,7 @@ public class JobTests
 
 
     [Fact]
-    public void J01_SignIn()
+    public void SignIn()
     {
         var c = Site.Client();
         Assert.Contains("action=\"/Login/SignIn\"", Site.Send(c, HttpMethod.Get, "Login").Body);
@@ -36,7 +36,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J02_SessionGuardAndErrorCodes()
+    public void SessionGuardAndErrorCodes()
     {
         var anonymous = Site.Client();
         foreach (var path in new[] { "JsApp/GetModelView", "ListView/GetDataSet", "DetailView/Index", "Error/SendError" })
@@ -55,7 +55,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J03_DetailView()
+    public void DetailView()
     {
         var page = s.Get("DetailView/Index?ID=1&ViewName=Employee_DetailView&ViewController=VC_EmployeeController").Body;
         Assert.Contains("data-model=\"Employee\"", page);
@@ -70,7 +70,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J04_ListViewScreens()
+    public void ListViewScreens()
     {
         var page = s.Get("ListView/Index?ID=1&ViewName=Employee_ListView&ViewController=VC_EmployeeController").Body;
         Assert.Contains("<h3>Employees</h3>", page);
@@ -98,7 +98,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J05_GridData()
+    public void GridData()
     {
         var ds = s.ListViewSource(2);
         (string, string)[] Page(string skip) => new[] { ("DataSource", ds), ("pageSize", "2"), ("skip", skip), ("IsExport", "false"),
@@ -118,7 +118,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J06_LookupData()
+    public void LookupData()
     {
         var sql = s.ColumnSql(2, "ID_Employee");
         var byKey = s.Post("JsApp/GetDataCollection", ("SQL", sql), ("Key", "2"));
@@ -129,7 +129,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J07_ModelViews()
+    public void ModelViews()
     {
         JsonNode View(int id, int type, string current = null) =>
             s.Post("JsApp/GetModelView", ("ID", $"{id}"), ("ID_ViewType", $"{type}"), ("ID_CurrentObject", current)).Json;
@@ -152,7 +152,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J08_CurrentObject()
+    public void CurrentObject()
     {
         var src = s.DetailViewSource(1);
         JsonNode Current(string id, string prms) => s.Post("JsApp/GetCurrentObject", ("ID", "1"), ("ViewName", "Employee_DetailView"),
@@ -170,7 +170,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J09_Procedures()
+    public void Procedures()
     {
         var exec = s.Post("JsApp/ExecSQLProc", ("SQL", s.DetailViewSource(2)), ("Params", "{\"ID\":1}"));
         Assert.Equal(200, exec.Status);
@@ -191,7 +191,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J10_AppViewsAndScripts()
+    public void AppViewsAndScripts()
     {
         var view = s.Get("JsApp/GetView?Url=Sample&ID=7&ViewName=Employee_DetailView").Body;
         Assert.Contains("ID: 7", view);
@@ -219,7 +219,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J11_TreeView()
+    public void TreeView()
     {
         var page = s.Get("JsApp/TreeView?ID=1").Body;
         var tree = JsonNode.Parse(Regex.Match(page, @"\}\)\((\{.*\})\);").Groups[1].Value);
@@ -232,7 +232,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J12_ItemExcel()
+    public void ItemExcel()
     {
         var template = s.Get("JsApp/DownloadExcelFile?ID=-1");
         Assert.Matches(@"^UniversalTemplate_\d+\.xlsx$", template.FileName);
@@ -249,7 +249,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J13_CsvUpload()
+    public void CsvUpload()
     {
         var csv = Encoding.UTF8.GetBytes("Code,Name\nA1,\"x, y\"\nB2,z\n");
         var rows = s.Upload("JsApp/UploadCSV", new[] { ("file", "rows.csv", csv) }, ("Procedure", s.CsvProcedure("Preview")), ("Params", "null")).Json["_"].AsArray();
@@ -261,7 +261,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J14_Users()
+    public void Users()
     {
         var png = Site.Png(4, 2);
         string name = $"tests{Guid.NewGuid():N}", file = "photo.png";
@@ -293,7 +293,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J15_Attachments()
+    public void Attachments()
     {
         Answer Get(string property, int model, int id) =>
             s.Post("JsApp/GetAttachments", ("PropertyName", property), ("ID_Model", $"{model}"), ("ID_CurrentObject", $"{id}"));
@@ -308,7 +308,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J16_PaymentVoucherTextFile()
+    public void PaymentVoucherTextFile()
     {
         var file = s.Get("JsApp/GetTextFile?ID_PaymentVoucher=2");
         Assert.Matches(@"^PV-0002_\d{14}\.txt$", file.FileName);
@@ -316,7 +316,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J17_DeleteRecords()
+    public void DeleteRecords()
     {
         Assert.Equal("{}", s.Post("JsApp/DeleteModelObject", ("ID_Model", "1"), ("items", "3,6")).Text);
         var left = s.Post("ListView/GetDataSet", ("DataSource", s.ListViewSource(1)), ("pageSize", "10"), ("skip", "0"), ("IsExport", "false"),
@@ -329,7 +329,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J18_GridLayouts()
+    public void GridLayouts()
     {
         var state = "{\"columns\":[{\"dataField\":\"Payee\",\"visibleIndex\":9,\"visible\":true,\"width\":250,\"fixed\":true,\"fixedPosition\":\"left\",\"groupIndex\":0}," +
                     "{\"dataField\":\"Date\",\"visibleIndex\":3,\"visible\":false}]}";
@@ -356,7 +356,7 @@ public class JobTests
         "<Query Type=\"CustomSqlQuery\" Name=\"dsPayees\"><Sql>SELECT DISTINCT Payee FROM tPaymentVoucher</Sql></Query></SqlDataSource></XtraReport>";
 
     [Fact]
-    public void J19_ReportFiles()
+    public void ReportFiles()
     {
         var file = s.Post("JsApp/DownloadReportFile", ("ID", "3"));
         Assert.Equal("Company List.repx", file.FileName);
@@ -373,7 +373,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J20_ReportDesigner()
+    public void ReportDesigner()
     {
         Assert.Contains("dsMain.Code", s.Get("ReportDesigner/Index?ID_Report=1").Body);
         var design = "{\"Name\":\"Tests Employees\",\"SQL\":\"" + s.ListViewSource(1) + "\",\"ID_PageSize\":1,\"ID_Orientation\":\"1\",\"Columns\":[" +
@@ -392,7 +392,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J21_ReportViewer()
+    public void ReportViewer()
     {
         var viewer = s.Get("Viewer?ID=1").Body;
         Assert.Contains("<title>Employee List</title>", viewer);
@@ -417,7 +417,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J22_Dashboards()
+    public void Dashboards()
     {
         var board = s.Get("Analytics/Index?DashboardFileName=Sales").Body;
         Assert.Contains("<h2>Sales</h2>", board);
@@ -433,7 +433,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J23_StoreApi()
+    public void StoreApi()
     {
         JsonArray List(string path) => JsonNode.Parse(s.Get(path).Body).AsArray();
         string[] Codes(JsonArray a) => a.Select(i => (string)i["Code"]).ToArray();
@@ -460,7 +460,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J24_DemoPage()
+    public void DemoPage()
     {
         var page = Site.Send(Site.Client(), HttpMethod.Get, "Demo/Index");
         Assert.Equal(200, page.Status);
