@@ -146,7 +146,7 @@ namespace DrateRo.Controllers
                         ColumnName = "[" + ColumnName + "]";
                     }
 
-                    if (ClassFieldType == typeof(System.String) || ClassFieldType == typeof(string))
+                    if (ClassFieldType == typeof(string))
                     {
                         whereClause.Add(ColumnName + " LIKE '%" + searchValue + "%'");
                         continue;
@@ -164,7 +164,7 @@ namespace DrateRo.Controllers
 
             string queryFilterString = Request["FilterString"];
 
-            if (queryFilterString != null && queryFilterString != "null" && queryFilterString != "null" && queryFilterString != "undefined")
+            if (queryFilterString != null && queryFilterString != "null" && queryFilterString != "undefined")
             {
                 int orderByIndex = 0;
                 queryFilterString = SQLFilter.Where(queryFilterString, SQLParameters);

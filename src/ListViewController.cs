@@ -127,7 +127,7 @@ namespace DrateRo.Controllers
                     {
                         if (ColumnName.StartsWith("$")) { ColumnName = "[" + ColumnName + "]"; }
 
-                        if (dataType == typeof(string) || dataType == typeof(string))
+                        if (dataType == typeof(string))
                         {
                             lstWhere.Add(ColumnName + " LIKE '%" + FullTextSearch.Replace("'", "''") + "%'");
                         }

@@ -87,18 +87,18 @@ new Newtonsoft.Json.JsonSerializerSettings
             (rpt.DataSource as SqlDataSource).Connection.ConnectionString = JSCommon.GetSQLConnectionString();
 
             //filter the main query by the current record
-            List<CustomSqlQuery> _cQueryList = (from q in (rpt.DataSource as SqlDataSource).Queries
+            List<CustomSqlQuery> queries = (from q in (rpt.DataSource as SqlDataSource).Queries
                                                 where q.Name.ToUpper() != "DSCOMPANY"
                                                 select q as CustomSqlQuery).ToList();
-            string query1 = _cQueryList[0].Sql;
+            string query = queries[0].Sql;
 
-            if (query1.ToUpper().Contains("WHERE") == false)
+            if (query.ToUpper().Contains("WHERE") == false)
             {
-                query1 = query1 + " WHERE (1 = 1)";
+                query = query + " WHERE (1 = 1)";
             }
 
-            query1 = query1 + " AND ID = " + vID;
-            _cQueryList[0].Sql = query1;
+            query = query + " AND ID = " + vID;
+            queries[0].Sql = query;
 
 
             //set sto varibles

@@ -107,7 +107,7 @@ namespace DrateRo.Controllers
                     {
                         Type columnType = (Type)row["DataType"];
                         string columnName = row["ColumnName"].ToString();
-                        if (columnType == typeof(System.String) || columnType == typeof(string))
+                        if (columnType == typeof(string))
                         {
                             LikeClauses.Add(columnName + " LIKE '%" + FullTextSearch.Replace("'", "''") + "%'");
                         }
