@@ -211,8 +211,8 @@ namespace SqlServerStandIn
                 case 0x6D: return len == 4 ? BitConverter.ToSingle(b) : (object)BitConverter.ToDouble(b);
                 case 0x6F:
                     return len == 4
-                        ? new DateTime(1900, 1, 1).AddDays(BitConverter.ToUInt16(b)).AddMinutes(BitConverter.ToUInt16(b, 2))
-                        : new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(b)).AddMilliseconds((long)(BitConverter.ToUInt32(b, 4) / 0.3 + 0.5));
+                        ? TdsWriter.Base1900.AddDays(BitConverter.ToUInt16(b)).AddMinutes(BitConverter.ToUInt16(b, 2))
+                        : TdsWriter.Base1900.AddDays(BitConverter.ToInt32(b)).AddMilliseconds((long)(BitConverter.ToUInt32(b, 4) / 0.3 + 0.5));
                 case 0x28: return DateTime.MinValue.AddDays(Int(b, 0, 3));
                 case 0x2A:
                     long time = Int(b, 0, len - 3);

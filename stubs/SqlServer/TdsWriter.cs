@@ -9,7 +9,7 @@ namespace SqlServerStandIn
     sealed class TdsWriter
     {
         public static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };   // SQL_Latin1_General_CP1_CI_AS
-        static readonly DateTime Base1900 = new DateTime(1900, 1, 1);
+        public static readonly DateTime Base1900 = new DateTime(1900, 1, 1);
         readonly MemoryStream ms = new MemoryStream();
         readonly BinaryWriter w;
         int lastDone = -1;
